@@ -37,8 +37,8 @@ static class BatterySection
         {
             sec.Items.Add(new Item(L.T("Батарея"), c.IsLaptop ? L.T("не найдена") : L.F("нет ({0})", Device.Name(c.Kind)), Confidence.Measured,
                 L.T("Windows не видит батарею. У ноутбука это значит: батарея отключена, неисправна или её контроллер не отвечает. Проверьте разъём батареи на плате. У настольного компьютера, моноблока и мини-ПК батареи нет — это нормально."),
-                c.IsLaptop ? Grade.Critical : Grade.None));
-            // A laptop with no battery ends here with a critical grade and no power-supply item.
+                c.IsLaptop ? Grade.Bad : Grade.None));
+            // A laptop with no battery ends here with a Bad grade and no power-supply item.
             if (c.IsLaptop) { sec.Summary = L.T("не найдена"); return sec; }
             // Windows does not describe the power supply, so point to where its data can be found.
             sec.Items.Add(new Item(L.T("Блок питания"), L.T("не сообщается"), Confidence.Manual,
@@ -96,7 +96,7 @@ static class BatterySection
         // The average is in milliwatts, e.g. 12500 is shown as "12.5 Вт".
         string w = Text.Num(r.AvgMw / 1000.0, "0.0") + L.T(" Вт");
         string value = hours is double h
-            ? L.F("≈ {0} ч {1} мин при расходе {2}", Text.HoursMinutes(h).h, Text.HoursMinutes(h).m, w)
+            ? L.F("≈ {0} ч {1} мин при расходе {2}", Text.HoursMinutes(h).Hours, Text.HoursMinutes(h).Minutes, w)
             : L.T("расход ") + w + L.T(" (полная ёмкость не сообщается — время не посчитать)");
         // Runs under a minute still show their number but are marked as imprecise.
         if (r.Seconds < 60) value += L.T(" — замер короткий, цифра неточная");
@@ -169,8 +169,8 @@ static class BatterySection
                 // Between 100 % and 110 % of design the wear would be negative and is shown as 0
                 // %.
                 wear = Math.Max(0, wear);
-                // For example, design 50000 and full 28000 give wear 0.44, which is Critical.
-                Grade wg = wear >= 0.4 ? Grade.Critical : wear >= 0.2 ? Grade.Warning : Grade.Ok;
+                // For example, design 50000 and full 28000 give wear 0.44, which is Bad.
+                Grade wg = wear >= 0.4 ? Grade.Bad : wear >= 0.2 ? Grade.Warning : Grade.Good;
                 g.Items.Add(new Item(L.T("Износ"), Text.Num(wear * 100, "0") + " %", Confidence.Measured, hWear, wg));
                 sum = L.T("износ ") + Text.Num(wear * 100, "0") + " %";
                 AddAdvice(c, b, wear, code);

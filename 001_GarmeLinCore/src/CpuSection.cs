@@ -74,7 +74,7 @@ internal static class CpuSection
                 L.T("до ") + maxMem + L.T(" ГБ") + (spec!.MemoryTypes.Count > 0 ? ": " + string.Join(", ", spec.MemoryTypes) : ""),
                 Confidence.Vendor,
                 L.T("Сколько и какой памяти умеет обслуживать сам процессор. Это верхний предел: плата компьютера может поддерживать меньше — смотрите раздел «Память»."),
-                src: Src(spec!)));
+                Source: Src(spec!)));
 
         sec.Summary = name ?? L.T("модель не сообщается");
         return sec;
@@ -208,13 +208,13 @@ internal static class CpuSection
             if (spec.ETurboMHz is int et)
             {
                 sec.Items.Add(new Item(L.T("Частота мощных ядер"), Range(spec.PBaseMHz, pt), Confidence.Vendor,
-                    L.T("Первое число — базовая частота (гарантированная при нормальном охлаждении), второе — максимальная (кратковременно, пока процессор не нагрелся). Чем выше частота, тем быстрее работает ядро."), src: Src(spec)));
+                    L.T("Первое число — базовая частота (гарантированная при нормальном охлаждении), второе — максимальная (кратковременно, пока процессор не нагрелся). Чем выше частота, тем быстрее работает ядро."), Source: Src(spec)));
                 sec.Items.Add(new Item(L.T("Частота экономичных ядер"), Range(spec.EBaseMHz, et), Confidence.Vendor,
-                    L.T("Базовая и максимальная частота экономичных ядер. Они всегда ниже, чем у мощных."), src: Src(spec)));
+                    L.T("Базовая и максимальная частота экономичных ядер. Они всегда ниже, чем у мощных."), Source: Src(spec)));
             }
             else
                 sec.Items.Add(new Item(L.T("Частота"), Range(spec.PBaseMHz, pt), Confidence.Vendor,
-                    L.T("Базовая частота (гарантированная) и максимальная (кратковременная)."), src: Src(spec)));
+                    L.T("Базовая частота (гарантированная) и максимальная (кратковременная)."), Source: Src(spec)));
         }
 
         // MaxClockSpeed is in MHz, so 2112 shows as "2.11 ГГц". Zero or a missing value adds no
@@ -253,7 +253,7 @@ internal static class CpuSection
         }
         else if (vfe is bool v)
             sec.Items.Add(new Item(L.T("Виртуализация"), v ? L.T("включена в BIOS") : L.T("выключена в BIOS"), Confidence.Measured,
-                Help, v ? Grade.None : Grade.Advisory));
+                Help, v ? Grade.None : Grade.Warning));
         else
             sec.Items.Add(new Item(L.T("Виртуализация"), L.T("не сообщается"), Confidence.NotReported, Help));
     }
@@ -291,7 +291,7 @@ internal static class CpuSection
         if (soldered == true)
         {
             sec.Items.Add(new Item(L.T("Замена процессора"), L.T("невозможна — припаян к плате") + (spec?.Package != null ? L.T(" (корпус ") + spec.Package + ")" : ""),
-                Confidence.Vendor, Help, src: src));
+                Confidence.Vendor, Help, Source: src));
             c.Report.Advice.Add(new Advice(AdviceLevel.NotNeeded, L.T("Процессор — замена невозможна"), name ?? L.T("процессор"),
                 L.T("Не менять"),
                 L.T("Процессор припаян к плате. Если ноутбук тормозит — причина обычно в нехватке памяти, медленном или изношенном диске или перегреве; это проверяется в соседних разделах."), Confidence.Vendor, src));

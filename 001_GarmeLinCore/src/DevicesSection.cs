@@ -76,13 +76,13 @@ internal static class DevicesSection
         // Thunderbolt was detected, and the stack text is not shown.
         sec.Items.Add(gens.Count > 0
             ? new Item(L.T("Контроллеры USB"), stack,
-                hint: L.T("Какие поколения USB поддерживает плата. USB 3.x — быстрые разъёмы (обычно синие или с пометкой SS), USB 2.0 — медленные. Сколько разъёмов какого поколения — видно на корпусе; работу каждого разъёма проверяют флешкой (тест «Разъёмы USB» — в «Ручных проверках»)."))
+                Confidence.Measured, L.T("Какие поколения USB поддерживает плата. USB 3.x — быстрые разъёмы (обычно синие или с пометкой SS), USB 2.0 — медленные. Сколько разъёмов какого поколения — видно на корпусе; работу каждого разъёма проверяют флешкой (тест «Разъёмы USB» — в «Ручных проверках»)."))
             : new Item(L.T("Контроллеры USB"), L.T("не удалось определить"), Confidence.NotReported, L.T("Windows не сообщила поколения контроллеров USB.")));
 
         // USB4 / Thunderbolt.
         sec.Items.Add(new Item("USB4 / Thunderbolt",
             tb ? L.T("есть — какой разъём USB-C, видно по значку молнии или надписи USB4 на корпусе") : L.T("не найден"),
-            hint: L.T("Самый быстрый разъём USB-C (до 40 Гбит/с): через него работают док-станции, мониторы и даже внешняя видеокарта. Если его нет — к компьютеру нельзя подключить внешнюю видеокарту через USB-C.")));
+            Confidence.Measured, L.T("Самый быстрый разъём USB-C (до 40 Гбит/с): через него работают док-станции, мониторы и даже внешняя видеокарта. Если его нет — к компьютеру нельзя подключить внешнюю видеокарту через USB-C.")));
 
         // Кардридер.
         bool reader = present.Any(r => System.Text.RegularExpressions.Regex.IsMatch(Text.Get(r, "Name") ?? "", @"Card Reader|Card-Reader|SD Host|кардридер|картридер", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
@@ -90,7 +90,7 @@ internal static class DevicesSection
         // The name check above ignores case, but the service check compares exact strings, which
         // is why two spellings of rtsuer are listed.
         sec.Items.Add(new Item(L.T("Кардридер (SD)"), reader ? L.T("есть") : L.T("не найден"),
-            hint: L.T("Разъём для карт памяти SD. «Не найден» бывает, когда его в компьютере нет, он отключён в BIOS или нет драйвера.")));
+            Confidence.Measured, L.T("Разъём для карт памяти SD. «Не найден» бывает, когда его в компьютере нет, он отключён в BIOS или нет драйвера.")));
 
         // Камера (не считая виртуальных).
         bool cam = present.Any(r =>
@@ -103,7 +103,7 @@ internal static class DevicesSection
 
         // Звук.
         bool sound = present.Any(r => (Text.Get(r, "PNPClass") ?? "") == "MEDIA" && !System.Text.RegularExpressions.Regex.IsMatch(Text.Get(r, "Name") ?? "", "Virtual|Steam", System.Text.RegularExpressions.RegexOptions.IgnoreCase));
-        sec.Items.Add(new Item(L.T("Звуковая карта"), sound ? L.T("есть") : L.T("не найдена"), hint: L.T("Видит ли Windows звуковое устройство. Работу динамиков и микрофона проверяют на слух: раздел «Ручные проверки».")));
+        sec.Items.Add(new Item(L.T("Звуковая карта"), sound ? L.T("есть") : L.T("не найдена"), Confidence.Measured, L.T("Видит ли Windows звуковое устройство. Работу динамиков и микрофона проверяют на слух: раздел «Ручные проверки».")));
 
         // Устройства с ошибками — главное для поиска скрытых неисправностей.
         var bad = present.Where(r => Text.Int(Text.Get(r, "ConfigManagerErrorCode")) is { } cm && cm > 0 && cm != 45).ToList();

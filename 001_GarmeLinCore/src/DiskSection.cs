@@ -134,7 +134,7 @@ static class DiskSection
             // HealthStatus 0–2 counts as verified. Any other value shows as not reported with no
             // grade.
             g.Items.Add(new Item(L.T("Оценка Windows"), hs switch { 0 => L.T("исправен"), 1 => L.T("предупреждение"), 2 => L.T("неисправен"), _ => L.T("не сообщается") },
-                hs is >= 0 and <= 2 ? Confidence.Verified : Confidence.NotReported,
+                hs is >= 0 and <= 2 ? Confidence.Measured : Confidence.NotReported,
                 L.T("Общая оценка Windows. Она грубая: «исправен» пишется, пока диск совсем не начал отказывать. Настоящий износ и ошибки — в строках ниже."),
                 hs switch { 1 => Grade.Warning, 2 => Grade.Bad, _ => Grade.None }));
 
@@ -175,12 +175,12 @@ static class DiskSection
                 c.Report.Advice.Add(new Advice(AdviceLevel.Required, L.T("Заменить диск — сначала копия данных"), diskId,
                     replacement,
                     string.Join("; ", failed.Concat(worn).Select(i => i.Title + ": " + i.Value)),
-                    Confidence.Measured, Note: L.T("Сначала скопируйте данные клиента: диск с ошибками может отказать в любой момент. Если включено шифрование BitLocker — сохраните ключ восстановления до замены.")));
+                    Confidence.Measured, Warning: L.T("Сначала скопируйте данные клиента: диск с ошибками может отказать в любой момент. Если включено шифрование BitLocker — сохраните ключ восстановления до замены.")));
             else if (!external && worn.Count > 0)
                 c.Report.Advice.Add(new Advice(AdviceLevel.Recommended, L.T("Готовить замену диска — ресурс почти израсходован"), diskId,
                     replacement,
                     string.Join("; ", worn.Select(i => i.Title + ": " + i.Value)) + L.T(". Ошибок нет: диск работает, но запас записи, обещанный производителем, почти исчерпан."),
-                    Confidence.Measured, Note: L.T("Держите свежую копию данных клиента. Если включено шифрование BitLocker — сохраните ключ восстановления до замены.")));
+                    Confidence.Measured, Warning: L.T("Держите свежую копию данных клиента. Если включено шифрование BitLocker — сохраните ключ восстановления до замены.")));
             // Cooling advice is independent of the replacement advice and can appear alongside it.
             if (!external && hot.Count > 0)
                 c.Report.Advice.Add(new Advice(AdviceLevel.Recommended, L.T("Проверить охлаждение диска"), diskId + ": " + hot[0].Value,
@@ -242,7 +242,7 @@ static class DiskSection
         g.Items.Add(new Item(L.T("Проверка поверхности"),
             whole + ": " + msg + " (" + Text.Date(s.StartedUtc.ToLocalTime()) + ")",
             Confidence.Measured, done,
-            s.ReadErrors > 0 ? Grade.Bad : s.SlowBlocks >= 10 ? Grade.Warning : s.Complete ? Grade.Ok : Grade.None));
+            s.ReadErrors > 0 ? Grade.Bad : s.SlowBlocks >= 10 ? Grade.Warning : s.Complete ? Grade.Good : Grade.None));
         // Slow blocks only affect the grade, not health.
         return s.ReadErrors == 0;                        // глухой участок — диск не здоров
     }
@@ -257,7 +257,7 @@ static class DiskSection
         // Any other set bit is graded Bad and marks the disk unhealthy. For example,
         // CriticalWarning 6 gives both this row and the hot row.
         if ((n.CriticalWarning & ~2) != 0) { g.Items.Add(new Item(L.T("Тревога диска"), L.T("диск сам сообщает о проблеме"), Confidence.Measured, L.T("Диск NVMe выставил флаг критического предупреждения: заканчивается запасная память, перегрев, ошибки памяти или диск перешёл в режим только чтения. Срочно — копия данных."), Grade.Bad, "NVMe SMART / Health Information (Log Page 02h)")); healthy = false; }
-        g.Items.Add(new Item(L.T("Износ"), WearText(n.PercentUsed), Confidence.Measured, wearX, n.PercentUsed >= 80 ? Grade.Bad : n.PercentUsed >= 50 ? Grade.Warning : Grade.Ok, "NVMe SMART / Health Information (Log Page 02h)"));
+        g.Items.Add(new Item(L.T("Износ"), WearText(n.PercentUsed), Confidence.Measured, wearX, n.PercentUsed >= 80 ? Grade.Bad : n.PercentUsed >= 50 ? Grade.Warning : Grade.Good, "NVMe SMART / Health Information (Log Page 02h)"));
         // For the disk to count as healthy, wear must be under 50, even though the Bad grade
         // starts only at 80. So 60 % wear shows as Warning, yet it blocks the "no need to replace"
         // advice.
@@ -271,7 +271,7 @@ static class DiskSection
         string spareX = L.T("Сколько осталось запасных ячеек, которыми диск заменяет испорченные. 100 % — запас нетронут. Если запас дошёл до порога производителя — диск скоро перейдёт в режим только чтения.");
         // When both spare values are 0, the row is shown as not reported rather than as 0 %.
         g.Items.Add(n.AvailableSpare != 0 || n.SpareThreshold != 0
-            ? new Item(L.T("Запасная память"), n.AvailableSpare + " %", Confidence.Measured, spareX, spareLow ? Grade.Bad : Grade.Ok, "NVMe SMART / Health Information (Log Page 02h)")
+            ? new Item(L.T("Запасная память"), n.AvailableSpare + " %", Confidence.Measured, spareX, spareLow ? Grade.Bad : Grade.Good, "NVMe SMART / Health Information (Log Page 02h)")
             : new Item(L.T("Запасная память"), L.T("не сообщается"), Confidence.NotReported, spareX));
         healthy &= !spareLow;
         // A positive temperature from the reliability counter wins. A missing or 0 value falls
@@ -282,7 +282,7 @@ static class DiskSection
             : null;
         if ((Text.Int(t) is > 0 and var c2 ? c2 : n.TemperatureC) is int temp)
             g.Items.Add(new Item(L.T("Температура"), temp + " °C", Confidence.Measured,
-                L.T("Температура диска сейчас. Для SSD до 60 °C — норма, 60–70 °C — горячо (проверьте охлаждение), выше 70 °C — диск начинает замедляться, чтобы не перегреться."), temp >= 70 ? Grade.Bad : temp >= 60 ? Grade.Warning : Grade.Ok));
+                L.T("Температура диска сейчас. Для SSD до 60 °C — норма, 60–70 °C — горячо (проверьте охлаждение), выше 70 °C — диск начинает замедляться, чтобы не перегреться."), temp >= 70 ? Grade.Bad : temp >= 60 ? Grade.Warning : Grade.Good));
         // Years of continuous running are hours / 24 / 365, e.g. 8760 h gives "1".
         if (n.PowerOnHours > 0) g.Items.Add(new Item(L.T("Отработал"), L.F("{0} ч (≈ {1} года непрерывно)", n.PowerOnHours, Text.Num(n.PowerOnHours / 24.0 / 365.0, "0.#")),
             Confidence.Measured, L.T("Сколько часов диск был включён за всю жизнь. У «нового» диска в б/у компьютере здесь должно быть мало часов — так проверяют, не заменили ли диск на старый."), Grade.None, "NVMe SMART / Health Information (Log Page 02h)"));
@@ -290,7 +290,7 @@ static class DiskSection
             L.T("Сколько раз питание диска пропало без правильного завершения работы: села батарея, держали кнопку питания, сбой. Само по себе это не неисправность, но много таких выключений — повод проверить батарею и то, как с компьютером обращались."), Grade.None, "NVMe SMART / Health Information (Log Page 02h)"));
         g.Items.Add(new Item(L.T("Неисправимые ошибки"), n.MediaErrors.ToString(), Confidence.Measured,
             L.T("Сколько раз диск не смог прочитать или записать данные. У исправного диска — 0. Любое число больше нуля — диск начал терять данные: срочно копия данных и замена."),
-            n.MediaErrors > 0 ? Grade.Bad : Grade.Ok, "NVMe SMART / Health Information (Log Page 02h)"));
+            n.MediaErrors > 0 ? Grade.Bad : Grade.Good, "NVMe SMART / Health Information (Log Page 02h)"));
         healthy &= n.MediaErrors == 0;
         return healthy;
     }
@@ -307,11 +307,11 @@ static class DiskSection
         // Wear is read only for MediaType 4 (SSD). An SSD that does not report wear counts as
         // unhealthy. HDDs get no wear row.
         if (Text.Int(Text.Get(d, "MediaType")) == 4 && Text.Int(Text.Get(r, "Wear")) is { } wear) // SSD
-            { g.Items.Add(new Item(L.T("Износ"), WearText(wear), Confidence.Measured, diskWear, wear >= 80 ? Grade.Bad : wear >= 50 ? Grade.Warning : Grade.Ok)); healthy &= wear < 50; }
+            { g.Items.Add(new Item(L.T("Износ"), WearText(wear), Confidence.Measured, diskWear, wear >= 80 ? Grade.Bad : wear >= 50 ? Grade.Warning : Grade.Good)); healthy &= wear < 50; }
         else if (Text.Int(Text.Get(d, "MediaType")) == 4) { g.Items.Add(new Item(L.T("Износ"), L.T("не сообщается"), Confidence.NotReported, diskWear)); healthy = false; }
         if (Text.Int(Text.Get(r, "Temperature")) is > 0 and var temp)
             g.Items.Add(new Item(L.T("Температура"), temp + " °C", Confidence.Measured,
-                L.T("Температура диска сейчас. Для SSD до 60 °C — норма, 60–70 °C — горячо (проверьте охлаждение), выше 70 °C — диск начинает замедляться, чтобы не перегреться."), temp >= 70 ? Grade.Bad : temp >= 60 ? Grade.Warning : Grade.Ok));
+                L.T("Температура диска сейчас. Для SSD до 60 °C — норма, 60–70 °C — горячо (проверьте охлаждение), выше 70 °C — диск начинает замедляться, чтобы не перегреться."), temp >= 70 ? Grade.Bad : temp >= 60 ? Grade.Warning : Grade.Good));
         if (Text.Long(Text.Get(r, "PowerOnHours")) is > 0 and var h)
             g.Items.Add(new Item(L.T("Отработал"), L.F("{0} ч (≈ {1} года непрерывно)", h, Text.Num(h / 24.0 / 365.0, "0.#")),
                 Confidence.Measured, L.T("Сколько часов диск был включён за всю жизнь. У «нового» диска в б/у компьютере здесь должно быть мало часов — так проверяют, не заменили ли диск на старый.")));
@@ -321,7 +321,7 @@ static class DiskSection
         {
             g.Items.Add(new Item(L.T("Неисправимые ошибки"), errs.ToString(), Confidence.Measured,
                 L.T("Сколько раз диск не смог прочитать или записать данные. У исправного диска — 0. Любое число больше нуля — диск начал терять данные: срочно копия данных и замена."),
-                errs > 0 ? Grade.Bad : Grade.Ok));
+                errs > 0 ? Grade.Bad : Grade.Good));
             healthy &= errs == 0;
         }
         else healthy = false;

@@ -1,5 +1,4 @@
 using System.Text;
-using GarmeLin.Core.Collectors;
 
 namespace GarmeLin.Core;
 
@@ -71,7 +70,7 @@ internal static class DisplaySection
             && Discrete(c, links).Any();
         g.Items.Add(new(L.T("Выводит изображение"),
             mine.Adapter + (integrated == true ? L.T(" (встроенная видеокарта)") : integrated == false ? L.T(" (отдельная видеокарта)") : ""),
-            Confidence.Measured, why, wrongGpu ? Grade.Recommended : Grade.None));
+            Confidence.Measured, why, wrongGpu ? Grade.Warning : Grade.None));
         // Deduped by title, so several monitors on the integrated adapter give one advice. First()
         // cannot throw here, because wrongGpu already required Discrete(...).Any().
         if (wrongGpu && !c.Report.Advice.Any(x => x.Title == L.T("Монитор подключён к материнской плате, а не к видеокарте")))
@@ -103,7 +102,7 @@ internal static class DisplaySection
         var below = native is { } n && w == n.W && h == n.H && n.Hz >= 90 && rate < n.Hz - 5;
         items.Add(new(L.T("Режим Windows сейчас"), $"{w} × {h}, {rate}" + L.T(" Гц") + suffix
             + (below ? L.F(" — матрица умеет до {0} Гц", Text.Num(Math.Round(native!.Value.Hz), "0")) : ""), Confidence.Measured,
-            help, below ? Grade.Recommended : Grade.None));
+            help, below ? Grade.Warning : Grade.None));
         if (!below) return;
         c.Report.Advice.Add(new(AdviceLevel.Optional, L.T("Экран работает на пониженной частоте — поднять в настройках Windows"),
             (who is not null ? who + ": " : "") + L.F("сейчас {0} Гц, матрица умеет до {1} Гц", rate, Text.Num(Math.Round(native!.Value.Hz), "0")),

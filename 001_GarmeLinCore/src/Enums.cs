@@ -89,6 +89,10 @@ public enum GateState
     WrongMedium,
 }
 
+/// <summary>
+/// Order matters: Section.Grade takes the maximum, so Bad outranks Good and Good outranks None;
+/// reordering changes every section grade and the verdict.
+/// </summary>
 public enum Grade
 {
     None,
@@ -124,14 +128,6 @@ public enum LicenseState
     BadSignature,
 }
 
-public enum Looks
-{
-    NotSet,
-    LikeNew,
-    LightWear,
-    VisibleWear,
-}
-
 public enum ManualKind
 {
     Test,
@@ -164,6 +160,7 @@ public enum PurchaseLevel
     Fine,
 }
 
+/// <summary>How a value found on the sticker relates to what the board reports.</summary>
 public enum StickerMatch
 {
     Same,

@@ -351,7 +351,7 @@ internal static class EventsSection
                 c.Report.Advice.Add(new Advice(AdviceLevel.Required, L.T("Диск сообщает об ошибках — сначала копия данных"),
                     name + ": " + recent + L.T(" ошибок за последний месяц"), L.T("Скопировать данные клиента, затем проверить диск (состояние SMART с правами администратора, раздел «Диски»). Если ошибки подтверждаются — заменить диск."),
                     L.T("Windows записала ошибки этого внутреннего диска за последний месяц."), Confidence.Measured,
-                    evidence: L.T("Ошибки бывают и от разъёма или шлейфа диска — перед покупкой нового диска проверьте подключение.")));
+                    Warning: L.T("Ошибки бывают и от разъёма или шлейфа диска — перед покупкой нового диска проверьте подключение.")));
         }
         // When only one disk has errors, its name is added to the count.
         sec.Items.Add(new Item(L.T("Ошибки дисков за полгода"), all.Count + (grp.Items.Count == 1 ? " — " + grp.Items[0].Title : ""), Confidence.Measured, help, worst));

@@ -88,7 +88,7 @@ internal static class GpuSection
                         L.T("Менять видеокарту или плату по одному коду 43 нельзя: часто его даёт драйвер.")));
             }
             else if (cfg != null)
-                g.Items.Add(new Item(L.T("Состояние"), cfg == "OK" ? L.T("работает") : cfg, Confidence.Measured, L.T("Состояние устройства по данным Windows."), cfg == "OK" ? Grade.Ok : Grade.Warning));
+                g.Items.Add(new Item(L.T("Состояние"), cfg == "OK" ? L.T("работает") : cfg, Confidence.Measured, L.T("Состояние устройства по данным Windows."), cfg == "OK" ? Grade.Good : Grade.Warning));
             s.Groups.Add(g);
         }
 
@@ -99,7 +99,7 @@ internal static class GpuSection
             var now = c.S.TakenAtUtc == default ? DateTime.UtcNow : c.S.TakenAtUtc;
             // Counts video stop codes from all adapters together, so the result goes on the
             // section rather than on a card.
-            var vidBsod = EventsSection.Bsods(ge).Count(b => (now - b.Time).TotalDays <= 90 && b.Stop is { } s0 && EventsSection.IsVideo(s0));
+            var vidBsod = EventsSection.Bsods(ge).Count(b => (now - b.Utc).TotalDays <= 90 && b.Code is { } s0 && EventsSection.IsVideo(s0));
             if (vidBsod > 0)
                 s.Items.Add(new Item(L.T("Синие экраны из-за видео за 3 месяца"), vidBsod + L.T(" — подробно в разделе «Сбои Windows»"), Confidence.Measured,
                     L.T("Аварийные остановки Windows с кодами видеоподсистемы. Код не говорит, какая из видеокарт дала сбой. Чаще всего причина — драйвер; реже перегрев или неисправность видеокарты."), Grade.Warning));

@@ -61,11 +61,11 @@ public static class LabelHtml
         string qrText = string.Join(Sep, new[] { title }.Concat(lines.Select(l => l.Key + ": " + l.Val))
             .Concat(serial is null ? Array.Empty<string>() : new[] { L.T("Серийный номер") + ": " + serial })
             .Append(Text.Date(nowLocal) + (shop?.Name is { Length: > 0 } s ? " · " + s : "")));
-        // Small is a 62 × 90 mm label page with no margin. A4 prints a 100 mm dashed label with a
+        // Tape62 is a 62 × 90 mm label page with no margin. A4 prints a 100 mm dashed label with a
         // hint that is hidden when printing.
-        string pageSize  = size == LabelSize.Small ? "62mm 90mm" : "A4";
-        string pageMargin = size == LabelSize.Small ? "0" : "10mm";
-        string lblWidth  = size == LabelSize.Small ? "62mm;min-height:90mm" : "100mm;border:0.3mm dashed #888";
+        string pageSize  = size == LabelSize.Tape62 ? "62mm 90mm" : "A4";
+        string pageMargin = size == LabelSize.Tape62 ? "0" : "10mm";
+        string lblWidth  = size == LabelSize.Tape62 ? "62mm;min-height:90mm" : "100mm;border:0.3mm dashed #888";
         var sb = new StringBuilder();
         sb.Append("<!doctype html>")
           .Append("<html lang=\"").Append(E(L.Lang)).Append("\"><head><meta charset=\"utf-8\">")

@@ -41,10 +41,10 @@ public static class LicenseGate
         if (wrongMedium) return new(GateState.WrongMedium, 0, r?.ValidUntil, r?.MinVersion);
         if (ended) return new(GateState.Ended, 0, r?.ValidUntil, r?.MinVersion);
 
-        // With no renewal, enforcement decides between Expired and Active, and the date fields
+        // With no renewal, enforcement decides between Expired and Ok, and the date fields
         // stay null.
         if (r is null)
-            return new(enforce ? GateState.Expired : GateState.Active, 0, null, null);
+            return new(enforce ? GateState.Expired : GateState.Ok, 0, null, null);
 
         // ValidUntil must be exactly yyyy-MM-dd, or ParseExact throws.
         var until = DateTime.ParseExact(r.ValidUntil, "yyyy-MM-dd", CultureInfo.InvariantCulture);
@@ -58,10 +58,10 @@ public static class LicenseGate
             return new(GateState.NeedsUpdate, days, r.ValidUntil, r.MinVersion);
 
         // Only negative days expire, so the last day itself is still usable.
-        if (days < 0) return new(enforce ? GateState.Expired : GateState.Active, days, r.ValidUntil, r.MinVersion);
-        // A count from 0 to 7 inclusive warns: 7 days left gives Warning and 8 gives Active;
-        // without enforcement it is always Active.
-        return new(enforce && days <= WarnDays ? GateState.Warning : GateState.Active,
+        if (days < 0) return new(enforce ? GateState.Expired : GateState.Ok, days, r.ValidUntil, r.MinVersion);
+        // A count from 0 to 7 inclusive warns: 7 days left gives Warning and 8 gives Ok;
+        // without enforcement it is always Ok.
+        return new(enforce && days <= WarnDays ? GateState.Warning : GateState.Ok,
                    days, r.ValidUntil, r.MinVersion);
     }
 

@@ -32,7 +32,7 @@ public static class LicenseImport
             licText = File.ReadAllText(licPath);
             // A bad licence aborts the whole import, so an accompanying renewal is not installed
             // either.
-            if (Licensing.Check(licText, out info, rootKey) != LicenseStatus.Valid)
+            if (Licensing.Check(licText, out info, rootKey) != LicenseState.Valid)
                 return ImportResult.BadLicense;
             if (LicenseGate.WrongMedium(info, here)) return ImportResult.OtherMedium;
         }
@@ -41,7 +41,7 @@ public static class LicenseImport
             // A renewal alone is bound to the installed licence; without a valid one the result is
             // Nothing, not BadRenewal.
             var lp = Path.Combine(appDir, LicenseFile);
-            if (Licensing.Check(File.Exists(lp) ? File.ReadAllText(lp) : null, out info, rootKey) != LicenseStatus.Valid)
+            if (Licensing.Check(File.Exists(lp) ? File.ReadAllText(lp) : null, out info, rootKey) != LicenseState.Valid)
                 return ImportResult.Nothing;
         }
 

@@ -178,7 +178,7 @@ public static class Licensing
         privateKeyPem.Contains("ENCRYPTED PRIVATE KEY", StringComparison.Ordinal);
 
     /// <summary>Загрузка приватного ключа из PEM: зашифрованного — с паролем, иначе без него.</summary>
-    public static ECDsa LoadPrivate(string privateKeyPem, string? password)
+    public static ECDsa LoadPrivate(string privateKeyPem, string? password = null)
     {
         var key = ECDsa.Create();
         try

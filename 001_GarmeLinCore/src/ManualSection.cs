@@ -19,7 +19,7 @@ internal static class ManualSection
             if (done.TryGetValue(check.Id, out var res))
             {
                 s.Items.Add(new Item(check.Title, res.Ok ? L.T("в порядке") : L.T("неисправно"), Confidence.Manual,
-                    check.Help, res.Ok ? Grade.Ok : Grade.Bad));
+                    check.Help, res.Ok ? Grade.Good : Grade.Bad));
                 if (!res.Ok)
                 {
                     fails.Add(check.Title);

@@ -1,12 +1,5 @@
 namespace GarmeLin.Core;
 
-public enum Confidence { High, Low, Unknown }
-/// <summary>
-/// Order matters: Section.Grade takes the maximum, so Bad outranks Good and Good outranks None;
-/// reordering changes every section grade and the verdict.
-/// </summary>
-public enum Grade { None, Good, Bad }
-
 public sealed record Item(string Title, string Value, Confidence Confidence, string Help,
     Grade Grade = Grade.None, string? Source = null);
 

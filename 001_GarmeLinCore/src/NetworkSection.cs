@@ -61,7 +61,7 @@ internal static class NetworkSection
         if (!sawWifi && adapters?.Error == null)
             sec.Items.Add(new Item("Wi-Fi", L.T("не найден"), Confidence.Measured,
                 L.T("Windows не видит Wi-Fi-карту. Возможные причины: карта выключена в BIOS или кнопкой, нет драйвера (смотрите «Устройства с ошибками» в разделе «Устройства»), карта неисправна или отсутствует, отошли антенны."),
-                Col: c.IsLaptop ? Grade.Warn : Grade.Info));
+                Grade: c.IsLaptop ? Grade.Warning : Grade.None));
         AddBluetooth(c, sec);
         sec.Summary = summary.Count > 0 ? string.Join(", ", summary) : L.T("сетевые карты не найдены");
         return sec;
@@ -190,14 +190,14 @@ internal static class NetworkSection
         if (dev is null)
         {
             sec.Items.Add(new Item("Bluetooth", L.T("не найден"), Confidence.Measured,
-                reason + L.T(" Windows не видит модуль Bluetooth: он выключен, без драйвера или отсутствует."), Col: c.IsLaptop ? Grade.Warn : Grade.Info));
+                reason + L.T(" Windows не видит модуль Bluetooth: он выключен, без драйвера или отсутствует."), Grade: c.IsLaptop ? Grade.Warning : Grade.None));
             return;
         }
         // A null, zero or negative code is shown as working; any positive code is shown with a
         // warning.
         var err = Text.Int(Text.Get(dev, "ConfigManagerErrorCode"));
         sec.Items.Add(new Item("Bluetooth", err is null or <= 0 ? L.T("есть, работает") : $"{L.T("есть, но с ошибкой (код ")}{err}{")"}",
-            Confidence.Measured, reason, Col: err is > 0 ? Grade.Warn : Grade.Ok));
+            Confidence.Measured, reason, Grade: err is > 0 ? Grade.Warning : Grade.Good));
     }
 
     private enum Kind { WiFi, Ethernet, Other }

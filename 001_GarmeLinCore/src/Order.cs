@@ -33,7 +33,7 @@ public sealed class Order
     [JsonIgnore]
     public DateTime LastChangeUtc => History.Count > 0 ? History.Max(h => h.TimeUtc) : CreatedUtc;
     [JsonIgnore]
-    public bool Closed => Status is OrderStatus.Issued or OrderStatus.Discarded;
+    public bool Closed => Status is OrderStatus.Issued or OrderStatus.Refused;
     public List<string> ReportCodes { get; set; } = new();
     public bool Anonymized { get; set; }
 
@@ -62,7 +62,7 @@ public sealed class Order
         Status = s;
         History.Add(new StatusChange { TimeUtc = nowUtc, Status = s });
         // IssuedUtc is set only on the first close. Reopening later keeps it.
-        if (s is OrderStatus.Issued or OrderStatus.Discarded) IssuedUtc ??= nowUtc;
+        if (s is OrderStatus.Issued or OrderStatus.Refused) IssuedUtc ??= nowUtc;
     }
 
     /// <summary>Online-Abfrage für den Kunden: ohne Kontaktdaten, die Serie nur als gesalzener Hash.</summary>

@@ -49,9 +49,9 @@ public static class PassportHtml
             sb.Append("<h2>").Append(E(L.T("Класс состояния"))).Append(": ")
               .Append(sale.Class?.ToString() ?? E(L.T("не присвоен")))
               .Append("</h2><p>").Append(E(string.Join(" ", sale.ClassWhy))).Append("</p>");
-            // Only Verdict and Action points are listed; with none of them, the heading and
+            // Only Stop and Caution points are listed; with none of them, the heading and
             // explanation still appear without a table.
-            var acts = sale.Points.Where(x => x.Level is PurchaseLevel.Verdict or PurchaseLevel.Action).ToList();
+            var acts = sale.Points.Where(x => x.Level is PurchaseLevel.Stop or PurchaseLevel.Caution).ToList();
             if (acts.Count > 0)
             {
                 sb.Append("<table>");

@@ -16,45 +16,6 @@ public enum Looks
     VisibleWear   // C — заметные следы
 }
 
-/// <summary>Пункт страницы «Покупка»: что нашлось по разделу отчёта.</summary>
-public sealed class PurchasePoint
-{
-    /// <summary>
-    /// All members are read-only after construction.
-    /// </summary>
-    public PurchaseLevel Level { get; }
-    public string Title { get; }
-    public string Text { get; }
-    public string AboutSection { get; }
-    /// <summary>Что может закрыть пункт: например, «elevate» — перезапуск с правами,
-    /// «loadtest» — запустить проверку под нагрузкой.</summary>
-    public string? Action { get; }
-
-    public PurchasePoint(PurchaseLevel level, string title, string text, string aboutSection, string? action)
-    {
-        Level = level;
-        Title = title;
-        Text = text;
-        AboutSection = aboutSection;
-        Action = action;
-    }
-}
-
-/// <summary>Итог страницы «Покупка».</summary>
-public sealed class PurchaseResult
-{
-    /// <summary>
-    /// Set once from the worst point level.
-    /// </summary>
-    public PurchaseLevel Level { get; init; }
-    public string Verdict { get; init; } = "";
-    public List<PurchasePoint> Points { get; } = new();
-    /// <summary>«Техника по классу» — только при пройденной оценке; иначе null.</summary>
-    public char? Class { get; set; }
-    /// <summary>Почему программа дала такой класс (или не дала) — показывается под заключением.</summary>
-    public List<string> ClassWhy { get; } = new();
-}
-
 /// <summary>«Подготовка к покупке»: препятствия и класс техники по требованиям площадок восстановленного оборудования.</summary>
 public static class Purchase
 {
@@ -94,7 +55,7 @@ public static class Purchase
             points.Add(new PurchasePoint(PurchaseLevel.Unknown, L.T("Привязка к организации не проверена"),
                 L.T("Проверка появилась в новой версии программы — нажмите «Проверить заново»."),
                 "security", null));
-        else if (s.Org.Error != null || orgItems.Count < 4 || orgItems.Any(i => i.Confidence != Confidence.Normal))
+        else if (s.Org.Error != null || orgItems.Count < 4 || orgItems.Any(i => i.Confidence != Confidence.Measured))
             points.Add(new PurchasePoint(PurchaseLevel.Unknown, L.T("Привязка к организации прочитана не полностью"),
                 L.T("Windows отдала не все сведения о привязке. Перезапустите программу с правами администратора и проверьте заново."),
                 "security", null));
@@ -126,7 +87,7 @@ public static class Purchase
             points.Add(new PurchasePoint(PurchaseLevel.Caution, L.T("Диск зашифрован (BitLocker)"),
                 L.T("Перед покупкой попросите продавца отключить шифрование или сбросить Windows при вас: без ключа восстановления данные на диске недоступны."),
                 "security", null));
-        else if (bitLocker.Any(i => i.Confidence is Confidence.NeedsAdmin or Confidence.ThirdParty))
+        else if (bitLocker.Any(i => i.Confidence is Confidence.NeedsAdmin or Confidence.NotReported))
             points.Add(new PurchasePoint(PurchaseLevel.Unknown, L.T("Шифрование дисков не проверено"),
                 L.T("Без прав администратора Windows не всегда сообщает, зашифрован ли диск. Перезапустите программу с правами."),
                 "security", "elevate"));
@@ -188,7 +149,7 @@ public static class Purchase
             else if (disks.Items.Concat(disks.Groups.Where(g => !g.Title.EndsWith(L.T(" — внешний"))).SelectMany(g => g.Items)).Any(i => i.Confidence == Confidence.NeedsAdmin))
                 points.Add(new PurchasePoint(PurchaseLevel.Unknown, L.T("Здоровье диска не прочитано"),
                     L.T("Без прав администратора Windows не отдаёт состояние диска — перезапустите программу с правами."), "disks", null));
-            else if (conditions.Count == 0 || conditions.Any(i => i.Confidence != Confidence.Normal))
+            else if (conditions.Count == 0 || conditions.Any(i => i.Confidence != Confidence.Measured))
                 points.Add(new PurchasePoint(PurchaseLevel.Unknown, L.T("Здоровье диска не сообщается"),
                     L.T("Диск не отдаёт износ и ошибки (так бывает у старых дисков и с контроллерами RAID / Intel RST). Проверьте диск отдельной программой производителя."), "disks", null));
             else

@@ -1,8 +1,5 @@
 namespace GarmeLin.Core;
 
-/// <summary>How a value found on the sticker relates to what the board reports.</summary>
-public enum StickerMatch { Same, Different, Unknown }
-
 /// <summary>One thing read off the sticker: what it is, the value, and how it compares.</summary>
 public sealed record StickerFinding(string Label, string Value, StickerMatch Match);
 

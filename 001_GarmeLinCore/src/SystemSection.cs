@@ -63,13 +63,13 @@ internal static class SystemSection
                 Device.Name(fromEnc), Device.Name(fromSys),
                 c.Batteries.Count > 0 ? L.T("есть") : L.T("нет"));
         }
-        // When the signals disagree, the kind is still shown as measured, but graded Caution with
+        // When the signals disagree, the kind is still shown as measured, but graded Warning with
         // a note. An unknown kind is reported as not reported, with no grade.
         s.Items.Add(kind == DeviceKind.Unknown
             ? new Item(L.T("Тип устройства"), L.T("не сообщается"), Confidence.NotReported, expl)
             : new Item(L.T("Тип устройства"), Device.Name(kind) + (mixed ? L.T(" (признаки расходятся)") : ""),
                 Confidence.Measured, expl,
-                mixed ? Grade.Caution : Grade.None));
+                mixed ? Grade.Warning : Grade.None));
         // The board name is built only when Product is present. A maker or version on its own is
         // never shown. Nulls are filtered out, so the join leaves no double spaces.
         string board3 = Text.Clean(board != null ? Text.Get(board, "Product") : null);
@@ -167,7 +167,7 @@ internal static class SystemSection
         var def = m.Source + " (" + m.Checked + ")";
         g.Items.Add(new Item(L.T("Модель у производителя"), m.Family, Confidence.Vendor,
             L.T("Как модель называется в документах производителя. По этому названию ищутся запчасти и инструкции по разборке."),
-            source: def));
+            Source: def));
         var mem = m.Memory;
         if (mem != null)
         {
@@ -188,7 +188,7 @@ internal static class SystemSection
             if (parts.Count > 0)
                 g.Items.Add(new Item(L.T("Память по документам"), string.Join(", ", parts), Confidence.Vendor,
                     L.T("Сколько памяти распаяно на плате, сколько слотов для планок и какой максимум гарантирует производитель компьютера. Это главное при покупке памяти: больше заявленного максимума — на свой риск."),
-                    source: def));
+                    Source: def));
         }
         var st = m.Storage;
         // The item is added only when at least one storage fact exists; otherwise its value would
@@ -207,7 +207,7 @@ internal static class SystemSection
             if (bay != null) parts.Add(bay);
             g.Items.Add(new Item(L.T("Накопители по документам"), string.Join(", ", parts), Confidence.Vendor,
                 L.T("Сколько разъёмов для дисков предусмотрел производитель. Свободный ли разъём именно в этом компьютере — видно только при вскрытии: часть комплектаций выпускается без шлейфа или крепления."),
-                source: def));
+                Source: def));
         }
         if (m.Battery is { } bt && (bt.Parts.Count > 0 || bt.Wh.Count > 0))
         {
@@ -217,14 +217,14 @@ internal static class SystemSection
                 .Where(x => x != null);
             g.Items.Add(new Item(L.T("Батарея по документам"), string.Join("; ", parts),
                 Confidence.Vendor,
-                L.T("Варианты батареи у этой модели и их коды деталей. Новую батарею подбирают по коду — сверьте с кодом в разделе «Батарея»."), source: def));
+                L.T("Варианты батареи у этой модели и их коды деталей. Новую батарею подбирают по коду — сверьте с кодом в разделе «Батарея»."), Source: def));
         }
         if (m.Wifi is { } w && (w.Soldered != null || w.Slot != null))
             g.Items.Add(new Item(L.T("Wi-Fi по документам"),
                 w.Soldered == true ? L.T("распаян на плате") : (w.Slot ?? L.T("съёмная карта M.2")),
                 Confidence.Vendor,
                 L.T("Можно ли заменить карту Wi-Fi. Распаянную — нельзя. В слот CNVi подходят только карты CNVi."),
-                source: def));
+                Source: def));
         return g;
     }
 

@@ -33,7 +33,7 @@ public static class Text
     /// <summary>
     /// What went wrong, in a sentence meant for a person asking why something did not happen.
     /// </summary>
-    public static string ErrorReason(Exception ex) => ex switch
+    public static string ErrorReason(this Exception ex) => ex switch
     {
         Problem e => e.Message,
         InvalidOperationException e when e.Message is "orders are locked" or "locked"   => L.T("заказы закрыты паролем — введите пароль в разделе «Заказы»"),

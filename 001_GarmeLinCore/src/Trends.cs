@@ -121,7 +121,7 @@ public static class Trends
             res.Add(new TrendItem("battery", L.F("Износ с {0}", date),
                 L.F("{0} % → {1} % (за {2} дн.)",
                     Text.Num(wearWas, "0"), Text.Num(wearNow, "0"), (int)days),
-                delta > 0 && wearNow >= 30 ? Grade.Warn : Grade.Good, false,
+                delta > 0 && wearNow >= 30 ? Grade.Warning : Grade.Good, false,
                 L.T("Износ по оценке контроллера батареи на первой проверке этой батареи и сейчас. "
                     + "Колебания в несколько процентов — обычная погрешность; "
                     + "если износ вдруг уменьшился, контроллер, вероятно, перекалибровался.")));
@@ -135,7 +135,7 @@ public static class Trends
                 res.Add(new TrendItem("battery", L.T("Прогноз"),
                     L.F("при таком темпе износ 50 % — примерно через {0} мес.",
                         Text.Num(Math.Max(1, mes), "0")),
-                    mes < 6 ? Grade.Warn : Grade.Good, true,
+                    mes < 6 ? Grade.Warning : Grade.Good, true,
                     L.T("Оценка: темп износа между проверками продолжен вперёд. При 50 % износа батарея держит вдвое меньше, чем новая. "
                         + "Точность зависит от того, как клиент пользуется компьютером.")));
             }
@@ -152,7 +152,7 @@ public static class Trends
             if (delta < 1 || days < 1) continue;
             res.Add(new TrendItem("disks", L.F("Износ SSD с {0}", Text.Date(when.ToLocalTime())),
                 L.F("{0} % → {1} % (за {2} дн.)", was, now[key], (int)days),
-                now[key] >= 50 ? Grade.Warn : Grade.Good, false,
+                now[key] >= 50 ? Grade.Warning : Grade.Good, false,
                 L.T("Износ SSD по оценке самого диска на первой проверке этого диска и сейчас.")));
             if (days >= MinDaysForForecast && now[key] < 80)
             {
@@ -160,7 +160,7 @@ public static class Trends
                 res.Add(new TrendItem("disks", L.T("Прогноз SSD"),
                     L.F("при таком темпе износ 80 % — примерно через {0} мес.",
                         Text.Num(Math.Max(1, mes), "0")),
-                    mes < 12 ? Grade.Warn : Grade.Good, true,
+                    mes < 12 ? Grade.Warning : Grade.Good, true,
                     L.T("Оценка: темп износа SSD между проверками продолжен вперёд. " +
                         "На 80 % пора готовить замену и копию данных. " +
                         "Темп зависит от того, сколько клиент записывает на диск.")));
@@ -192,7 +192,7 @@ public static class Trends
 
             var g = new Group { Title = L.T("Износ со временем") };
             foreach (TrendItem i in grp)
-                g.Items.Add(new Item(i.Title, i.Value, i.Estimate ? Confidence.Estimate : Confidence.Trusted,
+                g.Items.Add(new Item(i.Title, i.Value, i.Estimate ? Confidence.Estimate : Confidence.Measured,
                                      i.Help, i.Grade));
             sec.Groups.Add(g);
         }

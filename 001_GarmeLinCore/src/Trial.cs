@@ -26,7 +26,7 @@ public static class Trial
         if (here == null) return false;
         // Without a license, the trial runs only if this medium has not sent reports yet.
         if (state == LicenseState.Missing) return !closed;          //лицензии нет — пробный период, если этот носитель ещё не отчитывался
-        if (state != LicenseState.Ok || lic == null) return false;
+        if (state != LicenseState.Valid || lic == null) return false;
         //лицензия есть — пробный период только на чужом носителе или не на своём месте
         return LicenseGate.WrongMedium(lic, here) | notSeat;
     }

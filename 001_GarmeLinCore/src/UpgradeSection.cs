@@ -97,10 +97,10 @@ internal static class UpgradeSection
                     L.T("тип, вид, частота, число слотов и максимум — из таблицы платы (измерено)")));
                 g.Items.Add(new Item(L.T("После замены"), Effect(all / 1_073_741_824.0), Confidence.Estimate,
                     L.T("Оценка для обычной работы.")));
-                // NeedsAction when at least 85 % is in use or less than 7.5 GiB is installed,
-                // otherwise Suggestion. Form code 8 gets MemorySection.BeforeBuying's text; every
+                // Recommended when at least 85 % is in use or less than 7.5 GiB is installed,
+                // otherwise Optional. Form code 8 gets MemorySection.BeforeBuying's text; every
                 // other form gets the under-the-lid warning.
-                c.Report.Advice.Add(new Advice(fx.UsedShare is >= 0.85 || totalGb < 7.5 ? AdviceLevel.NeedsAction : AdviceLevel.Suggestion,
+                c.Report.Advice.Add(new Advice(fx.UsedShare is >= 0.85 || totalGb < 7.5 ? AdviceLevel.Recommended : AdviceLevel.Optional,
                     L.T("Больше оперативной памяти"),
                     L.F("{0} {1} ({2} × {3}, все слоты заняты)", Text.GiB(total), m0.Type, s0, Text.GiB(m0.Bytes)),
                     L.F("{0} × {1} {2} {3}, не ниже {4} МГц (итого {5}) — заменить все планки", s0, Text.GiB(each), m0.Type, slot, spd, Text.GiB(all)),
@@ -158,7 +158,7 @@ internal static class UpgradeSection
                 ? L.T("Windows загружается в 3–5 раз быстрее, программы открываются заметно быстрее, компьютер тише и не боится ударов.")
                 : L.T("Файлы на этом диске открываются и копируются быстрее, компьютер тише и не боится ударов. Windows быстрее не станет, если она уже на SSD."),
                 Confidence.Estimate, L.T("Оценка: самое заметное ускорение старого компьютера.")));
-            c.Report.Advice.Add(new Advice(ssd ? AdviceLevel.NeedsAction : AdviceLevel.Suggestion,
+            c.Report.Advice.Add(new Advice(ssd ? AdviceLevel.Recommended : AdviceLevel.Optional,
                 L.T("Заменить жёсткий диск на SSD"),
                 L.T("жёсткий диск (HDD)"),
                 isDesktop ? L.T("SSD SATA 2,5″ того же или большего объёма; в отсек 3,5″ — через переходные салазки") : L.T("SSD SATA 2,5″ того же или большего объёма; толщина — как у старого"),
@@ -213,7 +213,7 @@ internal static class UpgradeSection
                     Confidence.Manual, c.IsLaptop
                         ? L.T("Карта обычная (не CNVi), поэтому её можно заменить на обычную карту новее. Но разъём по названию не узнать: у старых ноутбуков бывает половинка mini PCIe, у тонких карта впаяна. Некоторые BIOS (старые Lenovo, HP) пускают только карты из своего списка.")
                         : L.T("Карта обычная (не CNVi), поэтому её можно заменить на обычную карту новее. Но разъём по названию не узнать: карта бывает в разъёме M.2 на плате, на переходнике в слоте PCIe или впаяна. Некоторые BIOS (старые Lenovo, HP) пускают только карты из своего списка."),
-                    source: c.Wifi.SourceText));
+                    Source: c.Wifi.SourceText));
                 g.Items.Add(new Item(L.T("Что изменится"), L.T("С роутером Wi-Fi 6 или 6E — быстрее и стабильнее связь, особенно где рядом много сетей; заодно новее Bluetooth. Со старым роутером разницы почти нет."),
                     Confidence.Estimate, L.T("Оценка: польза зависит от роутера клиента.")));
                 sec.Groups.Add(g);

@@ -69,7 +69,7 @@ internal static class ReportView
             try
             {
                 var report = analyze();
-                IReadOnlyList<DiffRow>? diff = null;
+                List<DiffRow>? diff = null;
                 DateTime? diffSince = null;
                 if (_stage == VisitStage.Handover)
                 {
@@ -99,7 +99,7 @@ internal static class ReportView
                 // Part prints are salted with the store's salt, so they can only be compared with
                 // prints made against the same store.
                 var parts = PartPrints.Take(snap, store.Salt());
-                IReadOnlyList<string>? moved = null;
+                List<string>? moved = null;
                 // This history is read before store.Save below, so the entry taken here was saved
                 // earlier and is not the report being made now.
                 var earlier = store.History(serial).FirstOrDefault();
@@ -110,8 +110,8 @@ internal static class ReportView
                 var proof = ReportProof.Enabled && Features.Allowed(Feature.ProofUpload, mode);
                 var html = ReportHtml.Build(report, new ReportHtml.Options(
                     _forClient, _stage, technician, serial, d.ToLocalTime(), diff, diffSince, shop,
-                    code, stages ? Photos(serial) : new List<string>(), parts: moved,
-                    bookmark: proof ? ReportProof.Url(code) : null, edition: edition));
+                    code, stages ? Photos(serial) : new List<string>(), PartChanges: moved,
+                    VerifyUrl: proof ? ReportProof.Url(code) : null, Edition: edition));
                 // The upload runs only after a successful save. If Save throws, nothing is sent.
                 var payload = store.Save(snap, summary, _stage, html, d, code, parts);
                 if (proof) send?.Invoke("proof", ReportProof.Payload(code, html, _stage, summary, s.WorkshopName));
