@@ -153,7 +153,7 @@ internal static class AboutView
                 ? L.F("На этом носителе нет лицензии. Пробный срок: осталось дней — {0}, последний день — {1}.", trial.DaysLeft, Text.Date(trial.LastDay))
                 : L.F("Пробный срок на этом носителе закончился {0}. Нужна лицензия.", Text.Date(trial.LastDay))));
         }
-        else if (state == LicenseState.Active && lic != null)
+        else if (state == LicenseState.Valid && lic != null)
         {
             var head = new StackPanel { Orientation = Orientation.Horizontal };
             head.Children.Add(P(L.T("Лицензия"), 17, true));
@@ -224,7 +224,7 @@ internal static class AboutView
     /// </summary>
     public static string NoLicenseText(LicenseState state) => state switch
     {
-        LicenseState.NotActivated => L.T("Программа ещё не активирована. Введите ниже код активации — его выдаёт правообладатель, разработчик или их представитель. Нет интернета — выберите файлы лицензии, полученные от него. Пользоваться программой можно только по лицензии."),
+        LicenseState.Missing => L.T("Программа ещё не активирована. Введите ниже код активации — его выдаёт правообладатель, разработчик или их представитель. Нет интернета — выберите файлы лицензии, полученные от него. Пользоваться программой можно только по лицензии."),
         LicenseState.Damaged      => L.T("Файл лицензии повреждён. Возьмите исходный файл лицензии и положите его в папку программы."),
         _                         => L.T("Файл лицензии не подходит к этой программе или был изменён. Пользоваться программой можно только по действующей лицензии."),
     };

@@ -885,8 +885,8 @@ internal static class CabinetView
                 var row = new StackPanel();
                 var top = new StackPanel { Orientation = Orientation.Horizontal };
                 // A revoked licence is grey. Unconfirmed actions on its medium make it a warning.
-                top.Children.Add(Ui.Dot(lic.Status != "active" ? Grade.Off
-                    : Cab.Unconfirmed(lic.Medium) > 0 ? Grade.Warn : Grade.Ok));
+                top.Children.Add(Ui.Dot(lic.Status != "active" ? Grade.None
+                    : Cab.Unconfirmed(lic.Medium) > 0 ? Grade.Warning : Grade.Good));
                 top.Children.Add(new TextBlock { Text = lic.Licensee + (lic.Country.Length > 0 ? " · " + lic.Country : ""), FontWeight = FontWeights.SemiBold });
                 row.Children.Add(top);
                 row.Children.Add(new TextBlock { Foreground = B("Muted"), FontSize = 13, TextWrapping = TextWrapping.Wrap, Text = Describe(lic) });
@@ -1104,14 +1104,14 @@ internal static class CabinetView
         go.Click += (_, _) => Act(refresh, () =>
         {
             var token = MediumId.Parse(code.Text);
-            if (token == null) return (false, Why(CabinetRefusal.CodeWrong));
+            if (token == null) return (false, Why(CabinetRefusal.BadMedium));
             // The picked folder is used only while its medium still matches the typed code. If the
             // code was edited after picking a stick, the files go to the output folder instead of
             // a stick that belongs to someone else.
             var folder = _masterFolder is { } st && MediumId.Read(st)?.Id == token ? _masterFolder : null;
             // An existing valid licence in the target folder is replaced only after confirmation;
             // cancelling issues nothing.
-            if (folder != null && Licensing.CheckFile(Path.Combine(folder, "GarmeLin.lic"), out var have) == LicenseState.Ok
+            if (folder != null && Licensing.CheckFile(Path.Combine(folder, "GarmeLin.lic"), out var have) == LicenseState.Valid
                 && MessageBox.Show(L.F("В этой папке уже есть лицензия «{0}». Заменить её новой?", have!.Licensee), "GarmeLin", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
                 return (false, L.T("Выдача отменена."));
             // An unknown or missing term key falls back to the last preset, 24 months.
@@ -1180,7 +1180,7 @@ internal static class CabinetView
             L.T("Ваша личная лицензия работает только на двух своих местах: на этом компьютере и на одной флешке, с которой вы ходите проверять компьютеры. Связь с интернетом для неё не обязательна. Копия программы на другой флешке или компьютере работает там как пробная версия на 30 дней (сервер это видит при выходе копии в интернет). Потеряли флешку или её украли — назначьте здесь новую, интернет для этого не нужен. Когда этот компьютер или новая флешка выйдут в интернет, сервер снимет старую флешку и отключит кабинет на ней; сама старая флешка узнает об этом при своём первом выходе в интернет и работать по лицензии перестанет. Пока она в интернет не выходит, остановить её нельзя. Менять места может только кабинет на этом компьютере.")));
         var here = Online.Here;
         // Seats need a valid owner or developer licence in the program folder.
-        if (Licensing.CheckFile(Online.LicensePath, out var own) != LicenseState.Ok || own == null || !own.CanIssue)
+        if (Licensing.CheckFile(Online.LicensePath, out var own) != LicenseState.Valid || own == null || !own.CanIssue)
         {
             sp.Children.Add(new TextBlock { Text = L.T("В папке программы нет вашей лицензии правообладателя или разработчика."), FontSize = 14, TextWrapping = TextWrapping.Wrap });
             return Wrap(sp);
@@ -1640,17 +1640,17 @@ internal static class CabinetView
     {
         CabinetRefusal.NoKey => L.T("Кабинет ещё не создан."),
         CabinetRefusal.Locked => L.T("Кабинет закрыт — введите пароль кабинета."),
-        CabinetRefusal.NoDelegation => L.T("Кабинет не подключён к серверу."),
-        CabinetRefusal.DelegationEnded => L.T("Срок ключа кабинета закончился. Подключитесь к интернету и нажмите «Обмен с сервером» — ключ продлится сам. Если не продлевается — «Связь» → «Подключить заново»."),
+        CabinetRefusal.NotPaired => L.T("Кабинет не подключён к серверу."),
+        CabinetRefusal.KeyExpired => L.T("Срок ключа кабинета закончился. Подключитесь к интернету и нажмите «Обмен с сервером» — ключ продлится сам. Если не продлевается — «Связь» → «Подключить заново»."),
         CabinetRefusal.KeyRevoked => L.T("Правообладатель отозвал ключ этого кабинета. Выдавать и продлевать с него больше нельзя."),
-        CabinetRefusal.KeyMismatch => L.T("Кабинет запущен не с того носителя, к которому привязан (похоже, его скопировали). Запустите программу с той флешки или диска, где кабинет создан."),
-        CabinetRefusal.CodeWrong => L.T("Номер носителя мастера неверный: 16 знаков, например ABCD-EFGH-JKMN-PQRS. Мастер видит его в программе: «О программе» → «Номер носителя»."),
-        CabinetRefusal.BudgetSpent => L.T("На этот носитель уже было действие без связи, а мастер с тех пор не выходил в интернет. Следующее действие — после того, как программа мастера хоть раз выйдет на связь и кабинет обменяется с сервером. Так нельзя обойти правило «связь раз в месяц»."),
-        CabinetRefusal.TooManyUnconfirmed => L.T("Слишком много выдач без подтверждения. Дождитесь, пока мастера выйдут на связь, и сделайте обмен с сервером."),
-        CabinetRefusal.TermTooLong => L.T("Срок — от сегодня и не дольше 24 месяцев."),
+        CabinetRefusal.OtherMedium => L.T("Кабинет запущен не с того носителя, к которому привязан (похоже, его скопировали). Запустите программу с той флешки или диска, где кабинет создан."),
+        CabinetRefusal.BadMedium => L.T("Номер носителя мастера неверный: 16 знаков, например ABCD-EFGH-JKMN-PQRS. Мастер видит его в программе: «О программе» → «Номер носителя»."),
+        CabinetRefusal.NotConfirmed => L.T("На этот носитель уже было действие без связи, а мастер с тех пор не выходил в интернет. Следующее действие — после того, как программа мастера хоть раз выйдет на связь и кабинет обменяется с сервером. Так нельзя обойти правило «связь раз в месяц»."),
+        CabinetRefusal.Quota => L.T("Слишком много выдач без подтверждения. Дождитесь, пока мастера выйдут на связь, и сделайте обмен с сервером."),
+        CabinetRefusal.BadTerm => L.T("Срок — от сегодня и не дольше 24 месяцев."),
         CabinetRefusal.NotOwn => L.T("Это не ваша лицензия: продлевать и менять её может тот, кто её выдал, или правообладатель."),
-        CabinetRefusal.NotIssuer => L.T("Кабинет не знает эту лицензию — сделайте обмен с сервером."),
-        CabinetRefusal.Gone => L.T("Лицензия отозвана или её срок закончился — продлевать без интернета нельзя."),
+        CabinetRefusal.Unknown => L.T("Кабинет не знает эту лицензию — сделайте обмен с сервером."),
+        CabinetRefusal.LicenseClosed => L.T("Лицензия отозвана или её срок закончился — продлевать без интернета нельзя."),
         _ => L.T("Проверьте введённые данные: имя мастера и страна из двух латинских букв (например DE).")
     };
 

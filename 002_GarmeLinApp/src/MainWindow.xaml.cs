@@ -29,7 +29,7 @@ public partial class MainWindow : Window
     WifiDatabase _wifiDb = WifiDatabase.Empty;
     bool _themeReady;
     readonly Online _online = new();
-    AppMode _mode = AppMode.Full;
+    AppMode _mode = AppMode.Master;
     LicenseState _licState;
     LicenseInfo? _lic;
     readonly string? _shotsDir;
@@ -61,7 +61,7 @@ public partial class MainWindow : Window
     /// checked Ok.
     /// </summary>
     string? LicenseeName =>
-        !_decided || _mode != AppMode.Full || _licState != LicenseState.Ok ? null : _lic?.Licensee;
+        !_decided || _mode != AppMode.Master || _licState != LicenseState.Valid ? null : _lic?.Licensee;
 
     public MainWindow(string? shotsDir = null)
     {
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
                 // screenshots.
                 _decided = true;
                 // Without a valid licence only the no-licence screens are captured.
-                if (_licState != LicenseState.Ok)
+                if (_licState != LicenseState.Valid)
                 {
                     ShowNoLicense();
                     if (_shotsDir is not null) SaveShotsAndClose(_shotsDir);
@@ -210,16 +210,16 @@ public partial class MainWindow : Window
         // splash is shown.
         var here = await Task.Run(() => Online.Here);
         // True when a valid licence file is on a medium it was not issued for.
-        var wrongHere = _licState == LicenseState.Ok &&
+        var wrongHere = _licState == LicenseState.Valid &&
             LicenseGate.WrongMedium(_lic!, here);
         App.Settings.AdoptMedium(here?.Id,
-            wrongHere || _licState != LicenseState.Ok);
+            wrongHere || _licState != LicenseState.Valid);
         // Revoked, ended and moved come from saved local state; NotSeatNow means this medium is
         // not a seat of the licence. Any of these can make the run a trial.
         var trial = Trial.Applies(_licState, _lic, here,
             _online.Local.Revoked || _online.Local.EndedOn is not null || _online.Local.Moved,
             _online.NotSeatNow);
-        if (!trial && _licState == LicenseState.Ok && LicenseGate.MustConnect(_lic!))
+        if (!trial && _licState == LicenseState.Valid && LicenseGate.MustConnect(_lic!))
         {
             var g = await Task.Run(() => _online.Gate(_lic!));
             // One check-in is tried, then the gate is read again from its result.
@@ -264,7 +264,7 @@ public partial class MainWindow : Window
                 if (!TermsWindow.Ensure(this, _online.Local, here!.Id, trial: true))
                 { Close(); return; }
             }
-            if (_mode == AppMode.Trial) ShowTrialBar();
+            if (_mode == AppMode.TrialMaster) ShowTrialBar();
             if (_lapsed is not null) ShowLapsedBar();
             if (ClientPassport.Enabled && _mode == AppMode.Client && App.Settings.SendData is null)
             { await WaitForWindowPlaced(splash); SettingsView.AskConsent(this); }
@@ -281,7 +281,7 @@ public partial class MainWindow : Window
             TrialOnline();
             return;
         }
-        if (_licState != LicenseState.Ok)
+        if (_licState != LicenseState.Valid)
         {
             // Нет лицензии: окно «Нет действующей лицензии» с вводом кода и файлов лицензии.
             ShowNoLicense();
@@ -421,16 +421,16 @@ public partial class MainWindow : Window
 
     void ShowLapsedBar()
     {
-        // NeedsConnection means no contact for too long. Any other state means the licence is
+        // Expired means no contact for too long. Any other state means the licence is
         // active on another copy.
-        LicenseBarText.Text = _lapsed == GateState.NeedsConnection
+        LicenseBarText.Text = _lapsed == GateState.Expired
             ? L.T("Функции мастера уснули: программа больше 30 дней не связывалась с сервером. " +
                   "Проверка компьютера работает, ваши заказы открыты. Подключите интернет и " +
                   "нажмите «Проверить связь» — функции мастера вернутся сами.")
             : L.T("Лицензия мастера сейчас работает на другой копии программы: последний вход через " +
                   "Google был там. Проверка компьютера и ваши заказы доступны. Чтобы работать здесь, " +
                   "нажмите «Перенести сюда» и войдите через Google.");
-        LicenseCheckBtn.Content = _lapsed == GateState.NeedsConnection
+        LicenseCheckBtn.Content = _lapsed == GateState.Expired
             ? L.T("Проверить связь")
             : L.T("Перенести сюда");
         LicenseBar.Visibility = Visibility.Visible;
@@ -440,8 +440,8 @@ public partial class MainWindow : Window
     {
         // The licence is re-read from Online.LicensePath and must fit this medium, not be moved,
         // and be a seat. Only then does the trial give way to the licence.
-        var onCheckin = _licState == LicenseState.Ok && await _online.CheckinAsync();
-        if (onCheckin && Licensing.CheckFile(Online.LicensePath, out var lic) == LicenseState.Ok &&
+        var onCheckin = _licState == LicenseState.Valid && await _online.CheckinAsync();
+        if (onCheckin && Licensing.CheckFile(Online.LicensePath, out var lic) == LicenseState.Valid &&
             !LicenseGate.WrongMedium(lic, Online.Here) && !_online.MovedNow && !_online.NotSeatNow)
         { Dispatcher.Invoke(TrialLicensed);
           return; }
@@ -534,8 +534,8 @@ public partial class MainWindow : Window
             status.Text = L.T("Связываюсь с сервером…");
             // Same acceptance test as in TrialOnline. Either a matching licence after check-in or
             // a successful pickup restarts the program.
-            var onCheckin = _licState == LicenseState.Ok && await _online.CheckinAsync();
-            if (onCheckin && Licensing.CheckFile(Online.LicensePath, out var lic) == LicenseState.Ok && !LicenseGate.WrongMedium(lic, Online.Here) && !_online.MovedNow && !_online.NotSeatNow)
+            var onCheckin = _licState == LicenseState.Valid && await _online.CheckinAsync();
+            if (onCheckin && Licensing.CheckFile(Online.LicensePath, out var lic) == LicenseState.Valid && !LicenseGate.WrongMedium(lic, Online.Here) && !_online.MovedNow && !_online.NotSeatNow)
             { Restart_Click(this, new RoutedEventArgs()); return; }
             if (await _online.PickupAsync())
             { Restart_Click(this, new RoutedEventArgs()); return; }
@@ -612,7 +612,7 @@ public partial class MainWindow : Window
         // bar or timer starts.
         _trial = _online.TrialNow();
         _mode = Features.ModeOf(true, _trial);
-        if (_mode != AppMode.Trial) { RebuildNav(); return; }
+        if (_mode != AppMode.TrialMaster) { RebuildNav(); return; }
         ApplyTexts();
         ShowTrialBar();
         RebuildNav(open: "summary");
@@ -637,7 +637,7 @@ public partial class MainWindow : Window
     void TrialTick()
     {
         // Only a running trial is re-checked. An expired one switches to client mode.
-        if (_mode != AppMode.Trial) return;
+        if (_mode != AppMode.TrialMaster) return;
         _trial = _online.TrialPeek();
         if (_trial is { Active: true }) ShowTrialBar();
         else ToClient();
@@ -672,8 +672,8 @@ public partial class MainWindow : Window
         AdminBar.Visibility = Visibility.Collapsed;
         Nav.Children.Clear();
         _nav.Clear();
-        AddNav("nolicense", L.T("Лицензия"), Grade.Error, false);
-        AddNav("about", L.T("О программе"), Grade.Ok, false);
+        AddNav("nolicense", L.T("Лицензия"), Grade.Bad, false);
+        AddNav("about", L.T("О программе"), Grade.Good, false);
         Open("nolicense");
     }
 
@@ -728,9 +728,9 @@ public partial class MainWindow : Window
         SafeFile.WriteText(Path.Combine(dir, "blank_evropeyskiy.html"), htmlEuropeysky);
         if (_report is not null && _snapshot is not null)
         {
-            var label = Purchase.Evaluate(_report, _snapshot, Looks.Pass);
+            var label = Purchase.Evaluate(_report, _snapshot, Looks.Good);
             SafeFile.WriteText(Path.Combine(dir, "naklejka_62mm.html"),
-                LabelHtml.Build(_report, label, serial, null, DateTime.Now, LabelSize.Small));
+                LabelHtml.Build(_report, label, serial, null, DateTime.Now, LabelSize.Tape62));
             SafeFile.WriteText(Path.Combine(dir, "naklejka_a4.html"),
                 LabelHtml.Build(_report, label, serial, null, DateTime.Now, LabelSize.A4));
             SafeFile.WriteText(Path.Combine(dir, "pasport.html"),
@@ -784,7 +784,7 @@ public partial class MainWindow : Window
         SavePng(kbdBox, Path.Combine(dir, "klaviatura.png"));
         kbdForm.Close();
         // The load-test screen is captured only with a valid licence.
-        if (_licState == LicenseState.Ok)
+        if (_licState == LicenseState.Valid)
         {
             LoadTest_Click(this, new RoutedEventArgs());
             SavePng((FrameworkElement)Content, Path.Combine(dir, "nagruzka_start.png"));
@@ -943,10 +943,10 @@ public partial class MainWindow : Window
         // only after the decision is made.
         LicenseText.Text = _lapsed is not null ? L.T("Функции мастера спят")
             : _mode == AppMode.Client ? L.T("Клиентская версия")
-            : _mode == AppMode.Trial ? L.T("Пробный месяц мастера")
+            : _mode == AppMode.TrialMaster ? L.T("Пробный месяц мастера")
             : LicenseeName is { } name ? L.T("Лицензия: ") + name
             : _decided ? L.T("Без лицензии") : "";
-        if (_report is null && _licState == LicenseState.Ok)
+        if (_report is null && _licState == LicenseState.Valid)
             ModelText.Text = L.T("Сбор сведений…");
         else if (_report is not null)
             ModelText.Text = _report.Sections.First(x => x.Id == "system").Summary;
@@ -1017,7 +1017,7 @@ public partial class MainWindow : Window
     async Task BackgroundOnline()
     {
         // Only the full version talks to the server here. Trial and client use TrialOnline.
-        if (_mode != AppMode.Full) return;
+        if (_mode != AppMode.Master) return;
         App.Settings.Save();
         if (_lic is not null && await _online.CheckinAsync())
             Dispatcher.Invoke(() =>
@@ -1100,7 +1100,7 @@ public partial class MainWindow : Window
         // again and leaves the test screen.
         foreach (var rb in _nav.Values) rb.IsChecked = false;
         _loadView = new LoadTestView(() => _snapshot?.Cores, OnLoadTestDone, SetBusy,
-            _snapshot is null || Device.Of(_snapshot).Item1 == DeviceKind.Notebook);
+            _snapshot is null || Device.Of(_snapshot).Item1 == DeviceKind.Laptop);
         ContentHost.Content = _loadView.View;
         ContentScroll.ScrollToTop();
     }
@@ -1150,26 +1150,26 @@ public partial class MainWindow : Window
         var r = _report;
         foreach (var s in r.Sections)
             SetNav(s.Id, null, s.Grade);
-        // Summary takes the highest Grade value of all sections; no sections gives Ok.
-        SetNav("summary", null, r.Sections.Select(s => s.Grade).DefaultIfEmpty(Grade.Ok).Max());
-        // Any Act advice gives Error, else any Note gives Warn. The count leaves out Good advice.
-        var adviceGrade = r.Advice.Any(a => a.Level == AdviceLevel.Act) ? Grade.Error
-            : r.Advice.Any(a => a.Level == AdviceLevel.Note) ? Grade.Warn : Grade.Ok;
-        var adviceCount = r.Advice.Count(a => a.Level != AdviceLevel.Good);
+        // Summary takes the highest Grade value of all sections; no sections gives Good.
+        SetNav("summary", null, r.Sections.Select(s => s.Grade).DefaultIfEmpty(Grade.Good).Max());
+        // Any Required advice gives Bad, else any Recommended gives Warning. The count leaves out NotNeeded advice.
+        var adviceGrade = r.Advice.Any(a => a.Level == AdviceLevel.Required) ? Grade.Bad
+            : r.Advice.Any(a => a.Level == AdviceLevel.Recommended) ? Grade.Warning : Grade.Good;
+        var adviceCount = r.Advice.Count(a => a.Level != AdviceLevel.NotNeeded);
         SetNav("advice", adviceCount > 0 ? L.T("Советы (") + adviceCount + ")" : L.T("Советы"), adviceGrade);
         if (_snapshot is not null && Allowed(Feature.Purchase))
             SetNav("purchase", null, Purchase.Evaluate(r, _snapshot, PurchaseView.Looks).Level switch
             {
-                PurchaseLevel.Reject => Grade.Error,
-                PurchaseLevel.Risky => Grade.Warn,
-                PurchaseLevel.Note => Grade.Soft,
-                _ => Grade.Ok,
+                PurchaseLevel.Stop => Grade.Bad,
+                PurchaseLevel.Caution => Grade.Warning,
+                PurchaseLevel.Unknown => Grade.None,
+                _ => Grade.Good,
             });
     }
 
     void SetNav(string id, string? title, Grade g)
     {
-        // Column 1 holds the title and column 2 the dot, as AddNav builds them. Ok removes the dot
+        // Column 1 holds the title and column 2 the dot, as AddNav builds them. Good removes the dot
         // without adding one.
         if (!_nav.TryGetValue(id, out var rb) || rb.Content is not Grid grid) return;
         if (title is not null &&
@@ -1177,7 +1177,7 @@ public partial class MainWindow : Window
             label.Text = title;
         foreach (var old in grid.Children.OfType<FrameworkElement>().Where(x => Grid.GetColumn(x) == 2).ToList())
             grid.Children.Remove(old);
-        if (g == Grade.Ok) return;
+        if (g == Grade.Good) return;
         var dot = Ui.Dot(g);
         dot.Margin = new Thickness(8, 0, 2, 0);
         Grid.SetColumn(dot, 2);
@@ -1185,10 +1185,10 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Depends on the declared order of GateState: every value from NeedsConnection to WrongMedium
+    /// Depends on the declared order of GateState: every value from Expired to WrongMedium
     /// blocks. Reordering or inserting enum members changes which states lock the window.
     /// </summary>
-    static bool Blocks(GateState s) => s is >= GateState.NeedsConnection and <= GateState.WrongMedium;
+    static bool Blocks(GateState s) => s is >= GateState.Expired and <= GateState.WrongMedium;
 
     string? EndDay()
     {
@@ -1209,8 +1209,8 @@ public partial class MainWindow : Window
                     ? L.T("до ") + GarmeLin.Core.Text.Date(until)
                     : L.T("бессрочная"));
         LicenseCheckBtn.Content = L.T("Проверить связь");
-        // Only ConnectSoon shows the bar; every other state hides it.
-        if (g.State == GateState.ConnectSoon)
+        // Only Warning shows the bar; every other state hides it.
+        if (g.State == GateState.Warning)
         {
             LicenseBarText.Text = L.F("Нужна связь с сервером: без неё программа работает по {0} включительно. " +
                 "Подключите интернет — лицензия продлится сама.",
@@ -1227,10 +1227,10 @@ public partial class MainWindow : Window
     {
         // Outside full mode: after a confirmed licence the button restarts; a
         // lapsed-for-connection licence retries check-in; otherwise the licence page opens.
-        if (_mode != AppMode.Full)
+        if (_mode != AppMode.Master)
         {
             if (_trialLicensed) { Restart_Click(this, new RoutedEventArgs()); return; }
-            if (_lapsed == GateState.NeedsConnection)
+            if (_lapsed == GateState.Expired)
             {
                 LicenseCheckBtn.IsEnabled = false;
                 var awake = await _online.CheckinAsync() && !LicenseGate.Sleeps(_online.Gate(_lic!).State);
@@ -1317,7 +1317,7 @@ public partial class MainWindow : Window
                         : "");
                 break;
             }
-            case GateState.Expired:
+            case GateState.Ended:
                 // An end caused by the clock running backwards gets its own text, because a
                 // check-in restores it.
                 if (_lic is not null && _online.EndedByClock(_lic))
@@ -1342,7 +1342,7 @@ public partial class MainWindow : Window
                             "может тот, кто её выдал. Ваши заказы остаются доступны — раздел «Заказы» слева.");
                 }
                 break;
-            case GateState.UpdateRequired:
+            case GateState.NeedsUpdate:
                 title = L.T("Нужно обновление");
                 text = L.F("Эта версия программы устарела, работать ею нельзя. Нужна версия {0} или новее. " +
                     "Подключите интернет и нажмите «Обновить сейчас».", g.MinVersion ?? "");
@@ -1378,15 +1378,15 @@ public partial class MainWindow : Window
             {
                 Style = (Style)FindResource("Btn"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                 Margin = new Thickness(0, 14, 0, 0),
-                Content = g.State == GateState.UpdateRequired ? L.T("Обновить сейчас") : L.T("Проверить связь"),
+                Content = g.State == GateState.NeedsUpdate ? L.T("Обновить сейчас") : L.T("Проверить связь"),
             };
             btn.Click += async (_, _) =>
             {
                 btn.IsEnabled = false;
                 status.Text = L.T("Связываюсь с сервером…");
-                // For UpdateRequired the button installs an update and restarts only once a
+                // For NeedsUpdate the button installs an update and restarts only once a
                 // version was installed.
-                if (g.State == GateState.UpdateRequired)
+                if (g.State == GateState.NeedsUpdate)
                 {
                     await _online.CheckUpdateAsync(() => true);
                     status.Text = _online.UpdateStatus;
@@ -1404,15 +1404,15 @@ public partial class MainWindow : Window
         panel.Children.Add(status);
         // Activation is offered where a new code or file can help; not for revoked or
         // update-required.
-        if (g.State is GateState.NeedsConnection or GateState.Expired or GateState.WrongMedium)
+        if (g.State is GateState.Expired or GateState.Ended or GateState.WrongMedium)
             panel.Children.Add(ActivationPanel());
         _gateView = panel;
-        AddNav("gate", L.T("Лицензия"), Grade.Error, false);
-        AddNav("orders", L.T("Заказы"), Grade.Ok, false);
+        AddNav("gate", L.T("Лицензия"), Grade.Bad, false);
+        AddNav("orders", L.T("Заказы"), Grade.Good, false);
         // No cabinet on a medium the licence was moved away from.
         if (!_online.Local.Moved && CabinetView.ForLicense(_lic))
-            AddNav("cabinet", L.T("Кабинет"), Grade.Ok, false);
-        AddNav("about", L.T("О программе"), Grade.Ok, false);
+            AddNav("cabinet", L.T("Кабинет"), Grade.Good, false);
+        AddNav("about", L.T("О программе"), Grade.Good, false);
         Open("gate");
     }
 
@@ -1559,18 +1559,18 @@ public partial class MainWindow : Window
             var result = LicenseImport.Import(dlg.FileNames, AppContext.BaseDirectory, here, null);
             status.Text = result switch
             {
-                ImportResult.License => L.T("Лицензия принята. Программа запускается заново…"),
-                ImportResult.Extension => L.T("Продление принято. Программа запускается заново…"),
-                ImportResult.WrongMedium => L.T("Эта лицензия выдана для другого носителя. Проверьте, что выдавший " +
+                ImportResult.Installed => L.T("Лицензия принята. Программа запускается заново…"),
+                ImportResult.RenewalOnly => L.T("Продление принято. Программа запускается заново…"),
+                ImportResult.OtherMedium => L.T("Эта лицензия выдана для другого носителя. Проверьте, что выдавший " +
                     "ввёл номер именно этого носителя."),
                 ImportResult.BadLicense => L.T("Файл лицензии повреждён или не подлинный."),
-                ImportResult.BadExtension => L.T("Файл продления не от этой лицензии, не подлинный или ничего не " +
+                ImportResult.BadRenewal => L.T("Файл продления не от этой лицензии, не подлинный или ничего не " +
                     "продлевает."),
                 _ => L.T("Среди выбранного нет файлов лицензии (GarmeLin.lic) или продления " +
                     "(GarmeLin_prodlenie.json)."),
             };
             // Either a licence or an extension restarts the program.
-            if (result is ImportResult.License or ImportResult.Extension)
+            if (result is ImportResult.Installed or ImportResult.RenewalOnly)
                 Restart_Click(this, new RoutedEventArgs());
         };
         panel.Children.Add(pick);
@@ -1685,7 +1685,7 @@ public partial class MainWindow : Window
     void BuildNav(Report r)
     {
         NavCaption(L.T("Проверка"));
-        AddNav("summary", L.T("Сводка"), r.Sections.Select(s => s.Grade).DefaultIfEmpty(Grade.Ok).Max());
+        AddNav("summary", L.T("Сводка"), r.Sections.Select(s => s.Grade).DefaultIfEmpty(Grade.Good).Max());
         foreach (var s in r.Sections)
             AddNav(s.Id, s.Title, s.Grade);
         NavCaption(L.T("Работа"));
@@ -1695,50 +1695,50 @@ public partial class MainWindow : Window
             var look = Purchase.Evaluate(r, _snapshot!, PurchaseView.Looks);
             AddNav("purchase", L.T("Покупка б/у"), look.Level switch
             {
-                PurchaseLevel.Reject => Grade.Error,
-                PurchaseLevel.Risky => Grade.Warn,
-                PurchaseLevel.Note => Grade.Soft,
-                _ => Grade.Ok,
+                PurchaseLevel.Stop => Grade.Bad,
+                PurchaseLevel.Caution => Grade.Warning,
+                PurchaseLevel.Unknown => Grade.None,
+                _ => Grade.Good,
             });
         }
-        else AddNav("purchase", L.T("Покупка б/у"), Grade.Ok, true);
-        var adviceCount = r.Advice.Count(a => a.Level != AdviceLevel.Good);
-        var adviceGrade = r.Advice.Any(a => a.Level == AdviceLevel.Act) ? Grade.Error
-            : r.Advice.Any(a => a.Level == AdviceLevel.Note) ? Grade.Warn : Grade.Ok;
+        else AddNav("purchase", L.T("Покупка б/у"), Grade.Good, true);
+        var adviceCount = r.Advice.Count(a => a.Level != AdviceLevel.NotNeeded);
+        var adviceGrade = r.Advice.Any(a => a.Level == AdviceLevel.Required) ? Grade.Bad
+            : r.Advice.Any(a => a.Level == AdviceLevel.Recommended) ? Grade.Warning : Grade.Good;
         AddNav("advice", adviceCount > 0 ? L.T("Советы (") + adviceCount + ")" : L.T("Советы"), adviceGrade);
-        AddNav("report", L.T("Отчёт"), Grade.Ok);
+        AddNav("report", L.T("Отчёт"), Grade.Good);
         if (ClientViews.On && _mode == AppMode.Client && _lapsed is null)
-            AddNav("tech", L.T("Мой техник"), Grade.Ok);
-        if (ClientViews.On && _mode == AppMode.Full)
-            AddNav("clients", L.T("Клиенты"), Grade.Ok);
+            AddNav("tech", L.T("Мой техник"), Grade.Good);
+        if (ClientViews.On && _mode == AppMode.Master)
+            AddNav("clients", L.T("Клиенты"), Grade.Good);
         if (MarketViews.On && _mode == AppMode.Client && _lapsed is null)
-            AddNav("market", L.T("Мастера рядом"), Grade.Ok);
-        if (MarketViews.On && _mode == AppMode.Full)
-            AddNav("market", L.T("Заявки рядом"), Grade.Ok);
+            AddNav("market", L.T("Мастера рядом"), Grade.Good);
+        if (MarketViews.On && _mode == AppMode.Master)
+            AddNav("market", L.T("Заявки рядом"), Grade.Good);
         if (Allowed(Feature.Orders))
         {
             AddNav("orders", L.T("Заказы"),
-                OrderStore.Reminders(OrderStore.Default(App.DataDir).All(), DateTime.UtcNow).Any(x => x.Urgent) ? Grade.Warn : Grade.Ok);
+                OrderStore.Reminders(OrderStore.Default(App.DataDir).All(), DateTime.UtcNow).Any(x => x.Urgent) ? Grade.Warning : Grade.Good);
         }
-        else AddNav("orders", L.T("Заказы"), Grade.Ok, true);
+        else AddNav("orders", L.T("Заказы"), Grade.Good, true);
         // Кабинет: в полной версии, а вне её — только на несъёмном носителе лицензиара,
         // который ещё не стал местом лицензии.
-        if ((_mode == AppMode.Full
-                || (_licState == LicenseState.Ok && _lic!.CanIssue && _online.NotSeatNow
+        if ((_mode == AppMode.Master
+                || (_licState == LicenseState.Valid && _lic!.CanIssue && _online.NotSeatNow
                     && Online.Here is { Removable: false }))
             && CabinetView.ForLicense(_lic))
-            AddNav("cabinet", L.T("Кабинет"), Grade.Ok);
+            AddNav("cabinet", L.T("Кабинет"), Grade.Good);
         // The master-features page is rebuilt with the nav so its texts follow the current mode
         // and trial.
-        if (_mode != AppMode.Full)
+        if (_mode != AppMode.Master)
         {
             _gateView = TrialView();
             AddNav("gate", _mode == AppMode.Client ? L.T("Для мастеров") : L.T("Лицензия"),
-                _mode == AppMode.Client ? Grade.Ok : Grade.Warn);
+                _mode == AppMode.Client ? Grade.Good : Grade.Warning);
         }
         NavCaption(L.T("Программа"));
-        AddNav("settings", L.T("Настройки"), Grade.Ok);
-        AddNav("about", L.T("О программе"), Grade.Ok);
+        AddNav("settings", L.T("Настройки"), Grade.Good);
+        AddNav("about", L.T("О программе"), Grade.Good);
         // Unread counters run only when a chat tab exists.
         if (_nav.ContainsKey("tech") || _nav.ContainsKey("clients"))
             StartChatPolling();
@@ -1835,7 +1835,7 @@ public partial class MainWindow : Window
             Grid.SetColumn(lk, 2);
             grid.Children.Add(lk);
         }
-        else if (g != Grade.Ok)
+        else if (g != Grade.Good)
         {
             var dot = Ui.Dot(g);
             dot.Margin = new Thickness(8, 0, 2, 0);
@@ -1935,8 +1935,8 @@ public partial class MainWindow : Window
         }
         if (id == "about")
         {
-            ContentHost.Content = _mode != AppMode.Full
-                ? AboutView.Build(LicenseState.Invalid, null, _trial, _mode == AppMode.Client)
+            ContentHost.Content = _mode != AppMode.Master
+                ? AboutView.Build(LicenseState.BadSignature, null, _trial, _mode == AppMode.Client)
                 : AboutView.Build(_licState, _lic, null, false);
             ContentScroll.ScrollToTop();
             return;
@@ -1955,7 +1955,7 @@ public partial class MainWindow : Window
         }
         if (id == "market")
         {
-            ContentHost.Content = _mode == AppMode.Full ? MarketViews.Master(_online.Server)
+            ContentHost.Content = _mode == AppMode.Master ? MarketViews.Master(_online.Server)
                 : ClientViews.AgeGate(() => MarketViews.Client(_online.Server));
             return;
         }
@@ -2002,8 +2002,8 @@ public partial class MainWindow : Window
                     _online.Enqueue(kind, payload);
                     _online.SendAsync();
                 }, _mode, () => Open("gate")),
-            "battery" when _snapshot is not null && _report.Kind is DeviceKind.Notebook
-                or DeviceKind.UnknownPortable => Ui.WithAction(Ui.SectionView(_report.Sections.First(s => s.Id == id)),
+            "battery" when _snapshot is not null && _report.Kind is DeviceKind.Laptop
+                => Ui.WithAction(Ui.SectionView(_report.Sections.First(s => s.Id == id)),
                 L.T("Замер времени работы"),
                 L.T("Сколько часов ноутбук проработает от полностью заряженной батареи: зарядку " +
                     "отключают, программа 3 минуты записывает расход энергии. Ничего не нагружает " +

@@ -54,9 +54,9 @@ internal static class ManualTestsView
         manualHead.Children.Add(manualInfo);
         panel.Children.Add(manualHead);
 
-        foreach (var kind in new[] { ManualKind.Find, ManualKind.Inspect })
+        foreach (var kind in new[] { ManualKind.Test, ManualKind.Inspection })
         {
-            panel.Children.Add(new TextBlock { Text = kind == ManualKind.Find ? L.T("Проверки с помощью программы") : L.T("Осмотр"), FontSize = 16, FontWeight = System.Windows.FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 6) });
+            panel.Children.Add(new TextBlock { Text = kind == ManualKind.Test ? L.T("Проверки с помощью программы") : L.T("Осмотр"), FontSize = 16, FontWeight = System.Windows.FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 6) });
             var group = new Border { Background = B("Panel"), BorderBrush = B("Border"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 6, 14, 6) };
             var rows = new StackPanel();
             // Each group shows only the checks of its kind, with program-assisted checks first and
@@ -272,11 +272,11 @@ internal static class ManualTestsView
                 count++;
                 info.Text = L.F("подключений флешки: {0}", count);
                 var speed = usb.GetValueOrDefault(root);
-                var (label, grade) = speed is null ? (L.T("скорость не сообщается"), Grade.Unknown) : UsbSpeed.Describe(speed);
+                var (label, grade) = speed is null ? (L.T("скорость не сообщается"), Grade.None) : UsbSpeed.Describe(speed);
                 var line = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 2) };
                 line.Children.Add(Ui.Dot(grade));
                 // The trailing backslash is trimmed from the root, so "E:\" is shown as "E:".
-                line.Children.Add(new TextBlock { Text = L.F("{0}. {1} — {2}", count, root.TrimEnd('\\'), label), TextWrapping = System.Windows.TextWrapping.Wrap, MaxWidth = 560, Foreground = grade == Grade.Warn ? Ui.GradeBrush(Grade.Warn) : B("Fg") });
+                line.Children.Add(new TextBlock { Text = L.F("{0}. {1} — {2}", count, root.TrimEnd('\\'), label), TextWrapping = System.Windows.TextWrapping.Wrap, MaxWidth = 560, Foreground = grade == Grade.Warning ? Ui.GradeBrush(Grade.Warning) : B("Fg") });
                 list.Children.Add(line);
             }
             // Replacing seen with the current set lets a drive that was pulled out count again

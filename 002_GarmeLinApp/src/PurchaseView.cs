@@ -24,10 +24,10 @@ internal static class PurchaseView
 
     private static Grade GradeOf(PurchaseLevel l) => l switch
     {
-        PurchaseLevel.Blocker => Grade.Bad,
-        PurchaseLevel.Priced => Grade.Warn,
-        PurchaseLevel.Ok => Grade.Good,
-        _ => Grade.Note,
+        PurchaseLevel.Stop => Grade.Bad,
+        PurchaseLevel.Caution => Grade.Warning,
+        PurchaseLevel.Fine => Grade.Good,
+        _ => Grade.None,
     };
 
     public sealed record Actions(Func<string> Passport, Func<LabelSize, string> Label);
@@ -51,13 +51,13 @@ internal static class PurchaseView
         // skipped entirely, heading included.
         foreach (var (level, heading, help) in new[]
         {
-            (PurchaseLevel.Blocker, L.T("Препятствия"),
+            (PurchaseLevel.Stop, L.T("Препятствия"),
                 L.T("Пока это не решено, компьютер брать нельзя: его могут заблокировать или он неисправен.")),
-            (PurchaseLevel.Priced, L.T("Учесть в цене или проверить"),
+            (PurchaseLevel.Caution, L.T("Учесть в цене или проверить"),
                 L.T("Брать можно, но это стоит денег или времени: замена батареи, лицензия Windows, чистка.")),
             (PurchaseLevel.Unknown, L.T("Не проверено"),
                 L.T("Программа не смогла проверить это сама: нужны права администратора, проверка под нагрузкой или ручная проверка.")),
-            (PurchaseLevel.Ok, L.T("В порядке"), L.T("Проверено, препятствий нет.")),
+            (PurchaseLevel.Fine, L.T("В порядке"), L.T("Проверено, препятствий нет.")),
         })
         {
             var group = res.Points.Where(x => x.Level == level).ToList();
@@ -83,16 +83,16 @@ internal static class PurchaseView
     private static FrameworkElement Hero(PurchaseResult res)
     {
         var g = GradeOf(res.Level);
-        // An Unknown verdict maps to Note, which is drawn in the warning colour. The hero's stripe
+        // An Unknown verdict maps to None, which is drawn in the warning colour. The hero's stripe
         // and icon therefore always use Bad, Warn or Good.
-        var g2 = g == Grade.Note ? Grade.Warn : g;
+        var g2 = g == Grade.None ? Grade.Warning : g;
         // The cast needs Ui.GradeBrush to return a SolidColorBrush; any other brush throws
         // InvalidCastException here.
         var stripe = ((SolidColorBrush)Ui.GradeBrush(g2)).Color;
         var glyph = res.Level switch
         {
-            PurchaseLevel.Blocker => "\uE711",
-            PurchaseLevel.Priced => "\uE7BA",
+            PurchaseLevel.Stop => "\uE711",
+            PurchaseLevel.Caution => "\uE7BA",
             PurchaseLevel.Unknown => "\uE9CE",
             _ => "\uE73E",
         };
@@ -107,8 +107,8 @@ internal static class PurchaseView
             FontFamily = Brand.Display, TextWrapping = TextWrapping.Wrap });
         // All three counts are shown even when zero, so the summary line always has the same
         // shape.
-        var block = res.Points.Count(x => x.Level == PurchaseLevel.Blocker);
-        var priced = res.Points.Count(x => x.Level == PurchaseLevel.Priced);
+        var block = res.Points.Count(x => x.Level == PurchaseLevel.Stop);
+        var priced = res.Points.Count(x => x.Level == PurchaseLevel.Caution);
         var unknown = res.Points.Count(x => x.Level == PurchaseLevel.Unknown);
         text.Children.Add(new TB
         {
@@ -183,7 +183,7 @@ internal static class PurchaseView
         // With no class assigned, the badge shows a dash in the Muted colour. A and B both count
         // as Good, C as Warn.
         var cls = res.Class?.ToString() ?? "—";
-        var clsGrade = res.Class switch { 'A' or 'B' => Grade.Good, 'C' => Grade.Warn, _ => Grade.Note };
+        var clsGrade = res.Class switch { 'A' or 'B' => Grade.Good, 'C' => Grade.Warning, _ => Grade.None };
         // Both GradeBrush and the Muted resource must be SolidColorBrush, or this cast throws.
         var col = ((SolidColorBrush)(res.Class is null ? B("Muted") : Ui.GradeBrush(clsGrade))).Color;
         var badge = new Border
@@ -210,7 +210,7 @@ internal static class PurchaseView
         var choice = new System.Windows.Controls.WrapPanel();
         foreach (var (v, label) in new[]
         {
-            (Looks.New, L.T("Как новый")), (Looks.Light, L.T("Лёгкие следы")), (Looks.Marked, L.T("Заметные следы")),
+            (Looks.Good, L.T("Как новый")), (Looks.LightWear, L.T("Лёгкие следы")), (Looks.VisibleWear, L.T("Заметные следы")),
         })
         {
             var rb = new RadioButton
@@ -271,7 +271,7 @@ internal static class PurchaseView
              L.T("Наклейка на компьютер для принтера наклеек с лентой 62 мм: модель, процессор, память, диск, " +
                  "батарея, класс и QR-код с теми же строками (читается телефоном без интернета). Откроется в " +
                  "браузере — печать через Ctrl+P."), "BtnGhost",
-             (Action)(() => Save(() => act.Label(LabelSize.Mm62), false))),
+             (Action)(() => Save(() => act.Label(LabelSize.Tape62), false))),
             (L.T("Наклейка A4"),
              L.T("Та же наклейка на обычном листе A4: распечатать и вырезать по пунктиру."), "BtnGhost",
              (Action)(() => Save(() => act.Label(LabelSize.A4), false))),

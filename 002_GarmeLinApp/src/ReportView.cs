@@ -23,14 +23,14 @@ internal static class ReportView
     public static FrameworkElement Build(RawSnapshot snap, Func<Report> analyze,
         CpuDatabase cpuDb, WifiDatabase wifiDb, ModelDatabase models, string technician,
         Action refresh, Action<string, System.Text.Json.Nodes.JsonNode?>? send = null,
-        AppMode mode = AppMode.Full, Action? masterInfo = null)
+        AppMode mode = AppMode.Master, Action? masterInfo = null)
     {
         var store = ReportStore.Default(App.DataDir);
         var serial = ReportStore.Serial(snap);
-        var stages = Features.Allowed(Feature.ReportStages, mode);
+        var stages = Features.Allowed(Feature.IntakeHandover, mode);
         // The edition line is set only for the standalone and trial modes. Full mode passes null.
-        var edition = mode == AppMode.Standalone ? L.T("Клиентская версия")
-                : mode == AppMode.Trial ? L.T("Пробный месяц мастера")
+        var edition = mode == AppMode.Client ? L.T("Клиентская версия")
+                : mode == AppMode.TrialMaster ? L.T("Пробный месяц мастера")
                 : null;
         // Where stage choice is hidden, the stage is forced back to Check. This keeps Intake or
         // Handover from coming back from an earlier Build in another mode.
@@ -107,7 +107,7 @@ internal static class ReportView
                     moved = PartPrints.Compare(before2, parts);
                 var s = App.Settings;
                 var shop = ShopOf(mode);
-                var proof = ReportProof.Enabled && Features.Allowed(Feature.ProofUpload, mode);
+                var proof = ReportProof.Enabled && Features.Allowed(Feature.ReportProof, mode);
                 var html = ReportHtml.Build(report, new ReportHtml.Options(
                     _forClient, _stage, technician, serial, d.ToLocalTime(), diff, diffSince, shop,
                     code, stages ? Photos(serial) : new List<string>(), PartChanges: moved,
@@ -122,7 +122,7 @@ internal static class ReportView
         };
         // The photo block can be allowed while stages are not. Photos are put into the report only
         // when stages are allowed.
-        if (Features.Allowed(Feature.Photos, mode))
+        if (Features.Allowed(Feature.ConditionPhotos, mode))
             root.Children.Add(PhotoBlock(serial, refresh));
         if (Features.Allowed(Feature.Sticker, mode))
             root.Children.Add(StickerBlock(serial, snap, analyze));
@@ -247,7 +247,7 @@ internal static class ReportView
         allRow.Children.Add(Ui.Help(L.T("Все компьютеры, проверенные на этом рабочем месте, одной таблицей (файл CSV — открывается в Excel и LibreOffice): дата, время, модель, серийный номер и какие детали поменялись с прошлой проверки того же компьютера. Имён клиентов в ней нет.")));
         // The export row is always built but only added to the page when the part trail feature is
         // allowed.
-        if (Features.Allowed(Feature.PartTrail, mode)) root.Children.Add(allRow);
+        if (Features.Allowed(Feature.ChecksTable, mode)) root.Children.Add(allRow);
 
         // With no serial there is nothing to match checks against, so the timeline is empty and
         // only the "nothing remembered" line shows.
@@ -283,7 +283,7 @@ internal static class ReportView
     private static ReportHtml.Workshop ShopOf(AppMode mode)
     {
         var s = App.Settings;
-        return Features.Allowed(Feature.Branding, mode)
+        return Features.Allowed(Feature.Workshop, mode)
             ? new(s.WorkshopName, s.WorkshopAddress, s.WorkshopContact, s.WorkshopLogo)
             : new((string?)null, null, null, null);
     }
@@ -399,8 +399,8 @@ internal static class ReportView
             {
                 var (text, brush) = f.Match switch
                 {
-                    StickerMatch.Match => (L.T("совпадает с платой"), B("Good")),
-                    StickerMatch.Mismatch => (L.T("НЕ совпадает с номером в плате — сверьте глазами: если наклейка действительно другая, плату могли менять или наклейка от другого корпуса"), B("Warn")),
+                    StickerMatch.Same => (L.T("совпадает с платой"), B("Good")),
+                    StickerMatch.Different => (L.T("НЕ совпадает с номером в плате — сверьте глазами: если наклейка действительно другая, плату могли менять или наклейка от другого корпуса"), B("Warn")),
                     _ => (L.T("прочитано с фото — сверьте глазами"), B("Muted")),
                 };
                 results.Children.Add(new TextBlock

@@ -12,7 +12,7 @@ internal static class SettingsView
 {
     private static Brush B(string key) => (Brush)Application.Current.Resources[key];
 
-    public static FrameworkElement Build(Online online, Func<bool> canInstall, Action refresh, AppMode mode = AppMode.Professional, Action? masterInfo = null)
+    public static FrameworkElement Build(Online online, Func<bool> canInstall, Action refresh, AppMode mode = AppMode.Master, Action? masterInfo = null)
     {
         var root = new StackPanel { MaxWidth = 820, HorizontalAlignment = HorizontalAlignment.Left };
         var header = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 12) };
@@ -46,7 +46,7 @@ internal static class SettingsView
                 L.T("Включено: результаты проверок и сообщения об ошибках программы отправляются на сервер, когда есть интернет. По ним исправляются ошибки и улучшаются советы. Серийные номера, имя компьютера и пользователя, ключ Windows и личные файлы НЕ отправляются. Выключено: ничего не отправляется."),
                 App.Settings.SendData == true,
                 on => { App.Settings.SendData = on; App.Settings.Save(); if (on) _ = online.SendAsync(); refresh(); }));
-        if (Features.Allowed(Feature.WorkshopSettings, mode))
+        if (Features.Allowed(Feature.Workshop, mode))
             root.Children.Add(Workshop(refresh));
         else
             root.Children.Add(ReportView.MasterOnly(L.T("Реквизиты мастерской для отчётов и бланков — функция мастера."), masterInfo));

@@ -217,18 +217,18 @@ static partial class Ui
     }
 
     /// <summary>
-    /// The default branch covers ByHand and any value not listed.
+    /// The default branch covers Manual and any value not listed.
     /// </summary>
     public static (string Word, string Help) ConfidenceInfo(Confidence c) => c switch
     {
         Confidence.Measured => (L.T("измерено"), L.T("Значение прочитано с самого устройства.")),
-        Confidence.DeviceSaid => (L.T("по данным производителя"),
+        Confidence.Vendor => (L.T("по данным производителя"),
             L.T("Значение взято из справочника производителя или из правила, у которого есть источник. Источник — в пояснении строки.")),
         Confidence.NotReported => (L.T("не сообщается"),
             L.T("Устройство не сообщает это значение: пусто, ноль или заглушка вместо данных. Программа не угадывает — проверьте другим способом.")),
         Confidence.NeedsAdmin => (L.T("нужны права"),
             L.T("Windows отдаёт это значение только программе с правами администратора. Нажмите «Перезапустить с правами администратора» вверху окна.")),
-        Confidence.Computed => (L.T("оценка"),
+        Confidence.Estimate => (L.T("оценка"),
             L.T("Расчёт программы по измеренным значениям, а не измерение: показывает, чего ожидать, а не точное число.")),
         _ => (L.T("проверить руками"), L.T("Программно это узнать нельзя. Как проверить — написано в пояснении строки.")),
     };
@@ -239,7 +239,7 @@ static partial class Ui
     public static Brush GradeBrush(Grade g) => B(g switch
     {
         Grade.Good => "Good",
-        Grade.Warn => "Warn",
+        Grade.Warning => "Warn",
         Grade.Bad => "Bad",
         _ => "None",
     });
@@ -247,7 +247,7 @@ static partial class Ui
     static Brush GradeBg(Grade g) => B(g switch
     {
         Grade.Good => "GoodBg",
-        Grade.Warn => "WarnBg",
+        Grade.Warning => "WarnBg",
         Grade.Bad => "BadBg",
         _ => "NoneBg",
     });
@@ -255,7 +255,7 @@ static partial class Ui
     public static string GradeWord(Grade g) => g switch
     {
         Grade.Good => L.T("в порядке"),
-        Grade.Warn => L.T("внимание"),
+        Grade.Warning => L.T("внимание"),
         Grade.Bad => L.T("неисправно"),
         _ => L.T("сведения"),
     };
@@ -333,9 +333,9 @@ static partial class Ui
             Margin = new Thickness(6, 0, 12, 0),
         };
         // These four labels override the grade colour. The value turns muted italic so an
-        // unmeasured or estimated value is not read as a finding. Measured and DeviceSaid keep the
+        // unmeasured or estimated value is not read as a finding. Measured and Vendor keep the
         // grade colour.
-        if (i.Confidence is Confidence.NotReported or Confidence.NeedsAdmin or Confidence.ByHand or Confidence.Computed)
+        if (i.Confidence is Confidence.NotReported or Confidence.NeedsAdmin or Confidence.Manual or Confidence.Estimate)
         {
             value.FontWeight = FontWeights.Normal;
             value.FontStyle = FontStyles.Italic;
@@ -554,8 +554,8 @@ static partial class Ui
         }
         stack.Children.Add(grid);
 
-        // Keep advice is left out of the summary and appears only in the "Советы" section.
-        var advice = r.Advice.Where(a => a.Level != AdviceLevel.Keep).ToList();
+        // NotNeeded advice is left out of the summary and appears only in the "Советы" section.
+        var advice = r.Advice.Where(a => a.Level != AdviceLevel.NotNeeded).ToList();
         stack.Children.Add(Heading(L.T("Что сделать"), L.T(
             "Советы по замене и улучшению. Совет появляется только если неисправность измерена, деталь можно заменить, совместимость подтверждена и "
             + "замена даст пользу. Все советы и список «менять не нужно» — в разделе «Советы»."), 18));
@@ -581,7 +581,7 @@ static partial class Ui
         var o = p.Order;
         var stack = new StackPanel();
         var head = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
-        head.Children.Add(Brand.Glyph("\uE90F", 18, p.InClaim ? GradeBrush(Grade.Warn) : B("Accent")));
+        head.Children.Add(Brand.Glyph("\uE90F", 18, p.InClaim ? GradeBrush(Grade.Warning) : B("Accent")));
         head.Children.Add(new TextBlock { Text = p.InClaim
                 ? L.T("Этот компьютер уже чинили здесь — срок претензий ещё идёт")
                 : L.T("Этот компьютер уже чинили здесь"),
@@ -614,7 +614,7 @@ static partial class Ui
             stack.Children.Add(b);
         }
         var card = Card(stack);
-        card.BorderBrush = p.InClaim ? GradeBrush(Grade.Warn) : B("Accent");
+        card.BorderBrush = p.InClaim ? GradeBrush(Grade.Warning) : B("Accent");
         card.Margin = new Thickness(0, 0, 0, 10);
         return card;
     }
@@ -667,11 +667,11 @@ static partial class Ui
 
     static (string Word, Grade Grade, string Help) LevelInfo(AdviceLevel l) => l switch
     {
-        AdviceLevel.Critical => (L.T("Сделать обязательно"), Grade.Bad,
+        AdviceLevel.Required => (L.T("Сделать обязательно"), Grade.Bad,
             L.T("Неисправность, из-за которой можно потерять данные или компьютер может отказать.")),
-        AdviceLevel.Important => (L.T("Желательно сделать"), Grade.Warn,
+        AdviceLevel.Recommended => (L.T("Желательно сделать"), Grade.Warning,
             L.T("Деталь работает заметно хуже новой, или есть признаки неисправности, которые стоит проверить.")),
-        AdviceLevel.Upgrade => (L.T("Можно улучшить"), Grade.Good,
+        AdviceLevel.Optional => (L.T("Можно улучшить"), Grade.Good,
             L.T("Компьютер исправен, но недорогое улучшение даст заметную пользу.")),
         _ => (L.T("Менять не нужно или нельзя"), Grade.None,
             L.T("Проверено: замена не нужна или невозможна. Чтобы клиенту не продали лишнего.")),
@@ -711,7 +711,7 @@ static partial class Ui
             new(L.T("Почему"), a.Why, a.Confidence, L.T("На каком измерении или правиле основан совет."), Grade.None, a.Source),
         };
         if (a.Warning != null) rows.Add(new Item(L.T("Внимание"), a.Warning, Confidence.Measured,
-            L.T("Что проверить до замены. Некоторые вещи программа не видит — их видно только при осмотре."), Grade.Warn, null));
+            L.T("Что проверить до замены. Некоторые вещи программа не видит — их видно только при осмотре."), Grade.Warning, null));
         var g = new StackPanel();
         for (int k = 0; k < rows.Count; k++)
             g.Children.Add(Row(rows[k], k == rows.Count - 1, rows[k].Title == L.T("Сейчас") || rows[k].Title == L.T("Почему")));
