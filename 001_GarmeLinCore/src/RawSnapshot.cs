@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace GarmeLin.Core;
 
@@ -44,6 +45,34 @@ public sealed class RawSnapshot
     public static string Key(string ns, string cls) => ns.ToLowerInvariant() + ":" + cls;
 
     public WmiResult? Get(string ns, string cls) => Wmi.GetValueOrDefault(Key(ns, cls));
+
+    /// <summary>Столбцы WMI с серийными номерами, именами компьютера, пользователя и организации, ключом Windows.</summary>
+    static readonly HashSet<string> PrivateColumns =
+    [
+        "SerialNumber", "SerialNumberID", "IdentifyingNumber", "UUID", "PermanentAddress", "OA3xOriginalProductKey",
+        "SystemName", "CSName", "DNSHostName", "UserName", "RegisteredUser", "PrimaryOwnerName", "Domain", "Organization",
+    ];
+
+    /// <summary>Для файла сведений: личное заменяется на "СКРЫТО" (его узнают разделы и PartPrints);
+    /// пустые и заглушки остаются, чтобы файл показывал то же, что видела программа.</summary>
+    public void MaskPrivate()
+    {
+        const string hidden = "СКРЫТО";
+        foreach (var (key, r) in Wmi)
+            foreach (var row in r.Rows)
+                foreach (var col in row.Keys.ToList())
+                    if ((PrivateColumns.Contains(col) || col == "Name" && key == Key(Collector.Cimv2, "Win32_ComputerSystem"))
+                        && Text.Clean(row[col]) != null)
+                        row[col] = hidden;
+        if (BatteryReportXml != null)
+            BatteryReportXml = Regex.Replace(BatteryReportXml, "<SerialNumber>([^<]*)</SerialNumber>",
+                m => Text.Clean(m.Groups[1].Value) != null ? "<SerialNumber>" + hidden + "</SerialNumber>" : m.Value);
+        if (Org != null)
+        {
+            Org.CloudTenants = Org.CloudTenants.Select(_ => hidden).ToList();
+            if (Org.AutopilotTenant != null) Org.AutopilotTenant = hidden;
+        }
+    }
 
     static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
