@@ -209,7 +209,7 @@ public sealed class PartIndex
 
     /// <summary>Последняя проверка этого компьютера на этом рабочем месте (не этот замер — предыдущий).</summary>
     /// <returns>null, если такого компьютера в журнале этого рабочего места нет — лишь чужие.</returns>
-    public static PartChanges SinceLast(IEnumerable<Sighting> history, string serial, Dictionary<string, PartPrint> now, DateTime nowUtc)
+    public static PartChanges? SinceLast(IEnumerable<Sighting> history, string serial, Dictionary<string, PartPrint> now, DateTime nowUtc)
         => serial == null ? null : history.Where(h => h.Serial == serial && h.TimeUtc < nowUtc).OrderByDescending(h => h.TimeUtc) is var m && m.FirstOrDefault() is { } last
             ? new PartChanges(last.TimeUtc, PartPrints.Compare(last.Parts, now)) : null;
 
@@ -225,7 +225,7 @@ public sealed class PartIndex
     }
 
     /// <summary>Дописывает в раздел «Система»: «с прошлой проверки» и «деталь из другого компьютера».</summary>
-    public static void AddToReport(Report r, List<ForeignPart> foreign, PartChanges since = null)
+    public static void AddToReport(Report r, List<ForeignPart> foreign, PartChanges? since = null)
     {
         var sys = r.Sections.FirstOrDefault(s => s.Id == "system");
         var g = sys?.Groups.FirstOrDefault(x => x.Title == L.T("Следы замены деталей"));

@@ -1,0 +1,128 @@
+using GarmeLin.Core;
+using Xunit;
+
+namespace GarmeLin.Tests;
+
+public class DocumentTests
+{
+    static RawSnapshot Snap(string serial) => new()
+    {
+        Wmi = { [RawSnapshot.Key(@"root\cimv2", "Win32_BIOS")] = new WmiResult { Rows = { new() { ["SerialNumber"] = serial } } } },
+    };
+
+    static Section Sec(Report r, string id, string title, string summary)
+    {
+        var s = new Section { Id = id, Title = title, Help = "", Summary = summary };
+        r.Sections.Add(s);
+        return s;
+    }
+
+    /// <summary>Настольный компьютер без оговорок: привязок нет, диск здоров, охлаждение проверено.</summary>
+    static Report Made(string wear, Grade diskGrade, string serialShown)
+    {
+        var r = new Report { Kind = DeviceKind.Desktop };
+        Sec(r, "system", "Компьютер", "Acer Veriton X").Items.Add(new Item("Серийный номер", serialShown, Confidence.Measured, ""));
+        var org = new Group { Title = L.T("Привязка к организации и защита от кражи") };
+        foreach (var t in new[] { "Домен организации", "Microsoft Entra ID (Azure AD)", "Управление устройством (MDM)", "Профиль Autopilot" })
+            org.Items.Add(new Item(L.T(t), "нет", Confidence.Measured, "", Grade.Good));
+        Sec(r, "security", "Безопасность", "").Groups.Add(org);
+        var disk = new Group { Title = "Samsung 980" };
+        disk.Items.Add(new Item(L.T("Объём"), "512 ГБ", Confidence.Measured, ""));
+        disk.Items.Add(new Item(L.T("Износ"), wear, Confidence.Measured, "", diskGrade));
+        Sec(r, "disks", "Диски", "512 ГБ").Groups.Add(disk);
+        Sec(r, "cpu", "Процессор", "Intel Core i5-12400").Items.Add(new Item("Ядра", "6", Confidence.Measured, "", Grade.Good));
+        Sec(r, "cooling", "Охлаждение", "в порядке").Items.Add(new Item("Итог", "в порядке", Confidence.Measured, "", Grade.Good));
+        return r;
+    }
+
+    [Fact]
+    public void IntakeAndHandoverAreKeptPerSerialAndCompared()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var store = ReportStore.Default(dir);
+        var snap = Snap("NXA5CEG0021");
+        var parts = new Dictionary<string, PartPrint> { ["battery"] = new("батарея", "AB12") };
+        var t0 = new DateTime(2026, 3, 1, 10, 0, 0, DateTimeKind.Utc);
+        store.Save(snap, "Acer Veriton X", VisitStage.Intake, "<p>priem</p>", t0, "AAAA2222", parts);
+        var last = store.Save(snap, "Acer Veriton X", VisitStage.Handover, "<p>vydacha</p>", t0.AddDays(2), ReportStore.NewCode(), parts);
+
+        var history = store.History("NXA5CEG0021");
+        Assert.Equal([VisitStage.Handover, VisitStage.Intake], history.Select(e => e.Stage));
+        Assert.Equal("<p>vydacha</p>", File.ReadAllText(history[0].HtmlPath));
+        Assert.StartsWith(store.FolderFor("NXA5CEG0021"), last.HtmlPath);
+        Assert.True(Trial.HasData(dir));
+        var intake = store.LastIntake("NXA5CEG0021")!;
+        Assert.Equal(("AAAA2222", t0), (intake.Code, intake.TimeUtc));
+        Assert.Equal("AB12", ReportStore.LoadParts(intake)!["battery"].Hash);
+        // The copy beside the page has no serial.
+        Assert.Null(ReportStore.Serial(ReportStore.LoadSnapshot(intake)!));
+        Assert.Empty(store.History("OTHER123"));
+
+        // The masked serial is an ungraded line and gives no row; the disk wear does.
+        var diff = ReportDiff.Compare(Made("40 %", Grade.Warning, "скрыт"), Made("2 %", Grade.Good, "NXA5CEG0021"));
+        Assert.Equal([new DiffRow("Диски", "Samsung 980 · " + L.T("Износ"), "40 %", "2 %")], diff);
+        Assert.Empty(ReportDiff.Compare(Made("2 %", Grade.Good, "a"), Made("2 %", Grade.Good, "b")));
+    }
+
+    [Fact]
+    public void PartHistoryFindsForeignPartAndChange()
+    {
+        var index = new PartIndex(Path.Combine(Directory.CreateTempSubdirectory().FullName, "detali.jsonl"));
+        var t = DateTime.UtcNow.AddDays(-10);
+        index.Remember(new Sighting { TimeUtc = t, Serial = "AAA111", Model = "HP 250", Parts = { ["disk:d1"] = new("диск WD", "d1") } });
+        index.Remember(new Sighting { TimeUtc = t.AddDays(1), Serial = "BBB222", Parts = { ["ram:DIMM0"] = new("планка DIMM0", "r1") } });
+        var now = new Dictionary<string, PartPrint> { ["ram:DIMM0"] = new("планка DIMM0", "r2"), ["disk:d1"] = new("диск WD", "d1") };
+
+        var all = index.All();
+        var foreign = Assert.Single(PartIndex.Foreign(all, "BBB222", now));
+        Assert.Equal(("диск WD", "AAA111", "HP 250"), (foreign.Label, foreign.OtherSerial, foreign.OtherModel));
+        var since = PartIndex.SinceLast(all, "BBB222", now, DateTime.UtcNow)!;
+        Assert.Equal([L.F("заменена: {0}", "планка DIMM0")], since.Changes);
+    }
+
+    [Fact]
+    public void PurchaseClassFollowsLooksAndCaveats()
+    {
+        var snap = new RawSnapshot { Org = new OrgBinding(), LoadTest = new LoadTestResult() };
+        Assert.Equal('A', Purchase.Evaluate(Made("2 %", Grade.Good, "x"), snap, Looks.Good).Class);
+        Assert.Equal('B', Purchase.Evaluate(Made("2 %", Grade.Good, "x"), snap, Looks.LightWear).Class);
+        Assert.Null(Purchase.Evaluate(Made("2 %", Grade.Good, "x"), snap, Looks.NotEvaluated).Class);
+        var worn = Purchase.Evaluate(Made("40 %", Grade.Warning, "x"), snap, Looks.Good);
+        Assert.Equal((PurchaseLevel.Caution, 'C'), (worn.Level, worn.Class));
+    }
+
+    [Fact]
+    public void PassportLabelsAndLoadSheetCarryTheReport()
+    {
+        var r = Made("2 %", Grade.Good, "x");
+        var sale = Purchase.Evaluate(r, new RawSnapshot { Org = new OrgBinding(), LoadTest = new LoadTestResult() }, Looks.Good);
+        var shop = new ReportHtml.Workshop("Мастерская Север", "", "", "");
+        var now = new DateTime(2026, 3, 5, 12, 0, 0);
+
+        var passport = PassportHtml.Build(r, "NXA5CEG0021", [], shop, now, "CODE1234", sale);
+        Assert.Contains("Acer Veriton X", passport);
+        Assert.Contains("NXA5CEG0021", passport);
+        Assert.Contains("Мастерская Север", passport);
+        foreach (var size in new[] { LabelSize.Tape62, LabelSize.A4 })
+        {
+            var label = LabelHtml.Build(r, sale, "NXA5CEG0021", shop, now, size);
+            Assert.Contains("Intel Core i5-12400", label);
+            Assert.Contains("512 ГБ", label);
+            var src = label.Split("src=\"")[1].Split('"')[0];
+            Assert.True(ReportHtml.IsImage(src));
+            Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], Convert.FromBase64String(src[(src.IndexOf(',') + 1)..])[..4]);
+        }
+        var sheet = LoadSheetHtml.Build(r, new LoadTestResult { StartedUtc = now.ToUniversalTime(), PlannedSec = 60 }, 2500, "NXA5CEG0021", shop, now);
+        Assert.Contains("Acer Veriton X", sheet);
+        Assert.Contains("NXA5CEG0021", sheet);
+    }
+
+    [Fact]
+    public void StickerSerialMatchesOrNot()
+    {
+        var lines = new List<string> { "Model No: N20C3", "S/N: NXA5CEG0O21", "PIN NH.QFXEG.002" };
+        Assert.Contains(StickerText.Analyze(lines, "NXA5CEG0021", null), f => f.Match == StickerMatch.Same && f.Value == "NXA5CEG0021");
+        var other = StickerText.Analyze(lines, "ZZ99887766", null).Single(f => f.Label == L.T("Серийный номер"));
+        Assert.Equal(("NXA5CEG0O21", StickerMatch.Different), (other.Value, other.Match));
+    }
+}
