@@ -25,7 +25,7 @@ public sealed class ReportEntry
 /// </summary>
 public sealed class ReportStore
 {
-    public ReportStore(string root) { Root = root; }
+    ReportStore(string root) { Root = root; }
     public string Root { get; }
 
     public static ReportStore Default(string dataDir) => new(Path.Combine(dataDir, "otchety"));
