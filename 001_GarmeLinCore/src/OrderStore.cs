@@ -102,6 +102,8 @@ public sealed class OrderStore
     /// encrypted when a key is set unless <paramref name="clear"/>.</summary>
     public void Write(Order o, bool clear, string? folder)
     {
+        // A clear record must not land in a journal whose password was not given.
+        if (!clear && Locked) throw new InvalidOperationException("orders are locked");
         var dir = folder ?? Root;
         Directory.CreateDirectory(dir);
         var json = JsonSerializer.Serialize(o, Json);
@@ -109,11 +111,15 @@ public sealed class OrderStore
             !clear && Key is { } k ? OrderLock.Encrypt(k, json) : json);
     }
 
-    /// <summary>Moves the order to the trash or back.</summary>
+    /// <summary>Moves the order's file, as it is, to the trash or back. An order already in
+    /// the folder it goes to is not overwritten.</summary>
     public void Move(Order o, bool toTrash)
     {
-        Write(o, false, toTrash ? Trash : Root);
-        File.Delete(Path.Combine(toTrash ? Root : Trash, o.Number + ".json"));
+        var (from, to) = toTrash ? (Root, Trash) : (Trash, Root);
+        var dest = Path.Combine(to, o.Number + ".json");
+        if (File.Exists(dest)) throw new IOException(o.Number + " already exists");
+        Directory.CreateDirectory(to);
+        File.Move(Path.Combine(from, o.Number + ".json"), dest);
     }
 
     /// <summary>Stores a photo and gives its id.</summary>
@@ -140,6 +146,7 @@ public sealed class OrderStore
 
     void WritePhoto(string path, byte[] jpeg, bool clear)
     {
+        if (!clear && Locked) throw new InvalidOperationException("orders are locked");
         Directory.CreateDirectory(Photos);
         if (!clear && Key is { } k) SafeFile.WriteText(path, OrderLock.Encrypt(k, Convert.ToBase64String(jpeg)));
         else SafeFile.WriteBytes(path, jpeg);

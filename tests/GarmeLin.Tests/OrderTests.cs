@@ -53,6 +53,7 @@ public sealed class OrderTests : IDisposable
         Assert.True(_store.Locked);
         Assert.Empty(_store.All());
         Assert.Null(_store.Photo(o.Defects[0].Photos[0]));
+        Assert.Throws<InvalidOperationException>(() => _store.Save(o));
 
         var lk = OrderLock.Load(_store.Root)!;
         Assert.Null(lk.Unlock("неверный"));
@@ -77,6 +78,9 @@ public sealed class OrderTests : IDisposable
         _store.Move(o, true);
         Assert.Empty(_store.All());
         Assert.Equal(o.Number, Assert.Single(_store.Deleted()).Number);
+        _store.Save(o);
+        Assert.Throws<IOException>(() => _store.Move(o, false));
+        File.Delete(Path.Combine(_store.Root, o.Number + ".json"));
         _store.Move(o, false);
         Assert.Single(_store.All());
         Assert.Empty(_store.Deleted());
