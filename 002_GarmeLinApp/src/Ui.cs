@@ -292,7 +292,7 @@ static partial class Ui
         return b;
     }
 
-    static Border Card(UIElement child) => new()
+    internal static Border Card(UIElement child) => new()
     {
         Background = B("Panel"),
         BorderBrush = B("Border"),
@@ -370,7 +370,7 @@ static partial class Ui
         return stack;
     }
 
-    static FrameworkElement Heading(string text, string help, double size = 22)
+    internal static FrameworkElement Heading(string text, string help, double size = 22)
     {
         // Значок справа от заголовка — то же правило, что у строк в карточках.
         var head = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 12) };
