@@ -70,7 +70,8 @@ public sealed class OrderStore
         OrderStatus.InRepair => L.T("В ремонте"),
         OrderStatus.Ready => L.T("Готов к выдаче"),
         OrderStatus.Issued => L.T("Выдан"),
-        _ => L.T("Отказ от ремонта"),
+        OrderStatus.Refused => L.T("Отказ от ремонта"),
+        _ => s.ToString(),
     };
 
     /// <summary>Active orders, newest first. Records the current key cannot read are left out.</summary>
