@@ -78,8 +78,8 @@ internal static class OrdersView
     }
 
     /// <summary>
-    /// <paramref name="masterFeatures"/> off (client version): the owner keeps the journal, its
-    /// copies, table and password, but takes no new orders and prints no blanks.
+    /// <paramref name="masterFeatures"/> off (client version with its own orders): the journal
+    /// stays in use, but no blanks are printed and no photos added.
     /// </summary>
     public static FrameworkElement Build(RawSnapshot? snap, Report? report, Action refresh, Action<Order> saved, bool masterFeatures)
     {
@@ -113,7 +113,7 @@ internal static class OrdersView
             mark.Margin = new Thickness(0, 9, 14, 0);
             bar.Children.Add(mark);
         }
-        if (masterFeatures && !_trash)
+        if (!_trash)
             Act(L.T("Новый заказ"), L.T("Открывает пустую карточку с номером по порядку. Компьютер и серийный номер берутся из текущей проверки."), () =>
             {
                 if (!CanLeave()) return;
@@ -175,7 +175,7 @@ internal static class OrdersView
             if (_edit is not null)
             {
                 root.Children.Add(Card(_edit, masterFeatures, refresh));
-                root.Children.Add(Ui.Card(Defects(_edit, masterFeatures ? store : null, refresh)));
+                root.Children.Add(Ui.Card(Defects(_edit, store, masterFeatures, refresh)));
             }
         }
 
@@ -497,8 +497,8 @@ internal static class OrdersView
         return Ui.Card(p);
     }
 
-    /// <summary>Defects marked at intake, each with its photos. Without a store (demo, client) photos are not added.</summary>
-    static FrameworkElement Defects(Order o, OrderStore? store, Action refresh)
+    /// <summary>Defects marked at intake, each with its photos. The demo has no store and so no photos.</summary>
+    static FrameworkElement Defects(Order o, OrderStore? store, bool addPhotos, Action refresh)
     {
         var p = new StackPanel();
         var head = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
@@ -519,7 +519,7 @@ internal static class OrdersView
                 img.MouseLeftButtonUp += (_, _) => { d.Photos.Remove(id); refresh(); };
                 pics.Children.Add(img);
             }
-            if (store is not null)
+            if (store is not null && addPhotos)
             {
                 var add = new Button { Content = L.T("Добавить фото"), Style = (Style)Application.Current.FindResource("BtnGhost"), Margin = new Thickness(0, 0, 6, 6) };
                 add.Click += (_, _) =>
@@ -580,6 +580,6 @@ internal static class OrdersView
         o.SetStatus(OrderStatus.Accepted, o.CreatedUtc);
         o.SetStatus(OrderStatus.Ready, now);
         var (intake, handover, eu) = Blanks(o, null);
-        return (Card(o, true, () => { }), Ui.Card(Defects(o, null, () => { })), intake, handover, eu);
+        return (Card(o, true, () => { }), Ui.Card(Defects(o, null, false, () => { })), intake, handover, eu);
     }
 }
