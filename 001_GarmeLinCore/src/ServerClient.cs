@@ -31,17 +31,119 @@ public sealed class ServerClient
     public sealed record LicenseResult(LicenseReply Reply, string LicenseJson = "", string? RenewalJson = null,
         string? Reason = null, Dictionary<string, string>? RevokedKeys = null, string? SeatsRejected = null);
 
-    public sealed class ChatMessage { public string From { get; set; } = ""; public DateTime At { get; set; } public string? Kind { get; set; } public string Text { get; set; } = ""; public bool Closed { get; set; } }
-    public sealed class MasterCheck { public DateTime At { get; set; } public JsonNode? Summary { get; set; } public string? Id { get; set; } }
-    public sealed class MasterClient { public string Number { get; set; } = ""; public int Unread { get; set; } public DateTime Since { get; set; } public DateTime LastSeen { get; set; } public string Version { get; set; } = ""; public bool Notify { get; set; } public List<MasterCheck> Checks { get; set; } = []; }
-    public sealed class HiddenWhy { public DateTime At { get; set; } public string Reason { get; set; } = ""; }
-    public sealed class MarketNote { public string From { get; set; } = ""; public string Text { get; set; } = ""; public bool Warn { get; set; } }
-    public sealed class MarketTech { public string Id { get; set; } = ""; public string Name { get; set; } = ""; public string Place { get; set; } = ""; public int Km { get; set; } public double? Stars { get; set; } public int Reviews { get; set; } public List<string> Services { get; set; } = []; public bool Business { get; set; } public string? Impressum { get; set; } }
-    public sealed class MarketOffer { public string Id { get; set; } = ""; public string TechId { get; set; } = ""; public string Name { get; set; } = ""; public decimal Price { get; set; } public int Days { get; set; } public string Text { get; set; } = ""; public bool Business { get; set; } public string? Impressum { get; set; } }
-    public sealed class MarketAsk { public string Id { get; set; } = ""; public string Service { get; set; } = ""; public string Status { get; set; } = ""; public string Text { get; set; } = ""; public HiddenWhy? Hidden { get; set; } public HiddenWhy? ReviewHidden { get; set; } public List<MarketOffer> Offers { get; set; } = []; }
-    public sealed class MarketProfile { public string Name { get; set; } = ""; public string PostalCode { get; set; } = ""; public int RadiusKm { get; set; } public bool Business { get; set; } public string? Impressum { get; set; } public bool Visible { get; set; } public List<string> Services { get; set; } = []; public HiddenWhy? Hidden { get; set; } }
-    public sealed class MarketOpenAsk { public string Id { get; set; } = ""; public string Service { get; set; } = ""; public string Place { get; set; } = ""; public int Km { get; set; } public string Text { get; set; } = ""; public decimal? Price { get; set; } public string Until { get; set; } = ""; }
-    public sealed class MarketMyOffer { public string Request { get; set; } = ""; public string Service { get; set; } = ""; public string Place { get; set; } = ""; public string Status { get; set; } = ""; public bool Accepted { get; set; } public string Text { get; set; } = ""; public decimal Price { get; set; } public int Days { get; set; } }
+    /// <summary>Сообщение переписки клиента с мастером. From — "client" или "master"; Closed — с прежним мастером.</summary>
+    public sealed class ChatMessage
+    {
+        public string From { get; set; } = "";
+        public DateTime At { get; set; }
+        public string? Kind { get; set; }
+        public string Text { get; set; } = "";
+        public bool Closed { get; set; }
+    }
+
+    public sealed class MasterCheck
+    {
+        public DateTime At { get; set; }
+        public JsonNode? Summary { get; set; }
+        public string? Id { get; set; }
+    }
+
+    public sealed class MasterClient
+    {
+        public string Number { get; set; } = "";
+        public int Unread { get; set; }
+        public DateTime Since { get; set; }
+        public DateTime LastSeen { get; set; }
+        public string Version { get; set; } = "";
+        public bool Notify { get; set; }
+        public List<MasterCheck> Checks { get; set; } = [];
+    }
+
+    /// <summary>Скрыто после жалобы: когда и почему.</summary>
+    public sealed class HiddenWhy
+    {
+        public DateTime At { get; set; }
+        public string Reason { get; set; } = "";
+    }
+
+    /// <summary>Сообщение по заявке биржи. From — "client" или "tech"; Warn — просят предоплату или ссылку.</summary>
+    public sealed class MarketNote
+    {
+        public string From { get; set; } = "";
+        public string Text { get; set; } = "";
+        public bool Warn { get; set; }
+    }
+
+    public sealed class MarketTech
+    {
+        public string Id { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string Place { get; set; } = "";
+        public int Km { get; set; }
+        public double? Stars { get; set; }
+        public int Reviews { get; set; }
+        public List<string> Services { get; set; } = [];
+        public bool Business { get; set; }
+        public string? Impressum { get; set; }
+    }
+
+    public sealed class MarketOffer
+    {
+        public string Id { get; set; } = "";
+        public string TechId { get; set; } = "";
+        public string Name { get; set; } = "";
+        public decimal Price { get; set; }
+        public int Days { get; set; }
+        public string Text { get; set; } = "";
+        public bool Business { get; set; }
+        public string? Impressum { get; set; }
+    }
+
+    public sealed class MarketAsk
+    {
+        public string Id { get; set; } = "";
+        public string Service { get; set; } = "";
+        public string Status { get; set; } = "";
+        public string Text { get; set; } = "";
+        public HiddenWhy? Hidden { get; set; }
+        public HiddenWhy? ReviewHidden { get; set; }
+        public List<MarketOffer> Offers { get; set; } = [];
+    }
+
+    public sealed class MarketProfile
+    {
+        public string Name { get; set; } = "";
+        public string PostalCode { get; set; } = "";
+        public int RadiusKm { get; set; }
+        public bool Business { get; set; }
+        public string? Impressum { get; set; }
+        public bool Visible { get; set; }
+        public List<string> Services { get; set; } = [];
+        public HiddenWhy? Hidden { get; set; }
+    }
+
+    public sealed class MarketOpenAsk
+    {
+        public string Id { get; set; } = "";
+        public string Service { get; set; } = "";
+        public string Place { get; set; } = "";
+        public int Km { get; set; }
+        public string Text { get; set; } = "";
+        public decimal? Price { get; set; }
+        public string Until { get; set; } = "";
+    }
+
+    public sealed class MarketMyOffer
+    {
+        public string Request { get; set; } = "";
+        public string Service { get; set; } = "";
+        public string Place { get; set; } = "";
+        public string Status { get; set; } = "";
+        public bool Accepted { get; set; }
+        public string Text { get; set; } = "";
+        public decimal Price { get; set; }
+        public int Days { get; set; }
+    }
 
     /// <summary>Ответ сервера: Ok — код 2xx; Error — поле "error" тела отказа.</summary>
     private sealed record Answer(bool Ok, string? Error, JsonNode? Body);

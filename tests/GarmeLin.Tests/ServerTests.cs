@@ -68,6 +68,15 @@ public class ServerTests
     }
 
     [Fact]
+    public void ForUpload_HidesSerials_OnACopy()
+    {
+        var s = new RawSnapshot();
+        s.Wmi[RawSnapshot.Key(Collector.Cimv2, "Win32_BIOS")] = new WmiResult { Rows = [new() { ["SerialNumber"] = "SN12345" }] };
+        Assert.DoesNotContain("SN12345", Outbox.ForUpload(s).ToJsonString());
+        Assert.Equal("SN12345", s.Get(Collector.Cimv2, "Win32_BIOS")!.Rows[0]["SerialNumber"]);
+    }
+
+    [Fact]
     public async Task Activate_RefusedByServer_ComesBackAsRefusal()
     {
         using var srv = new Listener((403, "{\"error\":\"badCode\"}"));
