@@ -1464,7 +1464,7 @@ internal static class CabinetView
     /// Папка данных встроенного браузера кабинета: рядом с программой, иначе в профиле пользователя,
     /// иначе во временной папке.
     /// </summary>
-    private static string DataFolder()
+    internal static string DataFolder()
     {
         foreach (var folder in new[] { Path.Combine(AppContext.BaseDirectory, "kabinet_dannye"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarmeLin", "kabinet") })
