@@ -303,7 +303,7 @@ internal static class AboutView
         return s;
     }
 
-    private static string ReadResource(string name)
+    internal static string ReadResource(string name)
     {
         var asm = System.Reflection.Assembly.GetExecutingAssembly();
         // Manifest names carry a namespace prefix, so the resource is found by a case-insensitive

@@ -404,7 +404,7 @@ public partial class MainWindow : Window
     /// constant asks every medium again.
     /// </summary>
     bool TermsAccepted(MediumId here) =>
-        _online.Local.AcceptedTerms.TryGetValue(here.Id, out var v) && v == "2026-10-14.2";
+        _online.Local.AcceptedTerms.TryGetValue(here.Id, out var v) && v == TermsWindow.Version;
 
     /// <summary>
     /// Requires _trial to be set.
