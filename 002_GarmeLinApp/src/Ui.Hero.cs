@@ -9,7 +9,7 @@ static partial class Ui
     /// <summary>Верх сводки: кольцо долей оценок разделов, легенда с их числом и итоговое заключение.</summary>
     static FrameworkElement Hero(Report r)
     {
-        var parts = new[] { Grade.Good, Grade.Warn, Grade.Bad, Grade.None }
+        var parts = new[] { Grade.Good, Grade.Warning, Grade.Bad, Grade.None }
             .Select(g => (g, r.Sections.Count(s => s.Grade == g))).ToList();
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(24, 0, 0, 0) };
         text.Children.Add(new TextBlock { Text = r.Verdict, FontSize = 19, FontWeight = FontWeights.Bold,
