@@ -5,10 +5,13 @@ namespace GarmeLin.Tests;
 
 public class DocumentTests
 {
-    static RawSnapshot Snap(string serial) => new()
+    /// <summary>The report tests' laptop, with a serial in its BIOS.</summary>
+    static RawSnapshot Laptop()
     {
-        Wmi = { [RawSnapshot.Key(@"root\cimv2", "Win32_BIOS")] = new WmiResult { Rows = { new() { ["SerialNumber"] = serial } } } },
-    };
+        var s = ReportTests.Laptop();
+        s.Wmi[RawSnapshot.Key(@"root\cimv2", "Win32_BIOS")] = new WmiResult { Rows = { new() { ["SerialNumber"] = "PF1ABC23" } } };
+        return s;
+    }
 
     static Section Sec(Report r, string id, string title, string summary)
     {
@@ -18,10 +21,9 @@ public class DocumentTests
     }
 
     /// <summary>Настольный компьютер без оговорок: привязок нет, диск здоров, охлаждение проверено.</summary>
-    static Report Made(string wear, Grade diskGrade, string serialShown)
+    static Report Made(string wear, Grade diskGrade)
     {
         var r = new Report { Kind = DeviceKind.Desktop };
-        Sec(r, "system", "Компьютер", "Acer Veriton X").Items.Add(new Item("Серийный номер", serialShown, Confidence.Measured, ""));
         var org = new Group { Title = L.T("Привязка к организации и защита от кражи") };
         foreach (var t in new[] { "Домен организации", "Microsoft Entra ID (Azure AD)", "Управление устройством (MDM)", "Профиль Autopilot" })
             org.Items.Add(new Item(L.T(t), "нет", Confidence.Measured, "", Grade.Good));
@@ -40,28 +42,31 @@ public class DocumentTests
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         var store = ReportStore.Default(dir);
-        var snap = Snap("NXA5CEG0021");
+        var snap = Laptop();
         var parts = new Dictionary<string, PartPrint> { ["battery"] = new("батарея", "AB12") };
         var t0 = new DateTime(2026, 3, 1, 10, 0, 0, DateTimeKind.Utc);
-        store.Save(snap, "Acer Veriton X", VisitStage.Intake, "<p>priem</p>", t0, "AAAA2222", parts);
-        var last = store.Save(snap, "Acer Veriton X", VisitStage.Handover, "<p>vydacha</p>", t0.AddDays(2), ReportStore.NewCode(), parts);
+        store.Save(snap, "LENOVO 20L5CTO1WW", VisitStage.Intake, "<p>priem</p>", t0, "AAAA2222", parts);
+        // The battery is replaced during the repair.
+        snap.BatteryReportXml = snap.BatteryReportXml!.Replace("13200", "23500");
+        var last = store.Save(snap, "LENOVO 20L5CTO1WW", VisitStage.Handover, "<p>vydacha</p>", t0.AddDays(2), ReportStore.NewCode(), parts);
 
-        var history = store.History("NXA5CEG0021");
+        var history = store.History("PF1ABC23");
         Assert.Equal([VisitStage.Handover, VisitStage.Intake], history.Select(e => e.Stage));
         Assert.Equal("<p>vydacha</p>", File.ReadAllText(history[0].HtmlPath));
-        Assert.StartsWith(store.FolderFor("NXA5CEG0021"), last.HtmlPath);
+        Assert.StartsWith(store.FolderFor("PF1ABC23"), last.HtmlPath);
         Assert.True(Trial.HasData(dir));
-        var intake = store.LastIntake("NXA5CEG0021")!;
+        Assert.Empty(store.History("OTHER123"));
+        var intake = store.LastIntake("PF1ABC23")!;
         Assert.Equal(("AAAA2222", t0), (intake.Code, intake.TimeUtc));
         Assert.Equal("AB12", ReportStore.LoadParts(intake)!["battery"].Hash);
         // The copy beside the page has no serial.
-        Assert.Null(ReportStore.Serial(ReportStore.LoadSnapshot(intake)!));
-        Assert.Empty(store.History("OTHER123"));
+        var before = ReportStore.LoadSnapshot(intake)!;
+        Assert.Null(ReportStore.Serial(before));
 
-        // The masked serial is an ungraded line and gives no row; the disk wear does.
-        var diff = ReportDiff.Compare(Made("40 %", Grade.Warning, "скрыт"), Made("2 %", Grade.Good, "NXA5CEG0021"));
-        Assert.Equal([new DiffRow("Диски", "Samsung 980 · " + L.T("Износ"), "40 %", "2 %")], diff);
-        Assert.Empty(ReportDiff.Compare(Made("2 %", Grade.Good, "a"), Made("2 %", Grade.Good, "b")));
+        // What masking hid gives no row; the new battery does.
+        Assert.Empty(ReportDiff.Compare(ReportTests.Analyze(before), ReportTests.Analyze(Laptop())));
+        var diff = ReportDiff.Compare(ReportTests.Analyze(before), ReportTests.Analyze(snap));
+        Assert.Contains(new DiffRow("Батарея", "Батарея 01AV423 · Износ", "45 %", "2 %"), diff);
     }
 
     [Fact]
@@ -84,37 +89,37 @@ public class DocumentTests
     public void PurchaseClassFollowsLooksAndCaveats()
     {
         var snap = new RawSnapshot { Org = new OrgBinding(), LoadTest = new LoadTestResult() };
-        Assert.Equal('A', Purchase.Evaluate(Made("2 %", Grade.Good, "x"), snap, Looks.Good).Class);
-        Assert.Equal('B', Purchase.Evaluate(Made("2 %", Grade.Good, "x"), snap, Looks.LightWear).Class);
-        Assert.Null(Purchase.Evaluate(Made("2 %", Grade.Good, "x"), snap, Looks.NotEvaluated).Class);
-        var worn = Purchase.Evaluate(Made("40 %", Grade.Warning, "x"), snap, Looks.Good);
+        Assert.Equal('A', Purchase.Evaluate(Made("2 %", Grade.Good), snap, Looks.Good).Class);
+        Assert.Equal('B', Purchase.Evaluate(Made("2 %", Grade.Good), snap, Looks.LightWear).Class);
+        Assert.Null(Purchase.Evaluate(Made("2 %", Grade.Good), snap, Looks.NotEvaluated).Class);
+        var worn = Purchase.Evaluate(Made("40 %", Grade.Warning), snap, Looks.Good);
         Assert.Equal((PurchaseLevel.Caution, 'C'), (worn.Level, worn.Class));
     }
 
     [Fact]
     public void PassportLabelsAndLoadSheetCarryTheReport()
     {
-        var r = Made("2 %", Grade.Good, "x");
-        var sale = Purchase.Evaluate(r, new RawSnapshot { Org = new OrgBinding(), LoadTest = new LoadTestResult() }, Looks.Good);
+        var snap = Laptop();
+        var r = ReportTests.Analyze(snap);
+        var sale = Purchase.Evaluate(r, snap, Looks.Good);
         var shop = new ReportHtml.Workshop("Мастерская Север", "", "", "");
         var now = new DateTime(2026, 3, 5, 12, 0, 0);
 
-        var passport = PassportHtml.Build(r, "NXA5CEG0021", [], shop, now, "CODE1234", sale);
-        Assert.Contains("Acer Veriton X", passport);
-        Assert.Contains("NXA5CEG0021", passport);
-        Assert.Contains("Мастерская Север", passport);
+        var passport = PassportHtml.Build(r, "PF1ABC23", [], shop, now, "CODE1234", sale);
+        foreach (var v in new[] { "LENOVO 20L5CTO1WW", "PF1ABC23", "Мастерская Север", "8 ГБ DDR4" })
+            Assert.Contains(v, passport);
         foreach (var size in new[] { LabelSize.Tape62, LabelSize.A4 })
         {
-            var label = LabelHtml.Build(r, sale, "NXA5CEG0021", shop, now, size);
-            Assert.Contains("Intel Core i5-12400", label);
-            Assert.Contains("512 ГБ", label);
+            var label = LabelHtml.Build(r, sale, "PF1ABC23", shop, now, size);
+            Assert.Contains("8 ГБ DDR4", label);
+            Assert.Contains("55 % ёмкости новой", label);
             var src = label.Split("src=\"")[1].Split('"')[0];
             Assert.True(ReportHtml.IsImage(src));
-            Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], Convert.FromBase64String(src[(src.IndexOf(',') + 1)..])[..4]);
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, Convert.FromBase64String(src[(src.IndexOf(',') + 1)..])[..4]);
         }
-        var sheet = LoadSheetHtml.Build(r, new LoadTestResult { StartedUtc = now.ToUniversalTime(), PlannedSec = 60 }, 2500, "NXA5CEG0021", shop, now);
-        Assert.Contains("Acer Veriton X", sheet);
-        Assert.Contains("NXA5CEG0021", sheet);
+        var sheet = LoadSheetHtml.Build(r, new LoadTestResult { StartedUtc = now.ToUniversalTime(), PlannedSec = 60 }, 1600, "PF1ABC23", shop, now);
+        Assert.Contains("LENOVO 20L5CTO1WW", sheet);
+        Assert.Contains("PF1ABC23", sheet);
     }
 
     [Fact]

@@ -8,10 +8,10 @@ public class ReportTests
     // The test's own snapshots and, linked in, the reference data the program ships in data\.
     static string Data(string name) => Path.Combine(AppContext.BaseDirectory, "data", name);
 
-    static Report Analyze(RawSnapshot s) => Analyzer.Analyze(s, CpuDatabase.Load(Data("cpu.json")),
+    internal static Report Analyze(RawSnapshot s) => Analyzer.Analyze(s, CpuDatabase.Load(Data("cpu.json")),
         WifiDatabase.Load(Data("wifi.json")), ModelDatabase.Load(Data("models.json")));
 
-    static RawSnapshot Laptop() => RawSnapshot.FromJson(File.ReadAllText(Data("laptop.json")));
+    internal static RawSnapshot Laptop() => RawSnapshot.FromJson(File.ReadAllText(Data("laptop.json")));
 
     static Section Sec(Report r, string id) => r.Sections.Single(s => s.Id == id);
 
