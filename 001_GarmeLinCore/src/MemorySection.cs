@@ -28,12 +28,6 @@ internal static class MemorySection
         sec.Items.Add(new Item(L.T("Установлено"), Text.GiB(total) + type + L.F(", планок: {0}", fx.Modules.Count),
             Confidence.Measured, L.T("Сумма объёмов всех планок по таблице платы. Распаянная на плате память тоже видна здесь как планка.")));
 
-        // Less than three quarters of the installed memory reaching Windows is more than built-in
-        // graphics ever reserve: a 32-bit Windows, a BIOS limit or a module that is not working.
-        if (fx.VisibleKb is long vis)
-            sec.Items.Add(new Item(L.T("Доступно Windows"), Text.GiB(vis * 1024), Confidence.Measured,
-                L.T("Сколько памяти получила Windows. Немного меньше установленного — норма: часть берут встроенная видеокарта и прошивка. Если недостаёт больше четверти — причина в 32-битной Windows, в настройке BIOS или в планке, которая не работает."),
-                vis * 1024 < total * 3 / 4 ? Grade.Warning : Grade.None));
         if (fx.UsedShare is double u)
             sec.Items.Add(new Item(L.T("Занято при проверке"), Text.Num(u * 100, "0") + " %", Confidence.Measured,
                 L.T("Сколько памяти занято в момент проверки. Больше 85 % уже при проверке — Windows начинает выгружать программы на диск, и компьютер тормозит."),
@@ -90,7 +84,6 @@ internal static class MemorySection
         var os = c.First("Win32_OperatingSystem");
         long? visible = Text.Long(os != null ? Text.Get(os, "TotalVisibleMemorySize") : null);
         long? free = Text.Long(os != null ? Text.Get(os, "FreePhysicalMemory") : null);
-        fx.VisibleKb = visible is > 0 ? visible : null;
         fx.UsedShare = visible is > 0 && free is long fr ? 1 - (double)fr / visible.Value : null;
         return fx;
     }
@@ -144,7 +137,6 @@ internal sealed class MemoryFacts
     public List<MemoryModule> Modules { get; } = new();
     /// <summary>Доля занятой памяти (0..1) в момент проверки; null — неизвестно.</summary>
     public double? UsedShare { get; set; }
-    public long? VisibleKb { get; set; }
     public int? Slots { get; set; }
     /// <summary>Максимум платы в КБ; 0 — неизвестно.</summary>
     public long MaxKb { get; set; }

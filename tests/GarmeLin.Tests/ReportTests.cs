@@ -62,18 +62,6 @@ public class ReportTests
     }
 
     [Fact]
-    public void MemoryWindowsDoesNotSeeIsGraded()
-    {
-        // 3 GB of 8 reach Windows (a 32-bit system, say), little of it in use.
-        var s = Laptop();
-        var os = s.Get(@"root\cimv2", "Win32_OperatingSystem")!.Rows[0];
-        (os["TotalVisibleMemorySize"], os["FreePhysicalMemory"]) = ("3145728", "2097152");
-        var mem = Sec(Analyze(s), "memory");
-        Assert.Equal(Grade.Warning, mem.Items.Single(i => i.Title == "Доступно Windows").Grade);
-        Assert.Equal(Grade.None, mem.Items.Single(i => i.Title == "Занято при проверке").Grade);
-    }
-
-    [Fact]
     public void FailedWmiClassesGiveCouldNotReadItems()
     {
         var s = new RawSnapshot();
