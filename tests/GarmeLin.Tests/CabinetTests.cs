@@ -78,9 +78,9 @@ public class CabinetTests : TempFolder
     public void ErrorLogAppendsScrubbedEntriesAndHalvesPastItsCap()
     {
         var log = Path.Combine(_dir, ErrorLog.FileName);
-        ErrorLog.Append(log, new IOException(@"no file C:\Users\master\Desktop\a.json"), "1.2.3", new DateTime(2026, 4, 1, 10, 5, 0));
+        ErrorLog.Append(log, new IOException(@"C:\Users\master\Desktop\a.json"), "1.2.3", new DateTime(2026, 4, 1, 10, 5, 0));
         var text = File.ReadAllText(log);
-        Assert.StartsWith("2026-04-01 10:05:00 | 1.2.3 | System.IO.IOException: no file <путь>", text);
+        Assert.StartsWith("2026-04-01 10:05:00 | 1.2.3 | System.IO.IOException: <путь>", text);
         Assert.DoesNotContain("master", text);
 
         File.WriteAllText(log, new string('x', (int)ErrorLog.MaxBytes));
