@@ -498,7 +498,7 @@ public static partial class Collector
         new(Wmi, "WmiMonitorConnectionParams"),
         new(Wmi, "WmiMonitorBasicDisplayParams"),
         new(StandardCimv2, "MSFT_NetAdapter",
-            "Name,InterfaceDescription,PnPDeviceID,Virtual,ConnectorPresent,HardwareInterface,MediaConnectState,Speed,NdisPhysicalMedium"),
+            "Name,InterfaceDescription,PnPDeviceID,PermanentAddress,Virtual,ConnectorPresent,HardwareInterface,MediaConnectState,Speed,NdisPhysicalMedium"),
         // устройства и разъёмы
         new("root\\cimv2", "Win32_USBController", "Name,PNPDeviceID,ConfigManagerErrorCode"),
         new("root\\cimv2", "Win32_PnPEntity",
