@@ -67,6 +67,18 @@ public sealed class RawSnapshot
         if (BatteryReportXml != null)
             BatteryReportXml = Regex.Replace(BatteryReportXml, "<SerialNumber>([^<]*)</SerialNumber>",
                 m => Text.Clean(m.Groups[1].Value) != null ? "<SerialNumber>" + hidden + "</SerialNumber>" : m.Value);
+        // The panel's serial sits inside the EDID bytes, where no marker fits: its numeric form
+        // (bytes 12–15) becomes 0 and its text descriptor (tag 0xFF) blank.
+        foreach (var mon in Monitors ?? [])
+        {
+            byte[] e;
+            try { e = Convert.FromBase64String(mon.EdidBase64); } catch { continue; }
+            if (e.Length < 128) continue;
+            Array.Clear(e, 12, 4);
+            for (int off = 54; off <= 108; off += 18)
+                if (e[off] == 0 && e[off + 1] == 0 && e[off + 3] == 0xFF) Array.Fill(e, (byte)' ', off + 5, 13);
+            mon.EdidBase64 = Convert.ToBase64String(e);
+        }
         if (Org != null)
         {
             Org.CloudTenants = Org.CloudTenants.Select(_ => hidden).ToList();

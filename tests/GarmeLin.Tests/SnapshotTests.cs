@@ -53,7 +53,17 @@ public class SnapshotTests
     public void MaskPrivateLeavesNoPrivateValue()
     {
         var s = RawSnapshot.FromJson(Sample().ToJson());
+        // An EDID with the panel serial as a number (bytes 12–15) and as text (tag 0xFF).
+        var edid = new byte[128];
+        BitConverter.GetBytes(0x01020304u).CopyTo(edid, 12);
+        edid[54 + 3] = 0xFF;
+        System.Text.Encoding.ASCII.GetBytes("PNL55501\n").CopyTo(edid, 54 + 5);
+        s.Monitors = [new MonitorEdid { Instance = "DISPLAY\\X_0", EdidBase64 = Convert.ToBase64String(edid) }];
         s.MaskPrivate();
+        var masked = Convert.FromBase64String(s.Monitors[0].EdidBase64);
+        Assert.Equal(0u, BitConverter.ToUInt32(masked, 12));
+        Assert.DoesNotContain("PNL55501", System.Text.Encoding.ASCII.GetString(masked));
+        s.Monitors = null;
         var json = s.ToJson();
         foreach (var v in new[] { "DESK-PETROV", "petrov", "acme", "Acme", "PF2ABCDE", "ID77", "4C4C4544", "AAAAA", "S4EWNX0R123", "9087" })
             Assert.DoesNotContain(v, json);
