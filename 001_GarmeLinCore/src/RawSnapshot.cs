@@ -49,7 +49,7 @@ public sealed class RawSnapshot
     /// <summary>Столбцы WMI с серийными номерами, именами компьютера, пользователя и организации, ключом Windows.</summary>
     static readonly HashSet<string> PrivateColumns =
     [
-        "SerialNumber", "SerialNumberID", "IdentifyingNumber", "UUID", "PermanentAddress", "OA3xOriginalProductKey",
+        "SerialNumber", "SerialNumberID", "IdentifyingNumber", "UUID", "PermanentAddress", "OA3xOriginalProductKey", "ObjectId",
         "SystemName", "CSName", "DNSHostName", "UserName", "RegisteredUser", "PrimaryOwnerName", "Domain", "Organization",
     ];
 
@@ -61,7 +61,7 @@ public sealed class RawSnapshot
         foreach (var (key, r) in Wmi)
             foreach (var row in r.Rows)
                 foreach (var col in row.Keys.ToList())
-                    if ((PrivateColumns.Contains(col) || col == "Name" && key == Key(Collector.Cimv2, "Win32_ComputerSystem"))
+                    if ((PrivateColumns.Contains(col) || col is "Name" or "Caption" && key == Key(Collector.Cimv2, "Win32_ComputerSystem"))
                         && Text.Clean(row[col]) != null)
                         row[col] = hidden;
         if (BatteryReportXml != null)

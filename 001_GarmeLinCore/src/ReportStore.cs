@@ -93,12 +93,13 @@ public sealed class ReportStore
         return e;
     }
 
-    /// <summary>Сохранённые отчёты компьютера, новые сверху; нечитаемые записи пропускаются.</summary>
+    /// <summary>Сохранённые отчёты компьютера, новые сверху; нечитаемые записи пропускаются.
+    /// Без серийного номера — пусто: в «bez_nomera» лежат разные компьютеры.</summary>
     public List<ReportEntry> History(string? serial)
     {
         var dir = FolderFor(serial);
         var list = new List<ReportEntry>();
-        if (!Directory.Exists(dir)) return list;
+        if (serial is null || !Directory.Exists(dir)) return list;
         foreach (var f in Directory.EnumerateFiles(dir, "*_zapis.json"))
         {
             try

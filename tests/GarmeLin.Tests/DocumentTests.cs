@@ -56,6 +56,9 @@ public class DocumentTests
         Assert.StartsWith(store.FolderFor("PF1ABC23"), last.HtmlPath);
         Assert.True(Trial.HasData(dir));
         Assert.Empty(store.History("OTHER123"));
+        // Computers without a serial share "bez_nomera": none is taken for another's intake.
+        store.Save(new RawSnapshot(), "", VisitStage.Intake, "<p>x</p>", t0, "BBBB3333", parts);
+        Assert.Null(store.LastIntake(null));
         var intake = store.LastIntake("PF1ABC23")!;
         Assert.Equal(("AAAA2222", t0), (intake.Code, intake.TimeUtc));
         Assert.Equal("AB12", ReportStore.LoadParts(intake)!["battery"].Hash);

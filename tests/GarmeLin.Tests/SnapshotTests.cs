@@ -12,13 +12,14 @@ public class SnapshotTests
         var s = new RawSnapshot { TakenAtUtc = new DateTime(2026, 5, 1, 10, 0, 0, DateTimeKind.Utc), IsAdmin = true };
         s.Wmi[RawSnapshot.Key(Collector.Cimv2, "Win32_ComputerSystem")] = Row(new()
         {
-            ["Name"] = "DESK-PETROV", ["UserName"] = @"HOME\petrov", ["Domain"] = "acme.local", ["Model"] = "X515",
+            ["Name"] = "DESK-PETROV", ["Caption"] = "DESK-PETROV", ["UserName"] = @"HOME\petrov", ["Domain"] = "acme.local", ["Model"] = "X515",
         });
         s.Wmi[RawSnapshot.Key(Collector.Cimv2, "Win32_BIOS")] = Row(new() { ["SerialNumber"] = "PF2ABCDE" });
         s.Wmi[RawSnapshot.Key(Collector.Cimv2, "Win32_BaseBoard")] = Row(new() { ["SerialNumber"] = "To be filled by O.E.M." });
         s.Wmi[RawSnapshot.Key(Collector.Cimv2, "Win32_ComputerSystemProduct")] = Row(new() { ["IdentifyingNumber"] = "ID77", ["UUID"] = "4C4C4544-0042" });
         s.Wmi[RawSnapshot.Key(Collector.Cimv2, "SoftwareLicensingService")] = Row(new() { ["OA3xOriginalProductKey"] = "AAAAA-BBBBB-CCCCC-DDDDD-EEEEE" });
-        s.Wmi[RawSnapshot.Key(Collector.Storage, "MSFT_PhysicalDisk")] = Row(new() { ["SerialNumber"] = "S4EWNX0R123", ["BusType"] = "17" });
+        s.Wmi[RawSnapshot.Key(Collector.Storage, "MSFT_PhysicalDisk")] = Row(new() { ["SerialNumber"] = "S4EWNX0R123", ["BusType"] = "17",
+            ["ObjectId"] = @"{1}\\DESK-PETROV\root/Microsoft/Windows/Storage/Providers_v2\SPACES_PhysicalDisk.ObjectId=""{1}:PD:{2}""" });
         s.Wmi[RawSnapshot.Key(Collector.Tpm, "Win32_Tpm")] = new WmiResult { Error = "AccessDenied" };
         s.BatteryReportXml = "<Batteries><Battery><Id>DELL 7FHHV</Id><SerialNumber>9087</SerialNumber></Battery></Batteries>";
         s.Org = new OrgBinding { CloudJoins = 1, CloudTenants = ["Acme Corp"], AutopilotTenant = "acme.onmicrosoft.com",
