@@ -196,7 +196,7 @@ public partial class MainWindow : Window
                 Text = L.T("Не удалось собрать сведения: ") + ex.ErrorReason(),
                 TextWrapping = TextWrapping.Wrap, FontSize = 16,
             };
-            RefreshBtn.IsEnabled = true;
+            RefreshBtn.IsEnabled = _decided;
         }
     }
 
@@ -668,6 +668,8 @@ public partial class MainWindow : Window
     // Окно «Нет действующей лицензии» — только разделы «Лицензия» и «О программе».
     void ShowNoLicense()
     {
+        RefreshBtn.IsEnabled = false;
+        LoadTestBtn.IsEnabled = false;
         ModelText.Text = L.T("Нет действующей лицензии");
         AdminBar.Visibility = Visibility.Collapsed;
         Nav.Children.Clear();
