@@ -23,14 +23,14 @@ internal static class DisplaySection
     static (string Name, bool Internal)? Output(long? v) => v switch
     {
         0 => (L.T("внешний, через VGA"), false),
-        4 => (L.T("внешний, через DisplayPort / USB-C"), false),
-        5 => (L.T("внешний, через DVI"), false),
-        6 => (L.T("внешний, через HDMI"), false),
-        10 => (L.T("встроенный экран (LVDS, старый интерфейс)"), true),
-        11 => (L.T("встроенный экран (UDI)"), true),
-        12 => (L.T("встроенный экран компьютера"), true),
-        13 => (L.T("встроенный экран (eDP)"), true),
-        0x80000000 => (L.T("беспроводной (Miracast)"), false),
+        4 => (L.T("внешний, через DVI"), false),
+        5 => (L.T("внешний, через HDMI"), false),
+        6 => (L.T("встроенный экран (LVDS, старый интерфейс)"), true),
+        10 => (L.T("внешний, через DisplayPort / USB-C"), false),
+        11 => (L.T("встроенный экран (eDP)"), true),
+        13 => (L.T("встроенный экран (UDI)"), true),
+        15 => (L.T("беспроводной (Miracast)"), false),
+        0x80000000 => (L.T("встроенный экран компьютера"), true),
         _ => null,
     };
 

@@ -49,7 +49,7 @@ public sealed class RawSnapshot
     /// <summary>Столбцы WMI с серийными номерами, именами компьютера, пользователя и организации, ключом Windows.</summary>
     static readonly HashSet<string> PrivateColumns =
     [
-        "SerialNumber", "SerialNumberID", "IdentifyingNumber", "UUID", "PermanentAddress", "OA3xOriginalProductKey", "ObjectId",
+        "SerialNumber", "SerialNumberID", "IdentifyingNumber", "UUID", "PermanentAddress", "OA3xOriginalProductKey", "ObjectId", "UniqueId",
         "SystemName", "CSName", "DNSHostName", "UserName", "RegisteredUser", "PrimaryOwnerName", "Domain", "Organization",
     ];
 
@@ -58,15 +58,31 @@ public sealed class RawSnapshot
     public void MaskPrivate()
     {
         const string hidden = "СКРЫТО";
+        // The computer name and the serials also stand inside other values (a USB disk's device
+        // path, a battery's DeviceID); there they are replaced in place, so the rest still reads.
+        var inside = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var (key, r) in Wmi)
             foreach (var row in r.Rows)
                 foreach (var col in row.Keys.ToList())
                     if ((PrivateColumns.Contains(col) || col is "Name" or "Caption" && key == Key(Collector.Cimv2, "Win32_ComputerSystem"))
-                        && Text.Clean(row[col]) != null)
+                        && Text.Clean(row[col]) is { } v)
+                    {
+                        if (col is "SerialNumber" or "IdentifyingNumber" or "Name" or "Caption" or "DNSHostName" or "CSName" or "SystemName") inside.Add(v);
                         row[col] = hidden;
+                    }
         if (BatteryReportXml != null)
-            BatteryReportXml = Regex.Replace(BatteryReportXml, "<SerialNumber>([^<]*)</SerialNumber>",
-                m => Text.Clean(m.Groups[1].Value) != null ? "<SerialNumber>" + hidden + "</SerialNumber>" : m.Value);
+            BatteryReportXml = Regex.Replace(BatteryReportXml, "<SerialNumber>([^<]*)</SerialNumber>", m =>
+            {
+                if (Text.Clean(m.Groups[1].Value) is not { } v) return m.Value;
+                inside.Add(v);
+                return "<SerialNumber>" + hidden + "</SerialNumber>";
+            });
+        // Numbers are left whole: a short serial must not change a capacity or a code.
+        foreach (var v in inside.OrderByDescending(v => v.Length))
+            foreach (var row in Wmi.Values.SelectMany(r => r.Rows))
+                foreach (var col in row.Keys.ToList())
+                    if (Text.Long(row[col]) is null && row[col].Contains(v, StringComparison.OrdinalIgnoreCase))
+                        row[col] = row[col].Replace(v, hidden, StringComparison.OrdinalIgnoreCase);
         // The panel's serial sits inside the EDID bytes, where no marker fits: its numeric form
         // (bytes 12–15) becomes 0 and its text descriptor (tag 0xFF) blank.
         foreach (var mon in Monitors ?? [])

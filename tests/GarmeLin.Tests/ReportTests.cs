@@ -62,6 +62,25 @@ public class ReportTests
     }
 
     [Fact]
+    public void ConnectorValueDecidesBuiltInPanel()
+    {
+        var edid = new byte[128];
+        BitConverter.GetBytes(0x01020304u).CopyTo(edid, 12);
+        foreach (var (technology, builtIn) in new[] { ("2147483648", true), ("10", false) })
+        {
+            var s = Laptop();
+            s.Wmi[RawSnapshot.Key(@"root\wmi", "WmiMonitorID")] = new() { Rows = [new() { ["InstanceName"] = "DISPLAY1" }] };
+            s.Wmi[RawSnapshot.Key(@"root\wmi", "WmiMonitorConnectionParams")] = new()
+                { Rows = [new() { ["InstanceName"] = "DISPLAY1", ["VideoOutputTechnology"] = technology }] };
+            s.Monitors = [new MonitorEdid { Instance = "DISPLAY1", EdidBase64 = Convert.ToBase64String(edid) }];
+            var screen = Sec(Analyze(s), "display").Groups[0];
+            Assert.Equal(builtIn ? "Матрица ноутбука" : "Экран 1", screen.Title);
+            Assert.Equal(builtIn, screen.Items.Any(i => i.Title == "Код матрицы"));
+            Assert.Equal(builtIn, PartPrints.Take(s, "salt").Keys.Any(k => k.StartsWith("panel:")));
+        }
+    }
+
+    [Fact]
     public void FailedWmiClassesGiveCouldNotReadItems()
     {
         var s = new RawSnapshot();

@@ -78,6 +78,28 @@ public class SnapshotTests
         Assert.Equal("To be filled by O.E.M.", back.Get(Collector.Cimv2, "Win32_BaseBoard")!.Rows[0]["SerialNumber"]);
     }
 
+    [Fact]
+    public void MaskPrivateReplacesNameAndSerialsInsideOtherValues()
+    {
+        var s = ReportTests.Laptop();
+        s.Get(Collector.Cimv2, "Win32_ComputerSystem")!.Rows[0]["Name"] = "WS-IVANOVA";
+        s.Get(Collector.Cimv2, "Win32_Battery")!.Rows[0]["DeviceID"] = "9087LGC01AV423";
+        s.BatteryReportXml = s.BatteryReportXml!.Replace("</Id>", "</Id><SerialNumber>9087</SerialNumber>");
+        s.Wmi[RawSnapshot.Key(Collector.Storage, "MSFT_PhysicalDisk")] = Row(new() { ["BusType"] = "7", ["SerialNumber"] = "AA04012700017594",
+            ["UniqueId"] = @"USBSTOR\DISK&VEN_KINGSTON\AA04012700017594&0:WS-IVANOVA" });
+        s.Wmi[RawSnapshot.Key(Collector.Cimv2, "Win32_PnPEntity")] = Row(new() { ["PNPDeviceID"] = @"USBSTOR\DISK&VEN_KINGSTON\AA04012700017594&0" });
+        var grades = ReportTests.Analyze(s).Sections.Select(x => x.Grade).ToList();
+
+        s.MaskPrivate();
+        var json = s.ToJson();
+        foreach (var v in new[] { "WS-IVANOVA", "9087", "AA04012700017594" })
+            Assert.DoesNotContain(v, json);
+        var back = RawSnapshot.FromJson(json);
+        Assert.Equal(@"USBSTOR\DISK&VEN_KINGSTON\СКРЫТО&0", back.Get(Collector.Cimv2, "Win32_PnPEntity")!.Rows[0]["PNPDeviceID"]);
+        Assert.Equal("СКРЫТОLGC01AV423", back.Get(Collector.Cimv2, "Win32_Battery")!.Rows[0]["DeviceID"]);
+        Assert.Equal(grades, ReportTests.Analyze(back).Sections.Select(x => x.Grade));
+    }
+
     /// <summary>One SYSTEM_LOGICAL_PROCESSOR_INFORMATION_EX record with one group.</summary>
     static byte[] Record(int relationship, byte efficiencyClass, ulong mask)
     {
