@@ -406,13 +406,14 @@ internal static class OrdersView
             OrderHtml.EuRepairForm(o, Shop(), cur, DateTime.Now));
     }
 
-    /// <summary>Saves the order if needed, writes the blank to «zakazy\pechat» and opens it in the browser to print.</summary>
+    /// <summary>Saves the order if it was changed or never saved, writes the blank outside the journal
+    /// (the temp folder, so the lock and anonymising leave nothing readable) and opens it to print.</summary>
     static void Print(string name, Func<(string Intake, string Handover, string Eu), string> pick)
     {
-        if (Dirty && !Save()) return;
+        if ((Dirty || _saved is null) && !Save()) return;
         Try(() =>
         {
-            var dir = Path.Combine(Store.Root, "pechat");
+            var dir = Path.Combine(Path.GetTempPath(), "GarmeLin_pechat");
             Directory.CreateDirectory(dir);
             var path = Path.Combine(dir, $"{_edit!.Number}_{name}.html");
             SafeFile.WriteText(path, pick(Blanks(_edit, Store.Photo)));
