@@ -242,8 +242,9 @@ internal static class CoolingSection
         // end-of-test clock.
         if (secs < MinLoadSec || endMhz is null)
         {
-            det.Items.Add(new Item(L.T("Итог"), L.T("мало данных — проверка короче ") + MinLoadSec + L.T(" секунд"), Confidence.Measured, resultNote));
-            sec.Summary = L.T("проверка слишком короткая");
+            det.Items.Add(new Item(L.T("Итог"), secs < MinLoadSec ? L.T("мало данных — проверка короче ") + MinLoadSec + L.T(" секунд")
+                : L.T("мало данных — частота ядер не сообщается"), Confidence.Measured, resultNote));
+            sec.Summary = secs < MinLoadSec ? L.T("проверка слишком короткая") : L.T("нет данных о частоте");
             return;
         }
 

@@ -304,9 +304,9 @@ internal static class CpuSection
     /// <summary>
     /// Three alternatives, ignoring case: Intel Core with a mobile suffix ("i7-1165G7"), Core Ultra
     /// with a letter suffix ("Ultra 7 155H"), and Ryzen mobile ("Ryzen 7 7840HS"). Desktop suffixes
-    /// such as K or X do not match.
+    /// such as K, F, T or X do not match.
     /// </summary>
     static readonly Regex MobileBga = new(
-        @"(\b(i[3579]|Ultra [3579])[- ]\d{3,5}(U|H|HQ|HX|HK|HS|P|G[1-7]|Y|V)\b)|(\bUltra [3579] \d{3}[A-Z]{1,2}\b)|(\bRyzen (AI )?[3579]( PRO)? \d{3,4}(U|H|HS|HX)\b)",
+        @"(\b(i[3579]|Ultra [3579])[- ]\d{3,5}(U|H|HQ|HX|HK|HS|P|G[1-7]|Y|V)\b)|(\bUltra [3579] \d{3}(?![KFT])[A-Z]{1,2}\b)|(\bRyzen (AI )?[3579]( PRO)? \d{3,4}(U|H|HS|HX)\b)",
         RegexOptions.IgnoreCase);
 }

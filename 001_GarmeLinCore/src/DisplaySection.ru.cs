@@ -164,7 +164,10 @@ internal static class DisplaySection
             monitor++;
             var inst = r.Get("InstanceName") ?? "";
             var raw = c.S.Monitors?.FirstOrDefault(m => m.Instance == inst);
-            var e = raw is null ? null : Edid.Parse(Convert.FromBase64String(raw.EdidBase64));
+            Edid? e = null;
+            // A stored EDID that is not base64 is skipped, as in InternalPanelYear.
+            try { e = raw is null ? null : Edid.Parse(Convert.FromBase64String(raw.EdidBase64)); }
+            catch (FormatException) { }
             var cp = conn.FirstOrDefault(x => x.Get("InstanceName") == inst);
             var output = Output(Text.Long(cp?.Get("VideoOutputTechnology")));
             // The EDID's maker id, else the printable ASCII of Windows's ManufacturerName.

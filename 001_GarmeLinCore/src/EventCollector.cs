@@ -47,7 +47,7 @@ public static class EventCollector
                 for (var rec = reader.ReadEvent(); rec is not null && count < MaxPerQuery; count++)
                 {
                     using (rec) all.Add(ToInfo(rec, provider));
-                    rec = reader.ReadEvent();
+                    rec = count + 1 < MaxPerQuery ? reader.ReadEvent() : null;
                 }
             }
             catch (EventLogNotFoundException) { }

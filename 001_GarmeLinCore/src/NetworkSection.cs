@@ -56,9 +56,9 @@ internal static class NetworkSection
             summary.Add(ShortName(desc));
             sec.Groups.Add(g);
         }
-        // Skipped when the query reports an error, since then a missing Wi-Fi card cannot be told
-        // apart from a failed query.
-        if (!sawWifi && adapters?.Error == null)
+        // Skipped when the query gave no result or reports an error, since then a missing Wi-Fi
+        // card cannot be told apart from a failed query.
+        if (!sawWifi && adapters is { Error: null })
             sec.Items.Add(new Item("Wi-Fi", L.T("не найден"), Confidence.Measured,
                 L.T("Windows не видит Wi-Fi-карту. Возможные причины: карта выключена в BIOS или кнопкой, нет драйвера (смотрите «Устройства с ошибками» в разделе «Устройства»), карта неисправна или отсутствует, отошли антенны."),
                 Grade: c.IsLaptop ? Grade.Warning : Grade.None));
@@ -82,9 +82,9 @@ internal static class NetworkSection
     internal static bool? AnyWifi(Ctx c)
     {
         var rows = c.S.Get("root\\StandardCimv2", "MSFT_NetAdapter");
-        // Returns null only when the query result itself is null; otherwise the answer comes from
-        // the filtered list.
-        if (rows is null) return null;
+        // Returns null when the query result is null or carries an error; otherwise the answer
+        // comes from the filtered list.
+        if (rows is null || rows.Error is not null) return null;
         return Adapters(c).Any(r => KindOf(r, Text.Clean(Text.Get(r, "InterfaceDescription")) ?? Text.Clean(Text.Get(r, "Name")) ?? "") == Kind.WiFi);
     }
 

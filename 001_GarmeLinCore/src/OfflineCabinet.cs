@@ -10,7 +10,8 @@ namespace GarmeLin.Core;
 public sealed class OfflineCabinet
 {
     /// <summary>
-    /// A file that exists but fails to parse also opens as an empty cabinet, with no key.
+    /// A file that exists but fails to parse also opens as an empty cabinet, with no key; a copy
+    /// of it is kept in the "arhiv" folder.
     /// </summary>
     public const string FolderName = "kabinet";
     public const string FileName = "kabinet.json";
@@ -34,7 +35,18 @@ public sealed class OfflineCabinet
                 ? JsonSerializer.Deserialize<Data>(File.ReadAllText(path)) ?? new Data()
                 : new Data();
         }
-        catch { d = new Data(); }
+        catch
+        {
+            d = new Data();
+            // A copy of the damaged file goes to "arhiv" before a new key can overwrite it.
+            try
+            {
+                var arhiv = Directory.CreateDirectory(Path.Combine(dir, FolderName, "arhiv")).FullName;
+                File.Copy(path, Path.Combine(arhiv, "kabinet_povrezhden_" + File.GetLastWriteTimeUtc(path)
+                    .ToString("yyyy-MM-dd_HHmmss", CultureInfo.InvariantCulture) + ".json"), true);
+            }
+            catch { }
+        }
         return new OfflineCabinet(path, d);
     }
 

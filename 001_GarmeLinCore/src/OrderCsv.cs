@@ -23,7 +23,7 @@ public static class OrderCsv
     /// other value goes through Q.
     /// </summary>
     static string Phone(string? s)
-        => s is not null && Regex.IsMatch(s, @"^\+?[0-9 ()/.\-]{3,30}$") ? "\"=\"\"" + s + "\"\"\"" : Q(s);
+        => s is not null && Regex.IsMatch(s, @"^\+?[0-9 ()/.\-]{3,30}\z") ? "\"=\"\"" + s + "\"\"\"" : Q(s);
     static string D(DateTime? utc)
         => utc?.ToLocalTime().ToString("dd.MM.yyyy", CultureInfo.InvariantCulture) ?? "";
     /// <summary>

@@ -236,7 +236,7 @@ public static class OrderHtml
         Row(sb, L.T("Телефон, электронная почта"), shop?.Contact ?? "—");
         sb.Append("</div><h2>").Append(E(L.T("Часть II. Ремонт"))).Append("</h2><div class=\"grid\">");
         Row(sb, L.T("Что ремонтируется"), Join(o.Device,
-            o.Serial is not null ? L.T("серийный номер") + " " + o.Serial : null));
+            !string.IsNullOrWhiteSpace(o.Serial) ? L.T("серийный номер") + " " + o.Serial : null));
         Row(sb, L.T("Неисправность"), o.Complaint ?? "—");
         Row(sb, L.T("Предлагаемый ремонт"), o.ProposedRepair ?? "—");
         // When QuoteIsMaximum is set, the quote is a cap and the final price follows the work

@@ -29,6 +29,13 @@ public class CabinetTests : TempFolder
         Assert.Equal(CabinetRefusal.NotPaired, refusal);
         Assert.Null(issued);
         Assert.Empty(cab.Events);
+
+        // A damaged file opens as an empty cabinet and is kept before a new key replaces it.
+        File.WriteAllText(Path.Combine(_dir, OfflineCabinet.FolderName, OfflineCabinet.FileName), "{ damaged");
+        cab = OfflineCabinet.Open(_dir);
+        Assert.False(cab.HasKey);
+        cab.Create("another horse");
+        Assert.Contains("{ damaged", Directory.GetFiles(Path.Combine(_dir, OfflineCabinet.FolderName, "arhiv")).Select(File.ReadAllText));
     }
 
     [Fact]

@@ -77,6 +77,9 @@ public class ReportTests
             Assert.Equal(builtIn ? "Матрица ноутбука" : "Экран 1", screen.Title);
             Assert.Equal(builtIn, screen.Items.Any(i => i.Title == "Код матрицы"));
             Assert.Equal(builtIn, PartPrints.Take(s, "salt").Keys.Any(k => k.StartsWith("panel:")));
+            // A stored EDID that is not base64 only loses the EDID lines.
+            s.Monitors[0].EdidBase64 = "не base64";
+            Assert.Equal(builtIn ? "Матрица ноутбука" : "Экран 1", Sec(Analyze(s), "display").Groups[0].Title);
         }
     }
 
