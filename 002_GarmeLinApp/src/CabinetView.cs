@@ -1485,13 +1485,15 @@ internal static class CabinetView
     /// </summary>
     private static async void OpenWindow(Window owner, TextBlock status, string url, Func<string, bool>? onMessage)
     {
-        // Only one cabinet window exists; a repeat click restores and focuses it.
-        if (_open != null)
+        // Only one cabinet window exists; a repeat click restores and focuses it. A window open on
+        // another address is closed when pairing asks for one, so the pairing handler is attached.
+        if (_open != null && (onMessage == null || _open.Tag as string == url))
         {
             if (_open.WindowState == WindowState.Minimized) _open.WindowState = WindowState.Normal;
             _open.Activate();
             return;
         }
+        _open?.Close();
         string? runtime = null;
         try { runtime = Microsoft.Web.WebView2.Core.CoreWebView2Environment.GetAvailableBrowserVersionString(); }
         catch { }
@@ -1508,7 +1510,7 @@ internal static class CabinetView
         var win = new Window
         {
             Title = L.T("Личный кабинет") + " — GarmeLin", Owner = owner, Width = 1180, Height = 820,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = web, Background = B("Bg"),
+            WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = web, Background = B("Bg"), Tag = url,
         };
         // _open is set before the first await, so a second click while WebView2 is still starting
         // brings up this window instead of opening another. Closed clears it and disposes the

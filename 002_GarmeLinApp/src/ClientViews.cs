@@ -200,7 +200,9 @@ internal static partial class ClientViews
             bind.Children.Clear();
             status.Text = L.T("Связываюсь с сервером…");
             await server.ClientRegisterAsync(passport, Online.Version, L.Lang);
-            var info = await server.InviteInfoAsync(code.Text);
+            // The code that was looked up is the one bound, even if the field is edited meanwhile.
+            var entered = code.Text;
+            var info = await server.InviteInfoAsync(entered);
             if (info is null) { status.Text = L.T("Мастер с таким кодом не найден или нет связи с сервером. Проверьте код."); return; }
             status.Text = "";
             // The warning appears only when switching to a different master, not when re-entering
@@ -210,7 +212,7 @@ internal static partial class ClientViews
             ok.Click += async (_, _) =>
             {
                 ok.IsEnabled = false;
-                var name = await server.ClientLinkAsync(passport, code.Text);
+                var name = await server.ClientLinkAsync(passport, entered);
                 if (name is null) { status.Text = L.T("Не удалось привязаться: нет связи с сервером или код больше не действует."); ok.IsEnabled = true; return; }
                 // Notify is reset on every new link, so sharing checks with a new master must be
                 // switched on again. The link is saved before refresh() so the rebuilt page reads

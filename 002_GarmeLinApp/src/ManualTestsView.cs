@@ -259,7 +259,7 @@ internal static class ManualTestsView
             if (polling) return;
             polling = true;
             HashSet<string> roots;
-            try { roots = await System.Threading.Tasks.Task.Run(Scan); }
+            try { roots = await System.Threading.Tasks.Task.Run(() => { lock (usb) return Scan(); }); }
             catch { polling = false; return; }
             polling = false;
             // Results of a scan that finished after Stop or after the tab unloaded are dropped, so
@@ -296,8 +296,9 @@ internal static class ManualTestsView
                 return;
             }
             // A baseline scan taken at start means drives already plugged in are not counted as
-            // connections. Clearing usb first forces a fresh speed query for each drive.
-            try { usb.Clear(); seen = Scan(); }
+            // connections. Clearing usb first forces a fresh speed query for each drive. The lock
+            // waits for a scan still running from before Stop, which shares usb.
+            try { lock (usb) { usb.Clear(); seen = Scan(); } }
             catch { seen = []; }
             count = 0;
             list.Children.Clear();
