@@ -129,7 +129,7 @@ internal static class ManualTestsView
                     w.ShowDialog();
                     // The count is read after the dialog closes and shows keys pressed out of the
                     // total.
-                    res.Text = L.F("{0} из {1}", w.PressedCounted, w.Total);
+                    res.Text = L.F("{0} из {1}", w.PressedCount, w.Total);
                 }));
                 panel.Children.Add(res);
                 break;
