@@ -109,10 +109,10 @@ internal static class SettingsView
             var dlg = new Microsoft.Win32.OpenFileDialog { Filter = L.T("Картинка") + " (*.png;*.jpg;*.jpeg)|*.png;*.jpg;*.jpeg" };
             // ShowDialog returns bool?; cancel and close both give a value other than true.
             if (dlg.ShowDialog() != true) return;
-            var ok = Logo(dlg.FileName);
+            var dataUrl = Logo(dlg.FileName);
             // Setting, saving and refreshing happen only on success, so a rejected image leaves
             // the stored logo as it was.
-            if (ok != null) { st.WorkshopLogo = ok; st.Save(); refresh(); }
+            if (dataUrl != null) { st.WorkshopLogo = dataUrl; st.Save(); refresh(); }
         };
         logo.Children.Add(pick);
         // The remove button exists only while a logo is stored.
