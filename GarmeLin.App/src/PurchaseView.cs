@@ -173,7 +173,7 @@ internal static class PurchaseView
             grid.Children.Add(go);
         }
         // Overrides Card's bottom margin of 10 so that point cards sit closer together.
-        var card = (FrameworkElement)Card(grid, new Thickness(18, 12, 14, 12), null);
+        var card = Card(grid, new Thickness(18, 12, 14, 12), null);
         card.Margin = new Thickness(0, 0, 0, 8);
         return card;
     }
