@@ -710,7 +710,7 @@ public partial class MainWindow : Window
             if (shown.ActualHeight > ContentScroll.ViewportHeight + 1)
                 SavePng(shown, Path.Combine(dir, key + "_polnostyu.png"));
         }
-        var (card, defects, htmlPriem, htmlVydachi, htmlEuropeysky) = OrdersView.Demo();
+        var (card, defects, htmlIntake, htmlHandover, htmlEu) = OrdersView.Demo();
         var cardDemo = new Border { Background = (Brush)FindResource("Bg"), Child = card,
             Padding = new Thickness(16), Width = 640 };
         TextElement.SetForeground(cardDemo, (Brush)FindResource("Fg"));
@@ -725,9 +725,9 @@ public partial class MainWindow : Window
         demoCtl.Measure(new Size(760, double.PositiveInfinity));
         demoCtl.Arrange(new Rect(demoCtl.DesiredSize));
         SavePng(demoCtl, Path.Combine(dir, "zakaz_defekty.png"));
-        SafeFile.WriteText(Path.Combine(dir, "blank_priema.html"), htmlPriem);
-        SafeFile.WriteText(Path.Combine(dir, "blank_vydachi.html"), htmlVydachi);
-        SafeFile.WriteText(Path.Combine(dir, "blank_evropeyskiy.html"), htmlEuropeysky);
+        SafeFile.WriteText(Path.Combine(dir, "blank_priema.html"), htmlIntake);
+        SafeFile.WriteText(Path.Combine(dir, "blank_vydachi.html"), htmlHandover);
+        SafeFile.WriteText(Path.Combine(dir, "blank_evropeyskiy.html"), htmlEu);
         if (_report is not null && _snapshot is not null)
         {
             var label = Purchase.Evaluate(_report, _snapshot, Looks.Good);
@@ -867,10 +867,10 @@ public partial class MainWindow : Window
             var manual = _snapshot?.Manual;
             // Файловый прогон для снимков может грузить сведения готовой выгрузки (ANPD_SLEPOK),
             // а не живого Windows. В обычном запуске собирается всё с этого компьютера.
-            var slepok = _shotsDir is null ? null : Environment.GetEnvironmentVariable("ANPD_SLEPOK");
+            var snapshotFile = _shotsDir is null ? null : Environment.GetEnvironmentVariable("ANPD_SLEPOK");
             // ANPD_SLEPOK is read only in a screenshot run. An ordinary run always collects live.
-            _snapshot = slepok is { Length: > 0 }
-                ? RawSnapshot.FromJson(File.ReadAllText(slepok))
+            _snapshot = snapshotFile is { Length: > 0 }
+                ? RawSnapshot.FromJson(File.ReadAllText(snapshotFile))
                 : await Task.Run(() => Collector.Collect(progress));
             _snapshot.Manual = manual;  // ручные пометки сохраняются при новом опросе
             // The warning is shown only after the report is built.
@@ -2026,9 +2026,9 @@ public partial class MainWindow : Window
                 }),
             "system" when _snapshot is not null => Ui.WithWarranty(
                 Ui.SectionView(_report.Sections.First(s => s.Id == id)),
-                _snapshot.Get("root\\cimv2", "Win32_ComputerSystem") is { } cs
-                && cs.Rows.FirstOrDefault() is { } ws
-                    ? GarmeLin.Core.Text.Clean(GarmeLin.Core.Text.Get(ws, "Manufacturer"))
+                _snapshot.Get("root\\cimv2", "Win32_ComputerSystem") is { } wmi
+                && wmi.Rows.FirstOrDefault() is { } cs
+                    ? GarmeLin.Core.Text.Clean(GarmeLin.Core.Text.Get(cs, "Manufacturer"))
                     : null,
                 ReportStore.Serial(_snapshot)),
             "devices" => Ui.WithAction(Ui.SectionView(_report.Sections.First(s => s.Id == id)),
@@ -2102,8 +2102,7 @@ public partial class MainWindow : Window
     void SaveSlepok_Click(object sender, RoutedEventArgs e)
     {
         if (_snapshot is null) return;
-        var ws = _snapshot.Get("root\\cimv2", "Win32_ComputerSystem");
-        var cs = ws?.Rows.FirstOrDefault();
+        var cs = _snapshot.Get("root\\cimv2", "Win32_ComputerSystem")?.Rows.FirstOrDefault();
         var name = string.Join("_", new[] { GarmeLin.Core.Text.Clean(cs is not null ? GarmeLin.Core.Text.Get(cs, "Manufacturer") : null), GarmeLin.Core.Text.Clean(cs is not null ? GarmeLin.Core.Text.Get(cs, "Model") : null) }.Where(x => x is not null))
             .Replace(' ', '_');
         // The file name is built from the manufacturer and model, with spaces and invalid
