@@ -353,13 +353,12 @@ static partial class Ui
             g.Children.Add(bd);
         }
 
-        var host = new Border
+        return new Border
         {
             BorderBrush = B("Border"),
             BorderThickness = new Thickness(0, 0, 0, last ? 0 : 1),
             Child = g,
         };
-        return host;
     }
 
     static StackPanel Rows(System.Collections.Generic.IReadOnlyList<Item> items)
