@@ -58,7 +58,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Null until the licence decision is made, outside full mode, or unless the licence file
-    /// checked Ok.
+    /// checked Valid.
     /// </summary>
     string? LicenseeName =>
         !_decided || _mode != AppMode.Master || _licState != LicenseState.Valid ? null : _lic?.Licensee;
@@ -73,7 +73,7 @@ public partial class MainWindow : Window
         _licState = Licensing.CheckFile(
             Path.Combine(AppContext.BaseDirectory, "GarmeLin.lic"), out _lic);
         // The event may fire off the UI thread. Invoke applies the new state there. The new
-        // licence is read from Online.LicensePath, not from the file next to the exe.
+        // licence is read from Online.LicensePath, the same GarmeLin.lic next to the exe.
         _online.LicenseReplaced += () =>
             Dispatcher.Invoke(() => _licState = Licensing.CheckFile(Online.LicensePath, out _lic));
         // Any mouse, key, wheel or touch input marks the session as used. An untouched window may
@@ -1195,8 +1195,8 @@ public partial class MainWindow : Window
     string? EndDay()
     {
         var ended = _online.Local.EndedOn;
-        // The server-reported end day wins over the file's expiry. Only 10-character values in
-        // yyyy-MM-dd form are used.
+        // The server-reported end day wins over the file's expiry. Only 10-character values, the
+        // length of yyyy-MM-dd, are used; the form itself is not checked.
         if (ended is { Length: 10 }) return ended;
         var expires = _lic?.Expires;
         return expires is { Length: 10 } ? expires : null;

@@ -112,7 +112,7 @@ static partial class Ui
             tt.PlacementTarget = mark;
             tt.IsOpen = !tt.IsOpen;
             // _clicked holds the explanation opened by key or click, so the window-wide mouse
-            // handler above can find and close it.
+            // handler registered in HelpBehavior can find and close it.
             _clicked = tt.IsOpen ? tt : null;
             e.Handled = true;
         };
