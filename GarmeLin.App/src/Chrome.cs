@@ -6,8 +6,8 @@ using System.Windows.Interop;
 namespace GarmeLin.App;
 
 /// <summary>
-/// Etkin temayı DWM'ye uygular: başlık çubuğu rengi ve köşe yuvarlatma.
-/// Windows 10 1809+ / Windows 11. Eski sürümlerde sessizce es geçer.
+/// Applies the active theme through DWM: title bar colour and corner rounding.
+/// Windows 10 1809+ / Windows 11. On older versions it is silently skipped.
 /// </summary>
 internal static class Chrome
 {
@@ -21,7 +21,7 @@ internal static class Chrome
 
     public static bool Dark { get; set; }
 
-    /// <summary>Yeni açılan her pencerenin Loaded olayını dinler.</summary>
+    /// <summary>Listens to the Loaded event of every newly opened window.</summary>
     public static void Hook()
     {
         // Every window gets the theme on Loaded, without corner rounding.
@@ -45,7 +45,7 @@ internal static class Chrome
             // value.
             if (DwmSetWindowAttribute(hwnd, DarkMode, ref on, 4) != 0)
             {
-                DwmSetWindowAttribute(hwnd, DarkModeOld, ref on, 4); // eski sürüm
+                DwmSetWindowAttribute(hwnd, DarkModeOld, ref on, 4); // older version
             }
 
             if (roundCorners)
@@ -64,7 +64,7 @@ internal static class Chrome
         }
     }
 
-    /// <summary>Açık tüm pencerelere yeniden uygular.</summary>
+    /// <summary>Applies it again to all open windows.</summary>
     public static void ApplyAll()
     {
         foreach (Window w in Application.Current.Windows)
