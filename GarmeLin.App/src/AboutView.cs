@@ -139,7 +139,7 @@ internal static class AboutView
 
         var lic2 = new StackPanel();
         // Branch order decides precedence. Client mode wins over a trial, and a trial wins over an
-        // active licence, so a non-null trial hides licence details even when the state is Active.
+        // active licence, so a non-null trial hides licence details even when the state is Valid.
         if (client)
         {
             lic2.Children.Add(P(L.T("Клиентская версия"), 17, true));
@@ -253,7 +253,7 @@ internal static class AboutView
             ? L.T("Отправка включена: когда есть интернет, результаты проверок и сообщения об ошибках без личных данных уходят на сервер разработчика (для исправления ошибок и улучшения советов) и хранятся 24 месяца. Выключить — в разделе «Настройки».")
             : L.T("Отправка выключена: программа ничего не отправляет. Включить — в разделе «Настройки»."), 14),
         P(L.T("Проверка обновлений: при запуске программа спрашивает у сервера номер последней версии и сравнивает у себя; сервер не ведёт журнал IP-адресов."), 14),
-        P(L.F("Память деталей (detali.jsonl): при каждой новой проверке программа удаляет записи старше {0} лет; всего хранится не больше {1} записей.", 3, PartIndex.MaxRecords), 14),
+        P(L.F("Память деталей (detali.jsonl): при каждой новой проверке программа удаляет записи старше {0} лет; всего хранится не больше {1} записей.", PartIndex.KeepYears, PartIndex.MaxRecords), 14),
         P(L.T("Что программа записывает: файл настроек (тема, язык, отправка, обновления) рядом с собой или в папке пользователя; временный отчёт о батарее — удаляется сразу; папку «outbox» с проверками, которые ждут отправки (только если отправка включена; после отправки удаляются); файл сведений о компьютере — только если нажать «Сохранить сведения в файл»; отчёты — в папку «otchety» (по серийному номеру компьютера), только если нажать «Сохранить и открыть отчёт»; при каждой проверке — память деталей в той же папке (файл detali.jsonl: серийный номер и модель компьютера и отпечатки деталей без их серийных номеров — по ним видно, меняли ли детали); журнал ошибок программы рядом с ней (GarmeLin_oshibki.log, без путей и имён); на время проверки под нагрузкой — метку nagruzka_idet.txt рядом с программой (только время начала; стирается в конце, а если компьютер выключился под нагрузкой — остаётся, чтобы при следующем запуске это было видно); служебные библиотеки Windows во временной папке (.net\\GarmeLin, около 8 МБ; прежние версии программа убирает сама). Всё это — только рядом с программой: если носитель защищён от записи, программа ничего не сохраняет. В файле сведений и в отправке серийные номера, имя компьютера и пользователя скрыты."), 14),
         ClientViews.On ? P(L.T("Связь с мастером: номер этой программы и её ключ (klient.json), имя вашего мастера (klient_tehnik.json); у мастера — его код приглашения (kod_priglasheniya.txt), а в копии для клиента — этот код (priglashenie.txt). Всё рядом с программой.")) : new TextBlock { Visibility = Visibility.Collapsed },
         P(L.T("Если вы работаете с компьютерами клиентов: серийный номер, модель и отчёт о проверке — сведения о клиенте. Сообщите клиенту, что проводится диагностика, храните отчёты не дольше нужного и не передавайте их без причины."), 14)
@@ -325,7 +325,7 @@ internal static class AboutView
         {
             DockPanel.SetDock(help, Dock.Right);
             // The help element is inserted at index 0 and docked right, so the text stays the last
-            // child and fills the remaining width. LastChildFill is only set when Text has already
+            // child and fills the remaining width. LastChildFill is true only when Text has already
             // run, so call Text before Help or the text will not stretch.
             Children.Insert(0, help);
             LastChildFill = _text != null;
