@@ -82,8 +82,8 @@ internal static class CabinetView
         // Последняя сохранённая загрузка пережила рестарт — её и показываем, пока интернета нет.
         if (!_remote.ContainsKey(name))
         {
-            // A saved answer is loaded only once per run, and always as stale (Fresh = false). An
-            // unparsable saved body is ignored.
+            // A saved answer is loaded only while no copy is in memory, and always as stale
+            // (Fresh = false). An unparsable saved body is ignored.
             var saved = CabinetApi.Load(Online.AppDir, Cab, name);
             if (saved != null)
             {
@@ -231,7 +231,7 @@ internal static class CabinetView
     }
 
     /// <summary>JSON-поле как текст: строку — без кавычек, число — как есть, логическое — «да»/«нет», остальное — пусто.</summary>
-    private static string S0(JsonNode? n) => n?.GetValueKind() switch
+    private static string AsText(JsonNode? n) => n?.GetValueKind() switch
     {
         JsonValueKind.String => n.GetValue<string>(),
         JsonValueKind.Number => n.ToJsonString(),
@@ -243,7 +243,7 @@ internal static class CabinetView
     /// <summary>Дата-время из ответа сервера в местном времени.</summary>
     private static string When(JsonNode? n)
     {
-        var s = S0(n);
+        var s = AsText(n);
         // A bare 10-character date is shown without a time. Longer timestamps get HH:mm in local
         // time. Text that does not parse is shown unchanged.
         return DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var when)
@@ -255,7 +255,7 @@ internal static class CabinetView
     /// The server sends cents, so 4990 with "EUR" shows as 49.90 EUR. A missing amount shows as 0.
     /// </summary>
     static string Money(JsonNode? cents, JsonNode? currency)
-        => Text.Num((cents?.GetValue<double>() ?? 0) / 100.0, "0.00") + " " + S0(currency);
+        => Text.Num((cents?.GetValue<double>() ?? 0) / 100.0, "0.00") + " " + AsText(currency);
 
     /// <summary>Строка пояснения под таблицей или списком.</summary>
     private static TextBlock Note(string text) =>
@@ -270,7 +270,7 @@ internal static class CabinetView
         {
             var p = new StackPanel();
             p.Children.Add(Note(L.F("Действуют: {0} · кончаются скоро: {1} · закончились: {2} · проверок за месяц: {3}",
-                S0(d["active"]), S0(d["ending"]), S0(d["ended"]), S0(d["checksMonth"]))));
+                AsText(d["active"]), AsText(d["ending"]), AsText(d["ended"]), AsText(d["checksMonth"]))));
             // There is one figure per currency, joined with dots; no revenue at all shows as "0".
             var revenue = (d["revenue"] as JsonArray ?? new()).Select(x => Money(x?["sumCents"], x?["currency"])).ToList();
             p.Children.Add(Note(L.T("Выручка за месяц: ") + (revenue.Count > 0 ? string.Join(" · ", revenue) : "0")));
@@ -280,12 +280,12 @@ internal static class CabinetView
             L.T("Все записанные оплаты по лицензиям: по месяцам и по одной. Исправление — только записью с минусом, удалить нельзя."), refresh, d =>
         {
             var p = new StackPanel();
-            var months = (d["months"] as JsonArray ?? new()).Select(x => new[] { S0(x?["month"]), Money(x?["sumCents"], x?["currency"]), S0(x?["count"]) });
+            var months = (d["months"] as JsonArray ?? new()).Select(x => new[] { AsText(x?["month"]), Money(x?["sumCents"], x?["currency"]), AsText(x?["count"]) });
             p.Children.Add(Table(new[] { L.T("Месяц"), L.T("Сумма"), L.T("Оплат") }, months, new[] { 120d, 160d, 0 }));
             // At most 200 single payments are shown; the monthly table above has no cap.
             var rows = (d["payments"] as JsonArray ?? new()).Take(200).Select(x => new[]
             {
-                When(x?["at"]), S0(x?["licensee"]), Money(x?["amountCents"], x?["currency"]), S0(x?["method"]), S0(x?["period"])
+                When(x?["at"]), AsText(x?["licensee"]), Money(x?["amountCents"], x?["currency"]), AsText(x?["method"]), AsText(x?["period"])
             });
             p.Children.Add(new Border { Height = 10 });
             p.Children.Add(Table(new[] { L.T("Когда"), L.T("Лицензиат"), L.T("Сумма"), L.T("Способ"), L.T("За что") }, rows, new[] { 140d, 0, 110d, 90d, 120d }));
@@ -340,12 +340,12 @@ internal static class CabinetView
         Remote("checks", "/kabinet/api/checks", L.T("Проверки мастеров"), L.T("Сколько проверок присылали программы ваших лицензий (только те мастера, которые согласились отправлять сведения): по месяцам, частые модели и последние проверки. Личных данных клиентов здесь нет."), refresh, d =>
         {
             var p = new StackPanel();
-            var months = (d["months"] as JsonArray ?? new()).Select(x => S0(x?["month"]) + ": " + S0(x?["count"]));
+            var months = (d["months"] as JsonArray ?? new()).Select(x => AsText(x?["month"]) + ": " + AsText(x?["count"]));
             p.Children.Add(Note(L.T("По месяцам: ") + string.Join(" · ", months)));
-            var models = (d["models"] as JsonArray ?? new()).Select(x => S0(x?["model"]) + " (" + S0(x?["count"]) + ")");
+            var models = (d["models"] as JsonArray ?? new()).Select(x => AsText(x?["model"]) + " (" + AsText(x?["count"]) + ")");
             p.Children.Add(Note(L.T("Частые модели: ") + string.Join(", ", models)));
             // Only the latest 100 checks are listed.
-            var rows = (d["checks"] as JsonArray ?? new()).Take(100).Select(x => new[] { When(x?["at"]), S0(x?["licensee"]), S0(x?["kind"]), S0(x?["model"]) });
+            var rows = (d["checks"] as JsonArray ?? new()).Take(100).Select(x => new[] { When(x?["at"]), AsText(x?["licensee"]), AsText(x?["kind"]), AsText(x?["model"]) });
             p.Children.Add(Table(new[] { L.T("Когда"), L.T("Лицензиат"), L.T("Вид"), L.T("Модель") }, rows, new[] { 140d, 0, 90d, 220d }));
             return p;
         });
@@ -374,7 +374,7 @@ internal static class CabinetView
         Remote("audit", "/kabinet/api/audit", L.T("Журнал сервера"), L.T("Последние 300 действий на сервере по вашим лицензиям: кто, когда и что сделал (выдачи, отзывы, оплаты, подключения кабинетов, смена мест). Журнал только дописывается — изменить или удалить запись нельзя."), refresh, d =>
         {
             var head = new[] { L.T("Когда"), L.T("Кто"), L.T("Что"), L.T("Подробности") };
-            var rows = (d["audit"] as JsonArray ?? new()).Select(x => new[] { When(x?["at"]), S0(x?["actorName"]), ActionName(S0(x?["action"])), S0(x?["details"]) });
+            var rows = (d["audit"] as JsonArray ?? new()).Select(x => new[] { When(x?["at"]), AsText(x?["actorName"]), ActionName(AsText(x?["action"])), AsText(x?["details"]) });
             return Table(head, rows, new[] { 140d, 150d, 230d, 0 });
         });
 
@@ -400,7 +400,7 @@ internal static class CabinetView
             var data = await Post("/kabinet/api/agents", body, refresh, L.T("Агент добавлен. Отправьте ему ссылку-приглашение ниже."));
             // The invite stays in a static field so it survives rebuilds and shows under the add
             // block. The agent list is refetched.
-            if (data != null) { _invite = S0(data["invite"]); Invalidate("agents"); refresh(); }
+            if (data != null) { _invite = AsText(data["invite"]); Invalidate("agents"); refresh(); }
         };
         add.Children.Add(go);
         if (_invite != null)
@@ -421,14 +421,14 @@ internal static class CabinetView
             var box = new StackPanel();
             foreach (var a in d["agents"] as JsonArray ?? new JsonArray())
             {
-                var id = S0(a?["id"]);
+                var id = AsText(a?["id"]);
                 // Only an explicit true counts as disabled; a missing field counts as enabled.
                 var off = a?["disabled"]?.GetValue<bool>() == true;
                 var row = new WrapPanel { Margin = new Thickness(0, 4, 0, 4) };
-                row.Children.Add(new TextBlock { Text = S0(a?["name"]), FontWeight = FontWeights.SemiBold, FontSize = 14, Width = 220, VerticalAlignment = VerticalAlignment.Center });
+                row.Children.Add(new TextBlock { Text = AsText(a?["name"]), FontWeight = FontWeights.SemiBold, FontSize = 14, Width = 220, VerticalAlignment = VerticalAlignment.Center });
                 // A missing quota is shown as unlimited.
-                row.Children.Add(new TextBlock { Text = L.F("квота {0} · действуют {1}", a?["quota"] == null ? "∞" : S0(a["quota"]), S0(a?["active"])) + (off ? " · " + L.T("отключён") : ""), Foreground = B(off ? "Bad" : "Muted"), Width = 240, VerticalAlignment = VerticalAlignment.Center });
-                var qbox = Box(a?["quota"] == null ? "" : S0(a["quota"]), 60, L.T("Квота"));
+                row.Children.Add(new TextBlock { Text = L.F("квота {0} · действуют {1}", a?["quota"] == null ? "∞" : AsText(a["quota"]), AsText(a?["active"])) + (off ? " · " + L.T("отключён") : ""), Foreground = B(off ? "Bad" : "Muted"), Width = 240, VerticalAlignment = VerticalAlignment.Center });
+                var qbox = Box(a?["quota"] == null ? "" : AsText(a["quota"]), 60, L.T("Квота"));
                 row.Children.Add(qbox);
                 var setq = new Button { Content = L.T("Сохранить квоту"), Style = S("BtnGhost"), Margin = new Thickness(6, 0, 6, 0) };
                 setq.Click += async (_, _) => { if (await Post($"/kabinet/api/agents/{id}/quota", new JsonObject { ["quota"] = qbox.Text.Trim() }, refresh, L.T("Квота сохранена.")) != null) { Invalidate("agents"); refresh(); } };
@@ -437,7 +437,7 @@ internal static class CabinetView
                 invite.Click += async (_, _) =>
                 {
                     var data = await Post($"/kabinet/api/agents/{id}/invite", new JsonObject(), refresh, L.T("Новая ссылка-приглашение — ниже, в блоке «Добавить агента»."));
-                    if (data != null) { _invite = S0(data["invite"]); refresh(); }
+                    if (data != null) { _invite = AsText(data["invite"]); refresh(); }
                 };
                 row.Children.Add(invite);
                 var toggle = new Button { Content = off ? L.T("Включить") : L.T("Отключить"), Style = S("BtnGhost") };
@@ -473,12 +473,12 @@ internal static class CabinetView
         var rowsNode = d["violations"] as JsonArray ?? new JsonArray();
         foreach (var v in rowsNode)
         {
-            var id = S0(v?["id"]);
+            var id = AsText(v?["id"]);
             // A violation without resolvedAt is open and gets the decision buttons.
             var unresolved = v?["resolvedAt"] == null;
             var row = new WrapPanel { Margin = new Thickness(0, 4, 0, 4) };
             // Any resolved decision other than "allow" is shown as key disabled.
-            row.Children.Add(new TextBlock { Text = When(v?["at"]) + " · " + S0(v?["accountName"]) + " · " + RuleName(S0(v?["rule"])) + (S0(v?["details"]) is { Length: > 0 } det ? " · " + det : "") + (unresolved ? "" : " · " + (S0(v?["decision"]) == "allow" ? L.T("разрешено") : L.T("ключ отключён"))), TextWrapping = TextWrapping.Wrap, MaxWidth = 640, Foreground = B(unresolved ? "Bad" : "Muted"), VerticalAlignment = VerticalAlignment.Center });
+            row.Children.Add(new TextBlock { Text = When(v?["at"]) + " · " + AsText(v?["accountName"]) + " · " + RuleName(AsText(v?["rule"])) + (AsText(v?["details"]) is { Length: > 0 } det ? " · " + det : "") + (unresolved ? "" : " · " + (AsText(v?["decision"]) == "allow" ? L.T("разрешено") : L.T("ключ отключён"))), TextWrapping = TextWrapping.Wrap, MaxWidth = 640, Foreground = B(unresolved ? "Bad" : "Muted"), VerticalAlignment = VerticalAlignment.Center });
             if (unresolved)
             {
                 foreach (var (dec, label) in new[] { ("allow", L.T("Разрешить")), ("disable", L.T("Отключить ключ")) })
@@ -504,7 +504,7 @@ internal static class CabinetView
         Remote("errors", "/kabinet/api/errors", L.T("Ошибки программ"), L.T("Сбои в программах мастеров — только от тех, кто согласился отправлять сведения. Нужны, чтобы исправлять программу. Личных данных в них нет."), refresh, d =>
         {
             var head = new[] { L.T("Когда"), L.T("Лицензиат"), L.T("Версия"), L.T("Ошибка") };
-            var rows = (d["errors"] as JsonArray ?? new()).Select(x => new[] { When(x?["at"]), S0(x?["licensee"]), S0(x?["version"]), S0(x?["type"]) + ": " + S0(x?["message"]) });
+            var rows = (d["errors"] as JsonArray ?? new()).Select(x => new[] { When(x?["at"]), AsText(x?["licensee"]), AsText(x?["version"]), AsText(x?["type"]) + ": " + AsText(x?["message"]) });
             return Table(head, rows, new[] { 140d, 160d, 70d, 0 });
         });
 
@@ -513,8 +513,8 @@ internal static class CabinetView
         Remote("settings", "/kabinet/api/settings", L.T("Настройки сервера"), L.T("Минимальная версия программы: программы старее этой при выходе на связь просят обновиться, а когда включится правило связи — перестают работать до обновления. Ставьте её только после того, как новая версия выложена для самообновления."), refresh, d =>
         {
             var sp = new StackPanel();
-            sp.Children.Add(Note(L.T("Сейчас: ") + S0(d["minVersion"])));
-            var v = Box(S0(d["minVersion"]), 100, L.T("Минимальная версия"));
+            sp.Children.Add(Note(L.T("Сейчас: ") + AsText(d["minVersion"])));
+            var v = Box(AsText(d["minVersion"]), 100, L.T("Минимальная версия"));
             var row = new StackPanel { Orientation = Orientation.Horizontal };
             row.Children.Add(v);
             var go = new Button { Content = L.T("Сохранить"), Style = S("Btn"), Margin = new Thickness(8, 0, 0, 0) };
@@ -597,14 +597,14 @@ internal static class CabinetView
         tabs.Child = panel;
         root.Children.Add(tabs);
         // Only the "owner" role gets the extra tabs; any other role sees the common set.
-        var owner_ = cab.Delegation?.Role == "owner";
+        var isOwner = cab.Delegation?.Role == "owner";
         var pages = new List<(string Id, string Label)>
         {
             ("lic", L.T("Лицензии")), ("issue", L.T("Выдать")), ("journal", L.T("Журнал")),
             ("link", L.T("Связь")), ("money", L.T("Доходы")), ("checks", L.T("Проверки")),
             ("audit", L.T("Журнал сервера")), ("violations", L.T("Нарушения")),
         };
-        if (owner_)
+        if (isOwner)
             pages.AddRange(new (string, string)[]
                 { ("seats", L.T("Мои рабочие места")), ("trials", L.T("Пробные версии")), ("agents", L.T("Агенты")), ("errors", L.T("Ошибки программ")), ("server", L.T("Настройки сервера")) });
         // When the current tab is no longer offered, for example owner tabs after re-pairing as an
@@ -1401,8 +1401,7 @@ internal static class CabinetView
             status.Text = L.T("Проверяю связь с кабинетом…");
             // Reachability is checked first, so an offline click gives a message instead of an
             // empty window.
-            var ok = await Reachable();
-            if (ok)
+            if (await Reachable())
             {
                 // Свежий вход по подписанной ссылке — если есть доверенность; иначе просто адрес кабинета.
                 var login = await LoginUrl();
