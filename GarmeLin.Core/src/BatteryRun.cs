@@ -4,15 +4,15 @@ using System.Management;
 namespace GarmeLin.Core;
 
 /// <summary>
-/// Měření výběhu baterie: opakované vzorky z WMI (root\wmi), z nich průměrný
-/// odběr a odhad výdrže z plné kapacity baterie.
+/// Battery runtime measurement: repeated samples from WMI (root\wmi), from them the average
+/// draw and an estimate of runtime from the battery's full capacity.
 /// </summary>
 public static class BatteryRun
 {
     public const int Seconds = 180;
     public const int MinSeconds = 60;
 
-    /// <summary>Jeden vzorek; bez baterie nebo při chybě WMI vrací vzorek s prázdnými hodnotami.</summary>
+    /// <summary>One sample; without a battery or on a WMI error, returns a sample with empty values.</summary>
     public static Sample Read(double t)
     {
         try
@@ -45,7 +45,7 @@ public static class BatteryRun
     {
         try
         {
-            // Součet FullChargedCapacity přes všechny baterie.
+            // Sum of FullChargedCapacity over all batteries.
             using ManagementObjectSearcher s = new(
                 @"root\wmi", "SELECT FullChargedCapacity FROM BatteryFullChargedCapacity");
             long? sum = null;
@@ -61,9 +61,9 @@ public static class BatteryRun
     }
 
     /// <summary>
-    /// Ze vzorků spočte průměrný odběr. Průměr DischargeRate se bere, jen když
-    /// ho má aspoň polovina vzorků; jinak se použije pokles zbývající kapacity.
-    /// Bez použitelných dat vrací null.
+    /// Computes the average draw from the samples. The DischargeRate average is taken only when
+    /// at least half the samples have it; otherwise the drop in remaining capacity is used.
+    /// Returns null without usable data.
     /// </summary>
     public static BatteryRunResult? Summarize(
         IReadOnlyList<Sample> s, long? fullMwh, DateTime startedUtc)
@@ -81,7 +81,7 @@ public static class BatteryRun
         // keeps Average from running on an empty list.
         double? avg = rates.Count >= s.Count / 2 && rates.Count > 0
             ? rates.Average() : null;
-        // Bez DischargeRate: účinný drain = rozdíl zůstatků za výběh.
+        // Without DischargeRate: effective drain = difference of the remaining capacities over the run.
         if (avg is null && s[0].RemainingMwh is { } a && s[^1].RemainingMwh is { } b
             && a > b && sec > 0)
             avg = (a - b) * 3600.0 / sec;

@@ -7,8 +7,8 @@ using System.Text.Json.Nodes;
 namespace GarmeLin.Core;
 
 /// <summary>
-/// Kabinet: podepsané volání na server (/api/v1/cabinet/call) a šifrovaná
-/// mezipaměť odpovědí na disku.
+/// Cabinet: a signed call to the server (/api/v1/cabinet/call) and an encrypted
+/// cache of replies on disk.
 /// </summary>
 public sealed class CabinetApi
 {
@@ -71,8 +71,8 @@ public sealed class CabinetApi
         => Path.Combine(appDir, "kabinet", "kesh", cab.KeyId, name + ".bin");
 
     /// <summary>
-    /// Uloží odpověď do mezipaměti šifrovanou AES-GCM (nonce, tag, šifrový text);
-    /// jméno záznamu slouží jako přidružená data. Bez klíče mezipaměti nedělá nic.
+    /// Saves a reply to the cache, encrypted with AES-GCM (nonce, tag, ciphertext);
+    /// the entry name serves as associated data. Does nothing without a cache key.
     /// </summary>
     public static void Save(string appDir, OfflineCabinet cab, string name,
         string body, DateTime nowUtc)
@@ -97,10 +97,10 @@ public sealed class CabinetApi
             // The layout is nonce (12), tag (16), ciphertext. Load depends on this order.
             SafeFile.WriteBytes(path, [.. nonce, .. tag, .. cipher]);
         }
-        catch { /* mezipaměť je nepovinná */ }
+        catch { /* the cache is optional */ }
     }
 
-    /// <summary>Načte a ověří záznam z mezipaměti; při jakékoli chybě vrací null.</summary>
+    /// <summary>Reads and verifies a cache entry; returns null on any error.</summary>
     public static Cached? Load(string appDir, OfflineCabinet cab, string name)
     {
         byte[]? secret = cab.CacheSecret();
@@ -127,7 +127,7 @@ public sealed class CabinetApi
         catch { return null; }
     }
 
-    /// <summary>Chybová zpráva z těla odpovědi, jinak číselný status.</summary>
+    /// <summary>The error message from the reply body, otherwise the numeric status.</summary>
     public static string ErrorOf(Reply r)
     {
         try

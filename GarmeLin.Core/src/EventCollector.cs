@@ -3,7 +3,7 @@ using System.Diagnostics.Eventing.Reader;
 
 namespace GarmeLin.Core;
 
-/// <summary>Identificatori evenimente care indică probleme de hardware sau de disc (ultimele 180 de zile).</summary>
+/// <summary>Event ids that point to hardware or disk problems (the last 180 days).</summary>
 public static class EventCollector
 {
     /// <summary>
@@ -14,12 +14,12 @@ public static class EventCollector
 
     private static readonly (string Provider, string? Ids)[] Queries =
     {
-        ("Microsoft-Windows-WHEA-Logger", null),                 // erori hardware
-        ("Microsoft-Windows-Kernel-Power","41"),                 // oprire bruscă
-        ("Microsoft-Windows-Kernel-General","12"),                // oprire/pornire
+        ("Microsoft-Windows-WHEA-Logger", null),                 // hardware errors
+        ("Microsoft-Windows-Kernel-Power","41"),                 // sudden shutdown
+        ("Microsoft-Windows-Kernel-General","12"),                // shutdown/startup
         ("Microsoft-Windows-WER-SystemErrorReporting","1001"),   // BSOD
         ("disk","7 or EventID=51 or EventID=153"),
-        ("Ntfs","55"),                                            // sistem de fișiere coruptat
+        ("Ntfs","55"),                                            // corrupted file system
         ("stornvme","11 or EventID=129"),
         ("storahci","11 or EventID=129"),
     };

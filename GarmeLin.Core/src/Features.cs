@@ -1,6 +1,6 @@
 namespace GarmeLin.Core;
 
-/// <summary>Ce poate face fiecare mod. Singura sursă.</summary>
+/// <summary>What each mode can do. The single source.</summary>
 public static class Features
 {
     /// <summary>
@@ -10,13 +10,13 @@ public static class Features
     public static bool Allowed(Feature f, AppMode mode, bool hasOwnOrders = false) => mode switch
     {
         AppMode.Master      => true,
-        // trial: totul în afară de proba raportului.
+        // trial: everything except the report proof.
         AppMode.TrialMaster => f != Feature.ReportProof,
-        // client: doar comenzile, și numai cu propria cheie.
+        // client: orders only, and only with its own key.
         _                   => f == Feature.Orders && hasOwnOrders,
     };
 
-    /// <summary>Modul curent: are trial și trial e activ → TrialMaster, altfel Master/Client.</summary>
+    /// <summary>The current mode: trial applies and the trial is active → TrialMaster, otherwise Master/Client.</summary>
     public static AppMode ModeOf(bool trialApplies, TrialResult? trial)
         => trialApplies ? (trial?.Active == true ? AppMode.TrialMaster : AppMode.Client) : AppMode.Master;
 }

@@ -6,10 +6,10 @@ using static Vortice.Direct3D11.D3D11;
 namespace GarmeLin.Core;
 
 /// <summary>
-/// Ardere GPU (Direct3D 11 compute). Fiecare invocare a shader-ului face 2048 de iterații
-/// sin/cos. Bucla adaptează numărul de dispatch-uri ca fiecare lot să dureze 50–100 ms
-/// (sub TDR de 2 s al Windows), indiferent de GPU. Dacă GPU-ul nu termină în 5 s sau
-/// dispozitivul e pierdut, <see cref="Lost"/> devine true.
+/// GPU burn (Direct3D 11 compute). Each shader invocation does 2048 sin/cos
+/// iterations. The loop adapts the number of dispatches so that each batch takes 50–100 ms
+/// (under Windows's 2 s TDR), whatever the GPU. If the GPU does not finish within 5 s or
+/// the device is lost, <see cref="Lost"/> becomes true.
 /// </summary>
 public sealed class GpuBurn : IDisposable
 {
@@ -69,8 +69,8 @@ public sealed class GpuBurn : IDisposable
         _thread.Start();
     }
 
-    /// <summary>Adaptorul hardware cu cea mai multă memorie dedicată; null dacă nu există unul folosibil.
-    /// <paramref name="vendorId"/> — implicit NVIDIA (4318).</summary>
+    /// <summary>The hardware adapter with the most dedicated memory; null if there is no usable one.
+    /// <paramref name="vendorId"/> — NVIDIA by default (4318).</summary>
     public static GpuBurn? Start(uint vendorId = 0x10DEu)
     {
         try
