@@ -16,7 +16,7 @@ public static class EventCollector
     {
         ("Microsoft-Windows-WHEA-Logger", null),                 // hardware errors
         ("Microsoft-Windows-Kernel-Power","41"),                 // sudden shutdown
-        ("Microsoft-Windows-Kernel-General","12"),                // shutdown/startup
+        ("Microsoft-Windows-Kernel-General","12"),                // Windows start
         ("Microsoft-Windows-WER-SystemErrorReporting","1001"),   // BSOD
         ("disk","7 or EventID=51 or EventID=153"),
         ("Ntfs","55"),                                            // corrupted file system
