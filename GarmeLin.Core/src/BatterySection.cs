@@ -8,16 +8,16 @@ static class BatterySection
     public static Section Build(Ctx c)
     {
         var ups = c.Ups;
-        var ext = c.Batteries;
+        var wmiBatteries = c.Batteries;
         // Windows lists a USB UPS as a battery, so report entries whose code or maker looks like a
         // UPS name are dropped here and the UPS is shown on its own below.
         var batteries = Parse(c.S.BatteryReportXml).Where(b => !Device.IsUpsName(b.Id) && !Device.IsUpsName(b.Maker)).ToList();
         // A UPS with no WMI battery means the report's remaining entries are not taken as the
         // computer's own battery, so only the UPS is shown.
-        if (ups.Count > 0 && ext.Count == 0) batteries.Clear(); // a UPS with no battery of its own: only the UPS
+        if (ups.Count > 0 && wmiBatteries.Count == 0) batteries.Clear(); // a UPS with no battery of its own: only the UPS
         // "Power only" means a non-laptop with no battery in either source. Only then are the
         // title and help about mains power.
-        bool powerOnly = !c.IsLaptop && batteries.Count == 0 && ext.Count == 0;
+        bool powerOnly = !c.IsLaptop && batteries.Count == 0 && wmiBatteries.Count == 0;
         var sec = new Section
         {
             Id = "battery",
@@ -33,7 +33,7 @@ static class BatterySection
             sec.Items.Add(new Item(L.T("Источник бесперебойного питания"), $"{Text.Clean(Text.Get(u, "Name")) ?? L.T("ИБП")}{(pct is >= 0 and <= 100 ? L.F(", заряд {0} %", pct) : "")}", Confidence.Measured,
                 L.T("ИБП подключён к компьютеру кабелем USB. Windows показывает его как батарею, но это не батарея компьютера: износ, время работы и советы по замене к нему не относятся. Заряд — по данным самого ИБП.")));
         }
-        if (batteries.Count == 0 && ext.Count == 0)
+        if (batteries.Count == 0 && wmiBatteries.Count == 0)
         {
             sec.Items.Add(new Item(L.T("Батарея"), c.IsLaptop ? L.T("не найдена") : L.F("нет ({0})", Device.Name(c.Kind)), Confidence.Measured,
                 L.T("Windows не видит батарею. У ноутбука это значит: батарея отключена, неисправна или её контроллер не отвечает. Проверьте разъём батареи на плате. У настольного компьютера, моноблока и мини-ПК батареи нет — это нормально."),
@@ -67,7 +67,7 @@ static class BatterySection
             };
             // WMI rows are matched to report batteries by position. When WMI has fewer rows, that
             // battery gets no charge or status, and extra WMI rows are ignored.
-            var state = ext.ElementAtOrDefault(i); // current charge, in the same order as the report
+            var state = wmiBatteries.ElementAtOrDefault(i); // current charge, in the same order as the report
             parts.Add(Describe(c, g, b, state, i == 0 ? wmiFull : null));
             sec.Groups.Add(g);
         }

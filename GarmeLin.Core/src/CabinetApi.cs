@@ -67,7 +67,7 @@ public sealed class CabinetApi
     /// <summary>
     /// Entries are kept per KeyId, so one key never reads another key's cache.
     /// </summary>
-    private static string File_(string appDir, OfflineCabinet cab, string name)
+    private static string CachePath(string appDir, OfflineCabinet cab, string name)
         => Path.Combine(appDir, "kabinet", "kesh", cab.KeyId, name + ".bin");
 
     /// <summary>
@@ -92,7 +92,7 @@ public sealed class CabinetApi
             byte[] tag = new byte[16];
             using (AesGcm g = new(secret, 16))
                 g.Encrypt(nonce, data, cipher, tag, Encoding.UTF8.GetBytes(name));
-            string path = File_(appDir, cab, name);
+            string path = CachePath(appDir, cab, name);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             // The layout is nonce (12), tag (16), ciphertext. Load depends on this order.
             SafeFile.WriteBytes(path, [.. nonce, .. tag, .. cipher]);
@@ -107,7 +107,7 @@ public sealed class CabinetApi
         if (secret is null || cab.KeyId.Length == 0) return null;
         try
         {
-            byte[] raw = System.IO.File.ReadAllBytes(File_(appDir, cab, name));
+            byte[] raw = System.IO.File.ReadAllBytes(CachePath(appDir, cab, name));
             // 28 = 12-byte nonce + 16-byte tag.
             if (raw.Length < 28) return null;
             byte[] nonce = raw.AsSpan(0, 12).ToArray();

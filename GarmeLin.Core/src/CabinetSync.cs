@@ -63,7 +63,7 @@ public static class CabinetSync
         {
             return new Result(false, "locked", 0, 0, cab.Revoked, false, []);
         }
-        int sent = 0, received = 0;
+        int acceptedCount = 0, rejectedCount = 0;
         bool keyRenewed = false;
         bool revoked = false;
         IReadOnlyList<string> violations = new List<string>();
@@ -94,14 +94,14 @@ public static class CabinetSync
                     // The error text comes from the body's "error" field, or else the status code
                     // such as "503". The body is parsed before the status check, so a non-JSON
                     // error body ends up as "offline".
-                    return new(false, body?["error"]?.GetValue<string>() ?? ((int)r.StatusCode).ToString(CultureInfo.InvariantCulture), sent, received, revoked, keyRenewed, violations);
+                    return new(false, body?["error"]?.GetValue<string>() ?? ((int)r.StatusCode).ToString(CultureInfo.InvariantCulture), acceptedCount, rejectedCount, revoked, keyRenewed, violations);
                 }
             }
             catch (Exception) when (!ct.IsCancellationRequested)
             {
                 // Any other failure, including the 30-second timeout, reports "offline".
                 // Cancellation through the caller's token is not caught and propagates.
-                return new(false, "offline", sent, received, revoked, keyRenewed, violations);
+                return new(false, "offline", acceptedCount, rejectedCount, revoked, keyRenewed, violations);
             }
             var accepted = body?["accepted"]?.AsArray().Select(x => x!.GetValue<string>()).ToList() ?? [];
             var rejected = body?["rejected"]?.AsArray().Select(x => (id: x!["id"]!.GetValue<string>(), reason: x["reason"]!.GetValue<string>())).ToList() ?? [];
@@ -109,8 +109,8 @@ public static class CabinetSync
             // The reply is applied before delegation and state are handled. The counts returned
             // cover only the rounds finished so far.
             cab.MarkSynced(accepted, rejected, revoked);
-            sent += accepted.Count;
-            received += rejected.Count;
+            acceptedCount += accepted.Count;
+            rejectedCount += rejected.Count;
             if (body?["delegation"] is JsonObject delegNode)
             {
                 var newDeleg = JsonSerializer.Deserialize<Delegation>(delegNode.ToJsonString());
@@ -135,6 +135,6 @@ public static class CabinetSync
                 break;
             }
         }
-        return new(true, null, sent, received, revoked, keyRenewed, violations);
+        return new(true, null, acceptedCount, rejectedCount, revoked, keyRenewed, violations);
     }
 }

@@ -176,8 +176,8 @@ internal static class CpuSection
         // with only a total is not compared.
         if (spec?.PCores is int pc && spec.ECores is int ec && coreCount is int seen && pc + ec != seen)
             diffs.Add(L.F("справочник: {0} ядер, в системе: {1}", pc + ec, seen));
-        if (spec?.Threads is int shown && threadCount is int actual && shown != actual)
-            diffs.Add(L.F("справочник: {0} потоков, в системе: {1}", shown, actual));
+        if (spec?.Threads is int listed && threadCount is int actual && listed != actual)
+            diffs.Add(L.F("справочник: {0} потоков, в системе: {1}", listed, actual));
         if (diffs.Count > 0)
             sec.Items.Add(new Item(L.T("Расхождение источников"), string.Join("; ", diffs), Confidence.Measured,
                 L.T("Разные источники сообщают разное число ядер или потоков. Частые причины: часть ядер или второй поток (Hyper-Threading) выключены в BIOS, ограничение в настройках Windows (msconfig), подделанная маркировка. Проверьте настройки BIOS."),
@@ -219,9 +219,9 @@ internal static class CpuSection
 
         // MaxClockSpeed is in MHz, so 2112 shows as "2.11 ГГц". Zero or a missing value adds no
         // row.
-        int? wmiCur = Text.Int(Text.Get(p, "MaxClockSpeed"));
-        if (wmiCur is int cur && cur > 0)
-            sec.Items.Add(new Item(L.T("Частота по прошивке"), Text.Num(cur / 1000.0, "0.0#") + L.T(" ГГц"),
+        int? wmiClock = Text.Int(Text.Get(p, "MaxClockSpeed"));
+        if (wmiClock is int clock && clock > 0)
+            sec.Items.Add(new Item(L.T("Частота по прошивке"), Text.Num(clock / 1000.0, "0.0#") + L.T(" ГГц"),
                 Confidence.Measured,
                 L.T("Число, которое прошивка сообщает Windows (это же пишет «Диспетчер задач» как «базовая скорость»). У современных процессоров это НЕ максимальная частота и часто даже не базовая частота из паспорта. Настоящие паспортные частоты — в строках выше (если процессор есть в справочнике).")));
         if (spec == null)

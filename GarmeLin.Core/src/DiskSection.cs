@@ -231,7 +231,7 @@ static class DiskSection
     {
         // No scan means no row, and the disk stays healthy.
         if (s == null) return true;
-        var done = L.T("Проверка поверхности кнопкой мастера: программа прочитала диск целиком (или до нажатия «Стоп») участками по 1 МБ, ничего не записывая. Нечитаемый участок — повреждённая поверхность или ячейки: данные там уже могут быть потеряны. Медленные участки (дольше 0,5 с) у жёсткого диска — слабые места, которые диск читает с повторами.");
+        var scanHelp = L.T("Проверка поверхности кнопкой мастера: программа прочитала диск целиком (или до нажатия «Стоп») участками по 1 МБ, ничего не записывая. Нечитаемый участок — повреждённая поверхность или ячейки: данные там уже могут быть потеряны. Медленные участки (дольше 0,5 с) у жёсткого диска — слабые места, которые диск читает с повторами.");
         var whole = s.Complete
             ? L.T("весь диск") : L.F("{0} из {1}", Text.DiskSize(s.ScannedBytes), Text.DiskSize(s.SizeBytes));
         // This relies on ErrorAtMb holding at least one entry whenever ReadErrors > 0.
@@ -241,7 +241,7 @@ static class DiskSection
         if (s.SlowBlocks > 0) msg += ", " + Text.Plural(s.SlowBlocks, L.T("медленный участок"), L.T("медленных участка"), L.T("медленных участков"));
         g.Items.Add(new Item(L.T("Проверка поверхности"),
             whole + ": " + msg + " (" + Text.Date(s.StartedUtc.ToLocalTime()) + ")",
-            Confidence.Measured, done,
+            Confidence.Measured, scanHelp,
             s.ReadErrors > 0 ? Grade.Bad : s.SlowBlocks >= 10 ? Grade.Warning : s.Complete ? Grade.Good : Grade.None));
         // Slow blocks only affect the grade, not health.
         return s.ReadErrors == 0;                        // глухой участок — диск не здоров
@@ -249,7 +249,7 @@ static class DiskSection
 
     static bool AddNvme(Group g, NvmeHealthLog n, WmiResult? rel, Dictionary<string, string> d)
     {
-        var wearX = L.T("Износ SSD — какую часть своего ресурса записи диск уже израсходовал, по оценке самого диска. 0 % — новый, 100 % — обещанный производителем ресурс исчерпан; больше 100 % — диск записал больше обещанного: работать может, но гарантии ресурса уже нет. До 50 % — норма, 50–80 % — присматривать, больше 80 % — готовить замену и копию данных.");
+        var wearHelp = L.T("Износ SSD — какую часть своего ресурса записи диск уже израсходовал, по оценке самого диска. 0 % — новый, 100 % — обещанный производителем ресурс исчерпан; больше 100 % — диск записал больше обещанного: работать может, но гарантии ресурса уже нет. До 50 % — норма, 50–80 % — присматривать, больше 80 % — готовить замену и копию данных.");
         bool healthy = true;
         // Bit value 2 of CriticalWarning is the temperature flag. It only gives a Warning and
         // leaves healthy unchanged.
@@ -257,7 +257,7 @@ static class DiskSection
         // Any other set bit is graded Bad and marks the disk unhealthy. For example,
         // CriticalWarning 6 gives both this row and the hot row.
         if ((n.CriticalWarning & ~2) != 0) { g.Items.Add(new Item(L.T("Тревога диска"), L.T("диск сам сообщает о проблеме"), Confidence.Measured, L.T("Диск NVMe выставил флаг критического предупреждения: заканчивается запасная память, перегрев, ошибки памяти или диск перешёл в режим только чтения. Срочно — копия данных."), Grade.Bad, "NVMe SMART / Health Information (Log Page 02h)")); healthy = false; }
-        g.Items.Add(new Item(L.T("Износ"), WearText(n.PercentUsed), Confidence.Measured, wearX, n.PercentUsed >= 80 ? Grade.Bad : n.PercentUsed >= 50 ? Grade.Warning : Grade.Good, "NVMe SMART / Health Information (Log Page 02h)"));
+        g.Items.Add(new Item(L.T("Износ"), WearText(n.PercentUsed), Confidence.Measured, wearHelp, n.PercentUsed >= 80 ? Grade.Bad : n.PercentUsed >= 50 ? Grade.Warning : Grade.Good, "NVMe SMART / Health Information (Log Page 02h)"));
         // For the disk to count as healthy, wear must be under 50, even though the Bad grade
         // starts only at 80. So 60 % wear shows as Warning, yet it blocks the "no need to replace"
         // advice.
@@ -268,19 +268,19 @@ static class DiskSection
         // A threshold of 0 means the drive sets no spare limit, so low spare is never flagged in
         // that case.
         bool spareLow = n.SpareThreshold > 0 && n.AvailableSpare <= n.SpareThreshold;
-        string spareX = L.T("Сколько осталось запасных ячеек, которыми диск заменяет испорченные. 100 % — запас нетронут. Если запас дошёл до порога производителя — диск скоро перейдёт в режим только чтения.");
+        string spareHelp = L.T("Сколько осталось запасных ячеек, которыми диск заменяет испорченные. 100 % — запас нетронут. Если запас дошёл до порога производителя — диск скоро перейдёт в режим только чтения.");
         // When both spare values are 0, the row is shown as not reported rather than as 0 %.
         g.Items.Add(n.AvailableSpare != 0 || n.SpareThreshold != 0
-            ? new Item(L.T("Запасная память"), n.AvailableSpare + " %", Confidence.Measured, spareX, spareLow ? Grade.Bad : Grade.Good, "NVMe SMART / Health Information (Log Page 02h)")
-            : new Item(L.T("Запасная память"), L.T("не сообщается"), Confidence.NotReported, spareX));
+            ? new Item(L.T("Запасная память"), n.AvailableSpare + " %", Confidence.Measured, spareHelp, spareLow ? Grade.Bad : Grade.Good, "NVMe SMART / Health Information (Log Page 02h)")
+            : new Item(L.T("Запасная память"), L.T("не сообщается"), Confidence.NotReported, spareHelp));
         healthy &= !spareLow;
         // A positive temperature from the reliability counter wins. A missing or 0 value falls
         // back to the log's TemperatureC.
         string? t = rel != null
-            ? rel.Rows.FirstOrDefault(x => Text.Get(x, "DeviceId") == Text.Get(d, "DeviceId")) is { } ref_
-                ? Text.Get(ref_, "Temperature") : null
+            ? rel.Rows.FirstOrDefault(x => Text.Get(x, "DeviceId") == Text.Get(d, "DeviceId")) is { } relRow
+                ? Text.Get(relRow, "Temperature") : null
             : null;
-        if ((Text.Int(t) is > 0 and var c2 ? c2 : n.TemperatureC) is int temp)
+        if ((Text.Int(t) is > 0 and var relTemp ? relTemp : n.TemperatureC) is int temp)
             g.Items.Add(new Item(L.T("Температура"), temp + " °C", Confidence.Measured,
                 L.T("Температура диска сейчас. Для SSD до 60 °C — норма, 60–70 °C — горячо (проверьте охлаждение), выше 70 °C — диск начинает замедляться, чтобы не перегреться."), temp >= 70 ? Grade.Bad : temp >= 60 ? Grade.Warning : Grade.Good));
         // Years of continuous running are hours / 24 / 365, e.g. 8760 h gives "1".
@@ -297,18 +297,18 @@ static class DiskSection
 
     static bool AddReliability(Group g, Dictionary<string, string> d, WmiResult? rel)
     {
-        var diskWear = L.T("Износ SSD — какую часть своего ресурса записи диск уже израсходовал, по оценке самого диска. 0 % — новый, 100 % — обещанный производителем ресурс исчерпан; больше 100 % — диск записал больше обещанного: работать может, но гарантии ресурса уже нет. До 50 % — норма, 50–80 % — присматривать, больше 80 % — готовить замену и копию данных.");
+        var wearHelp = L.T("Износ SSD — какую часть своего ресурса записи диск уже израсходовал, по оценке самого диска. 0 % — новый, 100 % — обещанный производителем ресурс исчерпан; больше 100 % — диск записал больше обещанного: работать может, но гарантии ресурса уже нет. До 50 % — норма, 50–80 % — присматривать, больше 80 % — готовить замену и копию данных.");
         // A failed or missing counter query leaves the disk unconfirmed, so it cannot count as
         // healthy.
-        if (rel == null || rel.Error != null) { g.Items.Add(Ctx.Missing(L.T("Износ и ошибки"), diskWear, rel)); return false; }
+        if (rel == null || rel.Error != null) { g.Items.Add(Ctx.Missing(L.T("Износ и ошибки"), wearHelp, rel)); return false; }
         var r = rel.Rows.FirstOrDefault(x => Text.Get(x, "DeviceId") == Text.Get(d, "DeviceId"));
-        if (r == null) { g.Items.Add(new Item(L.T("Износ и ошибки"), L.T("не сообщается"), Confidence.NotReported, diskWear + L.T(" Диск не передаёт эти сведения через Windows (так часто бывает у внешних дисков и старых SSD).") )); return false; }
+        if (r == null) { g.Items.Add(new Item(L.T("Износ и ошибки"), L.T("не сообщается"), Confidence.NotReported, wearHelp + L.T(" Диск не передаёт эти сведения через Windows (так часто бывает у внешних дисков и старых SSD).") )); return false; }
         bool healthy = true;
         // Wear is read only for MediaType 4 (SSD). An SSD that does not report wear counts as
         // unhealthy. HDDs get no wear row.
         if (Text.Int(Text.Get(d, "MediaType")) == 4 && Text.Int(Text.Get(r, "Wear")) is { } wear) // SSD
-            { g.Items.Add(new Item(L.T("Износ"), WearText(wear), Confidence.Measured, diskWear, wear >= 80 ? Grade.Bad : wear >= 50 ? Grade.Warning : Grade.Good)); healthy &= wear < 50; }
-        else if (Text.Int(Text.Get(d, "MediaType")) == 4) { g.Items.Add(new Item(L.T("Износ"), L.T("не сообщается"), Confidence.NotReported, diskWear)); healthy = false; }
+            { g.Items.Add(new Item(L.T("Износ"), WearText(wear), Confidence.Measured, wearHelp, wear >= 80 ? Grade.Bad : wear >= 50 ? Grade.Warning : Grade.Good)); healthy &= wear < 50; }
+        else if (Text.Int(Text.Get(d, "MediaType")) == 4) { g.Items.Add(new Item(L.T("Износ"), L.T("не сообщается"), Confidence.NotReported, wearHelp)); healthy = false; }
         if (Text.Int(Text.Get(r, "Temperature")) is > 0 and var temp)
             g.Items.Add(new Item(L.T("Температура"), temp + " °C", Confidence.Measured,
                 L.T("Температура диска сейчас. Для SSD до 60 °C — норма, 60–70 °C — горячо (проверьте охлаждение), выше 70 °C — диск начинает замедляться, чтобы не перегреться."), temp >= 70 ? Grade.Bad : temp >= 60 ? Grade.Warning : Grade.Good));

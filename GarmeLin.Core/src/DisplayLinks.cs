@@ -60,8 +60,8 @@ public static class DisplayLinks
         // For example, \\?\DISPLAY#ABC1234#5&1a2b&0&UID1#{guid} becomes
         // DISPLAY\ABC1234\5&1a2b&0&UID1.
         if (string.IsNullOrEmpty(path) || !path.StartsWith(@"\\?\DISPLAY#", StringComparison.OrdinalIgnoreCase)) return null;
-        var label = path[4..].Split('#'); // код, модель, экземпляр; остальное — идентификатор интерфейса
-        return label.Length < 3 ? null : string.Join(@"\", label[..3]);
+        var parts = path[4..].Split('#'); // код, модель, экземпляр; остальное — идентификатор интерфейса
+        return parts.Length < 3 ? null : string.Join(@"\", parts[..3]);
     }
 
     /// <summary>Встроенная ли видеокарта: по имени, если оно известно, иначе по коду производителя.</summary>

@@ -41,8 +41,8 @@ public static class EventCollector
             try
             {
                 // Newest events come first, so the MaxPerQuery cap keeps the most recent ones.
-                var log = new EventLogQuery("System", PathType.LogName, q) { ReverseDirection = true };
-                using var reader = new EventLogReader(log);
+                var query = new EventLogQuery("System", PathType.LogName, q) { ReverseDirection = true };
+                using var reader = new EventLogReader(query);
                 int count = 0;
                 for (var rec = reader.ReadEvent(); rec is not null && count < MaxPerQuery; count++)
                 {

@@ -330,10 +330,10 @@ internal static class EventsSection
             // Errors spread over less than one minute are reported as a single burst with the last
             // date.
             var when = (last - first).TotalMinutes < 1 ? L.T("все за одну минуту ") + D(last) : L.T("с ") + D(first) + L.T(" по ") + D(last);
-            var internalNow = d is not null && !external;
+            var knownInternal = d is not null && !external;
             // Recent errors give Bad on a known internal disk and Warning otherwise. Old errors
             // give None on an external disk and Warning on an internal or unidentified disk.
-            var grade = recent > 0 ? (internalNow ? Grade.Bad : Grade.Warning) : (external ? Grade.None : Grade.Warning);
+            var grade = recent > 0 ? (knownInternal ? Grade.Bad : Grade.Warning) : (external ? Grade.None : Grade.Warning);
             // Assumes Grade orders None below Warning below Bad.
             if (grade > worst) worst = grade;
             // Only groups graded Warning or worse feed the summary counts, so old errors on an
@@ -347,7 +347,7 @@ internal static class EventsSection
             grp.Items.Add(new Item(name + (external ? L.T(" (внешний)") : ""), Text.Plural(g.Count(), L.T("ошибка"), L.T("ошибки"), L.T("ошибок")) + ", " + when + L.T("; за последний месяц — ") + (recent == 0 ? L.T("нет") : recent.ToString()), Confidence.Measured, help, grade));
 
             // One advice entry is added for each internal disk with errors in the last 30 days.
-            if (recent > 0 && internalNow)
+            if (recent > 0 && knownInternal)
                 c.Report.Advice.Add(new Advice(AdviceLevel.Required, L.T("Диск сообщает об ошибках — сначала копия данных"),
                     name + ": " + recent + L.T(" ошибок за последний месяц"), L.T("Скопировать данные клиента, затем проверить диск (состояние SMART с правами администратора, раздел «Диски»). Если ошибки подтверждаются — заменить диск."),
                     L.T("Windows записала ошибки этого внутреннего диска за последний месяц."), Confidence.Measured,

@@ -70,7 +70,7 @@ internal static class GpuSection
             if (drv != null)
                 g.Items.Add(new Item(L.T("Драйвер"), drv + (Text.WmiDate(Text.Get(row, "DriverDate")) is { } dd ? L.T(" от ") + Text.Date(dd) : ""), Confidence.Measured,
                     L.T("Версия и дата драйвера — программы, через которую Windows управляет видеокартой. Очень старый драйвер бывает причиной вылетов игр и артефактов. Драйвер берут с сайта производителя компьютера или видеокарты.")));
-            var cfg = Text.Get(row, "Status");
+            var status = Text.Get(row, "Status");
             // A nonzero error code takes precedence, and Status is shown only when no code is set.
             // Only code 43 adds advice.
             if (Text.Int(Text.Get(row, "ConfigManagerErrorCode")) is { } ce && ce > 0)
@@ -87,8 +87,8 @@ internal static class GpuSection
                         Confidence.Measured, "Microsoft: Device Manager error codes (learn.microsoft.com)",
                         L.T("Менять видеокарту или плату по одному коду 43 нельзя: часто его даёт драйвер.")));
             }
-            else if (cfg != null)
-                g.Items.Add(new Item(L.T("Состояние"), cfg == "OK" ? L.T("работает") : cfg, Confidence.Measured, L.T("Состояние устройства по данным Windows."), cfg == "OK" ? Grade.Good : Grade.Warning));
+            else if (status != null)
+                g.Items.Add(new Item(L.T("Состояние"), status == "OK" ? L.T("работает") : status, Confidence.Measured, L.T("Состояние устройства по данным Windows."), status == "OK" ? Grade.Good : Grade.Warning));
             s.Groups.Add(g);
         }
 
@@ -153,7 +153,7 @@ internal static class GpuSection
         var links = c.S.PciLinks; if (links is null) return;
         // No item is added when the link is unknown or carries no width.
         var link = links.FirstOrDefault(x => x.Id == PciLinks.Key(pnp)); if (link?.Width is not { } w) return;
-        var HowIsCounted = L.T("По скольким линиям видеокарта обменивается данными с процессором и какого они поколения. Больше линий и новее поколение — быстрее обмен. В простое поколение законно снижается для экономии энергии — сравнивать его имеет смысл только под нагрузкой.");
+        var linkHelp = L.T("По скольким линиям видеокарта обменивается данными с процессором и какого они поколения. Больше линий и новее поколение — быстрее обмен. В простое поколение законно снижается для экономии энергии — сравнивать его имеет смысл только под нагрузкой.");
         // below implies MaxWidth is set, so the later MaxWidth! uses are only reached with a
         // value.
         bool below = link.MaxWidth is { } mw && w < mw; // карта готова на больше — сравнение этого стоит
@@ -165,7 +165,7 @@ internal static class GpuSection
         // is flagged.
         bool deficient = below && c.Kind == DeviceKind.Desktop && !atPortMax;
         g.Items.Add(new Item(L.T("Линия PCIe"), speed, Confidence.Measured,
-            HowIsCounted + (below
+            linkHelp + (below
                 ? " " + (atPortMax
                     ? L.F("Разъём, в котором стоит карта, сам рассчитан на ×{0}: так устроены процессор или плата — переставлять некуда, это не неисправность.", link.PortMaxWidth!.Value)
                     : deficient
