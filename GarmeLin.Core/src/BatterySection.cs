@@ -189,7 +189,7 @@ static class BatterySection
         string hCyc = L.T("Сколько полных циклов разряда-заряда прошла батарея. Обычно батарея ноутбука рассчитана на 300–1000 циклов. Многие батареи этот счётчик не ведут и всегда показывают 0.");
         // This is computed apart from the block above so the note about a zero counter also works
         // when the capacities contradict each other. A null wear compares as false.
-        double? wearV = b.Design is > 0 and var dcw && b.Full is > 0 and var f ? (double?)(1.0 - (double)f / dcw) : null;
+        double? wearV = b.Design is > 0 and var dcw && b.Full is > 0 and var f ? 1.0 - (double)f / dcw : null;
         if (b.Cycles is > 0) g.Items.Add(new Item(L.T("Циклов зарядки"), b.Cycles.Value.ToString(), Confidence.Measured, hCyc));
         else g.Items.Add(new Item(L.T("Циклов зарядки"), L.T("не сообщается"), Confidence.NotReported, hCyc
             + (b.Cycles == 0 && wearV > 0.05 ? L.T(" Здесь батарея пишет «0», но она уже изношена — значит, счётчик не ведётся, а не «0 циклов».") : "")));

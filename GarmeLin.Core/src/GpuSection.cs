@@ -51,7 +51,7 @@ internal static class GpuSection
             // Any card on a laptop counts, and so does a name such as "RTX 3060 Laptop GPU" or
             // "GTX 1650M".
             bool laptopGpu = c.IsLaptop || Regex.IsMatch(name, @"Laptop|Mobile|Max-Q|\b[A-Z]?\d{3,4}M\b", RegexOptions.IgnoreCase);
-            // Laptop discrete cards get no per-card explanation. One shared advice is added after
+            // Laptop discrete cards get no advice of their own. One shared advice is added after
             // the loop instead.
             if (kind == L.T("отдельная") && laptopGpu) discreteOnLaptop = true;
             // Планшеты и ноутбуки: видеокарта везде распаяна, объяснение добавляет саммари (одно на все); компактные столы — сами.
