@@ -51,11 +51,11 @@ public static class PassportHtml
               .Append("</h2><p>").Append(E(string.Join(" ", sale.ClassWhy))).Append("</p>");
             // Only Stop and Caution points are listed; with none of them, the heading and
             // explanation still appear without a table.
-            var acts = sale.Points.Where(x => x.Level is PurchaseLevel.Stop or PurchaseLevel.Caution).ToList();
-            if (acts.Count > 0)
+            var flagged = sale.Points.Where(x => x.Level is PurchaseLevel.Stop or PurchaseLevel.Caution).ToList();
+            if (flagged.Count > 0)
             {
                 sb.Append("<table>");
-                foreach (var p in acts)
+                foreach (var p in flagged)
                     sb.Append("<tr><td style=\"width:34%\">").Append(E(p.Title)).Append("</td><td>")
                       .Append(E(p.Text)).Append("</td></tr>");
                 sb.Append("</table>");
@@ -95,14 +95,14 @@ public static class PassportHtml
             sb.Append("</table>");
         }
         // Oldest first, so index 0 is the first visit and the changes table reads chronologically.
-        var logDetails = timeline.OrderBy(t => t.TimeUtc).ToList();
-        if (logDetails.Count > 0)
+        var visits = timeline.OrderBy(t => t.TimeUtc).ToList();
+        if (visits.Count > 0)
         {
-            var changed = logDetails.Where(t => t.Changes.Count > 0).ToList();
+            var changed = visits.Where(t => t.Changes.Count > 0).ToList();
             // The count includes visits that found no changes; times are stored in UTC and shown
             // in local time.
             sb.Append("<p>").Append(E(L.F("Проверок этого компьютера в мастерской: {0}, первая — {1}.",
-                logDetails.Count, Text.Date(logDetails[0].TimeUtc.ToLocalTime())))).Append(' ');
+                visits.Count, Text.Date(visits[0].TimeUtc.ToLocalTime())))).Append(' ');
             sb.Append(E(changed.Count == 0
                 ? L.T("С первой проверки заводские номера диска, памяти, батареи, матрицы, платы и сетевых карт не менялись.")
                 : L.T("Замены деталей между проверками:"))).Append("</p>");

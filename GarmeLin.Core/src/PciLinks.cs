@@ -74,10 +74,10 @@ public static class PciLinks
 
     static int? Get(uint dev, uint pid)
     {
-        var type = new DevPropKey { Fmtid = Pci, Pid = pid };
+        var key = new DevPropKey { Fmtid = Pci, Pid = pid };
         uint size = 4;
         var buf = new byte[4];
-        if (CM_Get_DevNode_PropertyW(dev, ref type, out var pt, buf, ref size, 0) != 0
+        if (CM_Get_DevNode_PropertyW(dev, ref key, out var pt, buf, ref size, 0) != 0
             || pt != 7 /*DEVPROP_TYPE_UINT32*/ || size != 4) return null;
         var v = BitConverter.ToInt32(buf, 0);
         // Only 1 to 63 is kept, so a zero reads as unknown rather than as a width or speed.
