@@ -7,12 +7,12 @@ using System.Text.Json.Serialization;
 namespace GarmeLin.Core;
 
 /// <summary>
-/// Prelungire semnată a licenței: id, valabilă până la, versiune minimă, emitere și semnătură.
-/// Nu conține chei private; lanțul de delegare trece prin <see cref="Licensing"/>.
+/// Signed licence renewal: id, valid until, minimum version, issue time and signature.
+/// Holds no private keys; the delegation chain goes through <see cref="Licensing"/>.
 /// </summary>
 public sealed class Renewal
 {
-    /// <summary>Licență "*" = toate licențele. Urgență max 14 zile; license_id concret: max 30 zile; semnătura pe lanț de delegare.</summary>
+    /// <summary>Licence "*" = all licences. Emergency: max 14 days; a specific license_id: max 30 days; signature on the delegation chain.</summary>
     public const string AllLicenses = "*";
     public const int EmergencyDays = 14;
     public const int CabinetDays = 30;
@@ -22,7 +22,7 @@ public sealed class Renewal
     public string MinVersion { get; set; } = "0.0.0";
     public string Issued { get; set; } = ""; // yyyy-MM-ddTHH:mm:ssZ
 
-    /// <summary>Lanțul de delegare. Nu conține chei private.</summary>
+    /// <summary>The delegation chain. Holds no private keys.</summary>
     public Delegation? Delegation { get; set; }
 
     public string Signature { get; set; } = "";
@@ -36,8 +36,8 @@ public sealed class Renewal
         => Encoding.UTF8.GetBytes(string.Join('\n',
             "GarmeLin-renew-1", r.LicenseId, r.ValidUntil, r.MinVersion, r.Issued));
 
-    /// <summary>Prelungire de urgență: o cheie nouă, delegată pe loc de cheia rădăcină până la
-    /// data de expirare; plafon 14 zile pentru „*”, 30 pentru o licență concretă.</summary>
+    /// <summary>Emergency renewal: a new key, delegated on the spot by the root key until the
+    /// expiry date; capped at 14 days for "*", 30 for a specific licence.</summary>
     public static string SignEmergency(string licenseId, int days, string rootPrivatePem, string password, DateTime nowUtc)
     {
         // Allowed range: 1–14 days for "*", 1–30 for a concrete licence.
@@ -49,7 +49,7 @@ public sealed class Renewal
         // This counts from the UTC date, not the time. Issued late on day D with days = 14, it
         // gives D + 14, which Parse accepts because it also measures from the issue date.
         string validUntil = nowUtc.Date.AddDays(days).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-        // yyyy-MM-dd — validarea lexicografică de mai jos ar fi greșită pentru „5/7/2026".
+        // yyyy-MM-dd — the lexicographic check below would be wrong for "5/7/2026".
         var r = new Renewal {
             LicenseId = licenseId, ValidUntil = validUntil, MinVersion = "0.0.0",
             Issued = nowUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
@@ -75,7 +75,7 @@ public sealed class Renewal
         return JsonSerializer.Serialize(r, new JsonSerializerOptions { WriteIndented = true });
     }
 
-    /// <summary>Validează JSON-ul (semnătură, id, grosier). Null dacă e invalid sau pentru altă licență.</summary>
+    /// <summary>Validates the JSON (signature, id, coarse checks). Null if it is invalid or for another licence.</summary>
     public static Renewal? Parse(string json, string licenseId,
         string? rootKey = null, string? issuer = null)
     {
@@ -86,7 +86,7 @@ public sealed class Renewal
             // Issued needs at least 10 characters because its first 10 are used as the day when
             // checking the chain.
             if (r is null || !Licensing.IsDay(r.ValidUntil) || r.Issued.Length < 10) return null;
-            // "*": plafon de 14 zile de la ziua emiterii.
+            // "*": capped at 14 days from the issue day.
             if (r.LicenseId == AllLicenses)
             {
                 // For "*", an unparsable Issued or a ValidUntil later than issue date + 14 rejects
@@ -96,13 +96,13 @@ public sealed class Renewal
                     || DateTime.ParseExact(r.ValidUntil, "yyyy-MM-dd", CultureInfo.InvariantCulture) > iss.Date.AddDays(EmergencyDays))
                     return null;
             }
-            // altfel: doar pentru licența aceasta
+            // otherwise: only for this licence
             else if (r.LicenseId != licenseId) return null;
 
             // The delegation chain is checked as of the issue day, not today.
             var ch = Licensing.Chain(r.Delegation, r.Issued[..10], rootKey);
             if (ch is null) return null;
-            // owner/agent: nu pentru „*"; agentul doar cu emitentul său; nu peste lanț și max 30 de zile de la emitere.
+            // owner/agent: not for "*"; an agent only with its own issuer; not beyond the chain and at most 30 days from issue.
             if (ch.Role is "owner" or "agent")
             {
                 if (r.LicenseId == AllLicenses
