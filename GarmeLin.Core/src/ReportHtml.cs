@@ -110,8 +110,7 @@ public static class ReportHtml
         var sb = new StringBuilder();
         // The machine name is the summary of the section with Id "system". Without that section it
         // is empty and the title ends in a bare dash.
-        var system = r.Sections.FirstOrDefault(s => s.Id == "system");
-        var machine = system?.Summary ?? "";
+        var machine = r.Sections.FirstOrDefault(s => s.Id == "system")?.Summary ?? "";
         sb.Append("<!doctype html><html lang=\"").Append(E(L.Lang)).Append("\"><head><meta charset=\"utf-8\"><title>").Append(E(L.T("Отчёт о проверке компьютера") + " — " + machine)).Append("</title><style>").Append(Css).Append("</style></head><body>");
 
         ShopHeader(sb, o.Shop);
