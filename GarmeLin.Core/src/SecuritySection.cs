@@ -33,22 +33,22 @@ static class SecuritySection
         // The BitLocker items are sliced by index, so this count must be taken after the TPM and
         // CPU items and before activation. Activation and BIOS-password items can be graded
         // Warning, and they would otherwise be read as encryption.
-        int securityFrom = sec.Items.Count;
+        int bitLockerFrom = sec.Items.Count;
         AddBitLocker(c, sec);
-        var diskSec = sec.Items.Skip(securityFrom).ToList();
+        var bitLockerItems = sec.Items.Skip(bitLockerFrom).ToList();
         AddActivation(c, sec);
         AddBiosPassword(c, sec);
 
         // In the branches shown, a BitLocker item is graded Warning only when its volume counts as
         // encrypted, so any Warning here means at least one encrypted drive.
-        bool encrypted = diskSec.Any(i => i.Grade == Grade.Warning);
+        bool encrypted = bitLockerItems.Any(i => i.Grade == Grade.Warning);
         var org = OrgGroup(c);
         if (org != null) sec.Groups.Add(org);
         sec.Summary = encrypted ? L.T("включено шифрование BitLocker")
             : L.T("шифрование не обнаружено");
         // NeedsAdmin comes only from the shell fallback when a drive's status was withheld. This
         // summary replaces the plain "not found" only when nothing was proven encrypted.
-        if (!encrypted && diskSec.Any(i => i.Confidence == Confidence.NeedsAdmin))
+        if (!encrypted && bitLockerItems.Any(i => i.Confidence == Confidence.NeedsAdmin))
             sec.Summary = sec.Grade == Grade.Good ? L.T("в порядке, кроме шифрования: нужны права администратора") : L.T("шифрование: нужны права администратора");
         // The organisation prefix is applied last so it sits in front of whichever summary was
         // chosen above. When the org group holds only its single error item, it has no Warning and

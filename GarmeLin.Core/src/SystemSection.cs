@@ -72,16 +72,16 @@ internal static class SystemSection
                 mixed ? Grade.Warning : Grade.None));
         // The board name is built only when Product is present. A maker or version on its own is
         // never shown. Nulls are filtered out, so the join leaves no double spaces.
-        string board3 = Text.Clean(board != null ? Text.Get(board, "Product") : null);
-        if (board3 != null)
+        string boardName = Text.Clean(board != null ? Text.Get(board, "Product") : null);
+        if (boardName != null)
         {
             // The board's maker and version go into the shown name.
             var bm = Text.Clean(board != null ? Text.Get(board, "Manufacturer") : null);
             var bv = Text.Clean(board != null ? Text.Get(board, "Version") : null);
-            board3 = string.Join(" ", new[] {
-                bm, board3, bv != null ? L.T("(версия ") + bv + ")" : null }.Where(x => x != null));
+            boardName = string.Join(" ", new[] {
+                bm, boardName, bv != null ? L.T("(версия ") + bv + ")" : null }.Where(x => x != null));
         }
-        Add(s, L.T("Материнская плата"), board3,
+        Add(s, L.T("Материнская плата"), boardName,
             L.T("Название платы, записанное производителем. У ноутбуков это внутренний код платы — по нему ищут схему и замену платы."));
 
         string bver = Text.Clean(bios != null ? Text.Get(bios, "SMBIOSBIOSVersion") : null);
@@ -164,10 +164,10 @@ internal static class SystemSection
             return g;
         }
         // The source and its check mark are attached to every vendor item below.
-        var def = m.Source + " (" + m.Checked + ")";
+        var source = m.Source + " (" + m.Checked + ")";
         g.Items.Add(new Item(L.T("Модель у производителя"), m.Family, Confidence.Vendor,
             L.T("Как модель называется в документах производителя. По этому названию ищутся запчасти и инструкции по разборке."),
-            Source: def));
+            Source: source));
         var mem = m.Memory;
         if (mem != null)
         {
@@ -188,7 +188,7 @@ internal static class SystemSection
             if (parts.Count > 0)
                 g.Items.Add(new Item(L.T("Память по документам"), string.Join(", ", parts), Confidence.Vendor,
                     L.T("Сколько памяти распаяно на плате, сколько слотов для планок и какой максимум гарантирует производитель компьютера. Это главное при покупке памяти: больше заявленного максимума — на свой риск."),
-                    Source: def));
+                    Source: source));
         }
         var st = m.Storage;
         // The item is added only when at least one storage fact exists; otherwise its value would
@@ -207,7 +207,7 @@ internal static class SystemSection
             if (bay != null) parts.Add(bay);
             g.Items.Add(new Item(L.T("Накопители по документам"), string.Join(", ", parts), Confidence.Vendor,
                 L.T("Сколько разъёмов для дисков предусмотрел производитель. Свободный ли разъём именно в этом компьютере — видно только при вскрытии: часть комплектаций выпускается без шлейфа или крепления."),
-                Source: def));
+                Source: source));
         }
         if (m.Battery is { } bt && (bt.Parts.Count > 0 || bt.Wh.Count > 0))
         {
@@ -217,14 +217,14 @@ internal static class SystemSection
                 .Where(x => x != null);
             g.Items.Add(new Item(L.T("Батарея по документам"), string.Join("; ", parts),
                 Confidence.Vendor,
-                L.T("Варианты батареи у этой модели и их коды деталей. Новую батарею подбирают по коду — сверьте с кодом в разделе «Батарея»."), Source: def));
+                L.T("Варианты батареи у этой модели и их коды деталей. Новую батарею подбирают по коду — сверьте с кодом в разделе «Батарея»."), Source: source));
         }
         if (m.Wifi is { } w && (w.Soldered != null || w.Slot != null))
             g.Items.Add(new Item(L.T("Wi-Fi по документам"),
                 w.Soldered == true ? L.T("распаян на плате") : (w.Slot ?? L.T("съёмная карта M.2")),
                 Confidence.Vendor,
                 L.T("Можно ли заменить карту Wi-Fi. Распаянную — нельзя. В слот CNVi подходят только карты CNVi."),
-                Source: def));
+                Source: source));
         return g;
     }
 
@@ -243,10 +243,10 @@ internal static class SystemSection
         {
             // The product's identifying number stands in for the serial as
             // well; only when it is empty too is the serial missing.
-            bool uuidPresent = Text.Clean(prod != null ? Text.Get(prod, "IdentifyingNumber") : null) != null;
+            bool identifyingNumberPresent = Text.Clean(prod != null ? Text.Get(prod, "IdentifyingNumber") : null) != null;
             // This mirrors the fallback in Build: the warning is added only when both the BIOS
             // serial and the product's identifying number are empty.
-            if (!uuidPresent)
+            if (!identifyingNumberPresent)
                 g.Items.Add(new Item(L.T("Серийный номер в плате"), L.T("не записан"),
                     Confidence.Measured,
                     c.IsLaptop
@@ -296,7 +296,7 @@ internal static class SystemSection
     {
         // Years outside the fifteen years up to the report's year come from
         // damaged data and are dropped.
-        int? Plausible(int? y) => y is int v && v >= c.TakenYear - 15 && v <= c.TakenYear ? v : (int?)null;
+        int? Plausible(int? y) => y is int v && v >= c.TakenYear - 15 && v <= c.TakenYear ? v : null;
         // The first battery entry with a known manufacture year.
         int? batt = Plausible(BatterySection.Parse(c.S.BatteryReportXml)
             .Select(b => Text.Year(b.Made)).FirstOrDefault(y => y != null));
@@ -311,15 +311,15 @@ internal static class SystemSection
 
         // A nearly new internal drive inside an otherwise older machine.
         int? first = new[] { batt, panel }.Where(y => y != null).Min();
-        // age is the older of the two known years, because Min skips nulls. When neither year is
+        // oldestYear is the older of the two known years, because Min skips nulls. When neither year is
         // known, Min returns null and no disk is checked. Example: report year Y, panel Y-3 and
-        // battery unknown gives age Y-3; the gap of 3 is at least 2, so every internal disk under
+        // battery unknown gives oldestYear Y-3; the gap of 3 is at least 2, so every internal disk under
         // 500 hours is listed.
-        if (first is int age && c.TakenYear - age >= AgeGapYears)
+        if (first is int oldestYear && c.TakenYear - oldestYear >= AgeGapYears)
             foreach (var (disk, h) in DiskSection.InternalHours(c))
                 if (h < FreshDiskHours)
                     g.Items.Add(new Item(L.T("Диск ") + disk,
-                        L.F("отработал {0} ч, а детали компьютера {1} года", h, age),
+                        L.F("отработал {0} ч, а детали компьютера {1} года", h, oldestYear),
                         Confidence.Measured,
                         L.T("Внутренний диск почти новый, хотя другие детали выпущены несколько лет назад. Так бывает, если диск заменили, или если компьютером почти не пользовались. Спросите, меняли ли диск и куда делся старый (на нём могли остаться данные).")));
     }
