@@ -80,7 +80,7 @@ public static class Text
     public static bool IsCurrencyCode(string? s) => s?.Trim() is { Length: 3 } c && c.All(char.IsAsciiLetter);
 
     // Number formatting follows the interface language.
-    static CultureInfo Ru => CultureInfo.GetCultureInfo(L.Lang switch { "en" => "en-US", "de" => "de-DE", "ff" => "fr-SN", _ => "ru-RU" });
+    static CultureInfo NumberCulture => CultureInfo.GetCultureInfo(L.Lang switch { "en" => "en-US", "de" => "de-DE", "ff" => "fr-SN", _ => "ru-RU" });
 
     // Values firmware leaves in place of a real one; all-zero values are caught below as well.
     static readonly string[] Placeholders = {
@@ -117,17 +117,17 @@ public static class Text
         double v = bytes / 1024.0 / 1024 / 1024;
         // Values within 0.05 of a whole number show without decimals: 8589934592 bytes gives "8",
         // and 7.96 also gives "8".
-        return (Math.Abs(v - Math.Round(v)) < 0.05 ? Math.Round(v).ToString(Ru) : v.ToString("0.#", Ru)) + L.T(" ГБ");
+        return (Math.Abs(v - Math.Round(v)) < 0.05 ? Math.Round(v).ToString(NumberCulture) : v.ToString("0.#", NumberCulture)) + L.T(" ГБ");
     }
 
     public static string DiskSize(long bytes)
     {
         double v = bytes / 1e9;
         // 500107862016 bytes gives "500 ГБ". 1e12 bytes or more shows terabytes.
-        return v >= 1000 ? (v / 1000).ToString("0.##", Ru) + L.T(" ТБ") : Math.Round(v).ToString(Ru) + L.T(" ГБ");
+        return v >= 1000 ? (v / 1000).ToString("0.##", NumberCulture) + L.T(" ТБ") : Math.Round(v).ToString(NumberCulture) + L.T(" ГБ");
     }
 
-    public static string Num(double v, string format = "0.#") => v.ToString(format, Ru);
+    public static string Num(double v, string format = "0.#") => v.ToString(format, NumberCulture);
 
     /// <summary>A four-digit year taken out of a date string.</summary>
     public static int? Year(string? s)
