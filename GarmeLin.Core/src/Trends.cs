@@ -40,7 +40,7 @@ public static class Trends
 
         // Counters are joined to disks by DeviceId. A disk with no matching counter row adds
         // nothing.
-        var misy = s.Get(@"root\Microsoft\Windows\Storage", "MSFT_StorageReliabilityCounter")?.Rows ?? [];
+        var counterRows = s.Get(@"root\Microsoft\Windows\Storage", "MSFT_StorageReliabilityCounter")?.Rows ?? [];
         foreach (var ph in s.Get(@"root\Microsoft\Windows\Storage", "MSFT_PhysicalDisk")?.Rows ?? [])
         {
             if (Text.Get(ph, "SerialNumber") is not { } sn
@@ -52,7 +52,7 @@ public static class Trends
             string key = "disk:" + PartPrints.Hash(salt, sn);
             if (!parts.ContainsKey(key)) continue;
 
-            var counters = misy.FirstOrDefault(r => Text.Get(r, "DeviceId") == Text.Get(ph, "DeviceId"));
+            var counters = counterRows.FirstOrDefault(r => Text.Get(r, "DeviceId") == Text.Get(ph, "DeviceId"));
             if (counters == null) continue;
 
             if (Text.Int(Text.Get(ph, "MediaType")) == 4          //только SSD
@@ -131,11 +131,11 @@ public static class Trends
                 // Months to reach 50 % at the observed rate, with 30.4 days per month. Example: 20
                 // % to 30 % over 122 days is about 2.5 points a month, so (50 − 30) / 2.5 = 8
                 // months. The text shows at least 1.
-                double mes = (50 - wearNow) / (delta / (days / 30.4));
+                double months = (50 - wearNow) / (delta / (days / 30.4));
                 res.Add(new TrendItem("battery", L.T("Прогноз"),
                     L.F("при таком темпе износ 50 % — примерно через {0} мес.",
-                        Text.Num(Math.Max(1, mes), "0")),
-                    mes < 6 ? Grade.Warning : Grade.Good, true,
+                        Text.Num(Math.Max(1, months), "0")),
+                    months < 6 ? Grade.Warning : Grade.Good, true,
                     L.T("Оценка: темп износа между проверками продолжен вперёд. При 50 % износа батарея держит вдвое меньше, чем новая. "
                         + "Точность зависит от того, как клиент пользуется компьютером.")));
             }
@@ -156,11 +156,11 @@ public static class Trends
                 L.T("Износ SSD по оценке самого диска на первой проверке этого диска и сейчас.")));
             if (days >= MinDaysForForecast && now[key] < 80)
             {
-                double mes = (80 - now[key]) / (delta / (days / 30.4));
+                double months = (80 - now[key]) / (delta / (days / 30.4));
                 res.Add(new TrendItem("disks", L.T("Прогноз SSD"),
                     L.F("при таком темпе износ 80 % — примерно через {0} мес.",
-                        Text.Num(Math.Max(1, mes), "0")),
-                    mes < 12 ? Grade.Warning : Grade.Good, true,
+                        Text.Num(Math.Max(1, months), "0")),
+                    months < 12 ? Grade.Warning : Grade.Good, true,
                     L.T("Оценка: темп износа SSD между проверками продолжен вперёд. " +
                         "На 80 % пора готовить замену и копию данных. " +
                         "Темп зависит от того, сколько клиент записывает на диск.")));
