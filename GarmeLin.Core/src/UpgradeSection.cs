@@ -36,21 +36,21 @@ internal static class UpgradeSection
 
     private static void Memory(Ctx c, Section sec)
     {
-        var fx = MemorySection.Read(c);
-        if (fx.Modules.Count == 0) return;
-        var total = fx.Modules.Sum(m => m.Bytes);
+        var mem = MemorySection.Read(c);
+        if (mem.Modules.Count == 0) return;
+        var total = mem.Modules.Sum(m => m.Bytes);
         // 1_073_741_824 is 2^30, so totalGb is in GiB, the same unit the Effect thresholds use.
         var totalGb = total / 1_073_741_824.0;
         var g = G(L.T("Оперативная память"));
-        var m0 = fx.Modules[0];
+        var m0 = mem.Modules[0];
         g.Items.Add(new Item(L.T("Сейчас"),
             Text.GiB(total) + (m0.Type != null ? " " + m0.Type : "")
-            + (fx.UsedShare is double u ? L.F(", занято {0} %", Text.Num(u * 100, "0")) : ""),
+            + (mem.UsedShare is double u ? L.F(", занято {0} %", Text.Num(u * 100, "0")) : ""),
             Confidence.Measured,
             L.T("Сколько памяти стоит и сколько занято в момент проверки. Занятость — снимок одного момента: смотрите при обычной работе клиента.")));
         // Modules is non-empty here, so All is never vacuously true. Only an all-LP set is
         // reported as soldered.
-        if (fx.Modules.All(m => MemorySection.IsLp(m.Type)))
+        if (mem.Modules.All(m => MemorySection.IsLp(m.Type)))
         {
             g.Items.Add(new Item(L.T("Вариант"), L.T("нет — память распаяна на плате"), Confidence.Vendor,
                 L.T("Память LPDDR припаяна к плате: добавить или заменить нельзя."),
@@ -64,8 +64,7 @@ internal static class UpgradeSection
 
         // A catalogue objection ends the memory group before any purchase advice. It wins over
         // what the firmware tables say.
-        var vendor = MemorySection.VendorObjection(c, fx.Slots, true);
-        if (vendor is { } no)
+        if (MemorySection.VendorObjection(c, mem.Slots, true) is { } no)
         {
             g.Items.Add(new Item(L.T("Вариант"), L.T("нет совета: ") + no.What, Confidence.Vendor,
                 L.T("Справочник моделей по документам производителя противоречит тому, что сообщает прошивка, или знает, что память распаяна. Совет купить планки в таком случае был бы покупкой наугад."),
@@ -73,24 +72,24 @@ internal static class UpgradeSection
             sec.Groups.Add(g);
             return;
         }
-        var same = fx.Modules.Select(m => (m.Type, m.Form, m.Bytes)).Distinct().Count() == 1 && m0.Type != null;
+        var same = mem.Modules.Select(m => (m.Type, m.Form, m.Bytes)).Distinct().Count() == 1 && m0.Type != null;
         var slot = MemorySection.SlotForm(m0.Form);
         // Offered only when all modules are identical with a known type, a slot form is known, the
         // speed is known, every slot is occupied, the board maximum is known, and the total is
         // under 32 GiB. If a slot is free or any of these is missing, no purchase line appears.
-        if (same && slot != null && m0.Speed is { } spd && fx.Slots is { } s0 && fx.Modules.Count == s0 && fx.MaxKb > 0 && totalGb < 32)
+        if (same && slot != null && m0.Speed is { } spd && mem.Slots is { } slotCount && mem.Modules.Count == slotCount && mem.MaxKb > 0 && totalGb < 32)
         {
             // Each module is doubled and every slot refilled. Example: 2 slots of 4 GiB become 2 ×
             // 8 GiB = 16 GiB.
             var each = m0.Bytes * 2;
-            var all = each * s0;
+            var all = each * slotCount;
             // MaxKb is in kilobytes, hence × 1024 to compare with bytes. If the doubled set
             // exceeds the board maximum, no option is offered and the group keeps only "Сейчас"
             // and "Что изменится".
-            if (all <= fx.MaxKb * 1024)
+            if (all <= mem.MaxKb * 1024)
             {
                 g.Items.Add(new Item(L.T("Вариант"), L.F("{0} × {1} {2} {3}, частота не ниже {4} МГц (итого {5})",
-                        s0, Text.GiB(each), m0.Type, slot, spd, Text.GiB(all)),
+                        slotCount, Text.GiB(each), m0.Type, slot, spd, Text.GiB(all)),
                     Confidence.Measured,
                     L.T("Все слоты заняты, поэтому больше памяти — только заменой всех планок на большие. Тип и вид — как сейчас; частота не ниже нынешней; итог не больше, чем заявляет плата."),
                     Grade.Good,
@@ -100,11 +99,11 @@ internal static class UpgradeSection
                 // Recommended when at least 85 % is in use or less than 7.5 GiB is installed,
                 // otherwise Optional. Form code 8 gets MemorySection.BeforeBuying's text; every
                 // other form gets the under-the-lid warning.
-                c.Report.Advice.Add(new Advice(fx.UsedShare is >= 0.85 || totalGb < 7.5 ? AdviceLevel.Recommended : AdviceLevel.Optional,
+                c.Report.Advice.Add(new Advice(mem.UsedShare is >= 0.85 || totalGb < 7.5 ? AdviceLevel.Recommended : AdviceLevel.Optional,
                     L.T("Больше оперативной памяти"),
-                    L.F("{0} {1} ({2} × {3}, все слоты заняты)", Text.GiB(total), m0.Type, s0, Text.GiB(m0.Bytes)),
-                    L.F("{0} × {1} {2} {3}, не ниже {4} МГц (итого {5}) — заменить все планки", s0, Text.GiB(each), m0.Type, slot, spd, Text.GiB(all)),
-                    fx.UsedShare is >= 0.85 ? L.T("Память заполнена больше чем на 85 % уже при проверке.")
+                    L.F("{0} {1} ({2} × {3}, все слоты заняты)", Text.GiB(total), m0.Type, slotCount, Text.GiB(m0.Bytes)),
+                    L.F("{0} × {1} {2} {3}, не ниже {4} МГц (итого {5}) — заменить все планки", slotCount, Text.GiB(each), m0.Type, slot, spd, Text.GiB(all)),
+                    mem.UsedShare is >= 0.85 ? L.T("Память заполнена больше чем на 85 % уже при проверке.")
                     : totalGb < 7.5 ? L.T("Памяти меньше 8 ГБ — мало даже для Windows 11 с браузером.")
                     : totalGb < 16 ? L.T("Памяти меньше 16 ГБ — тесно для современного браузера и игр.")
                     : L.T("Сейчас памяти хватает; больше — запас для тяжёлых программ, множества вкладок и игр."),
@@ -139,10 +138,10 @@ internal static class UpgradeSection
         foreach (var r in phys)
         {
             if (Text.Int(Text.Get(r, "BusType")) != 11 || Text.Int(Text.Get(r, "MediaType")) != 3) continue; // не SATA / не HDD
-            // Despite its name, `ssd` is true when this HDD is treated as the Windows disk. That
+            // `windowsDisk` is true when this HDD is treated as the Windows disk. That
             // is the case when its DeviceId equals the boot disk Number. If no boot disk was
             // found, it is true only when no SSD was found at all.
-            var ssd = boot != null ? Text.Int(boot) == Text.Int(Text.Get(r, "DeviceId")) : !anySsd;
+            var windowsDisk = boot != null ? Text.Int(boot) == Text.Int(Text.Get(r, "DeviceId")) : !anySsd;
             var size = Text.Long(Text.Get(r, "Size"));
             var g = G(L.T("Диск ") + Text.Clean(Text.Get(r, "FriendlyName")));
             g.Items.Add(new Item(L.T("Сейчас"), L.T("жёсткий диск (HDD)") + (size is > 0 ? ", " + Text.DiskSize(size.Value) : ""), Confidence.Measured,
@@ -154,15 +153,15 @@ internal static class UpgradeSection
                     ? L.T("Подключение SATA — как у нынешнего диска, кабели те же. Если старый диск размером 3,5″ (так обычно в настольном корпусе), новый 2,5″ ставится в тот же отсек через переходные салазки. Если на плате есть свободный разъём M.2 — можно поставить и более быстрый SSD NVMe: есть ли разъём, смотрите в инструкции платы.")
                     : L.T("Подключение SATA и размер 2,5″ — как у нынешнего диска. Толщину (7 или 9,5 мм) посмотрите на старом диске."),
                 Grade.Good, L.T("подключение и тип — из сведений диска (измерено)")));
-            g.Items.Add(new Item(L.T("Что изменится"), ssd
+            g.Items.Add(new Item(L.T("Что изменится"), windowsDisk
                 ? L.T("Windows загружается в 3–5 раз быстрее, программы открываются заметно быстрее, компьютер тише и не боится ударов.")
                 : L.T("Файлы на этом диске открываются и копируются быстрее, компьютер тише и не боится ударов. Windows быстрее не станет, если она уже на SSD."),
                 Confidence.Estimate, L.T("Оценка: самое заметное ускорение старого компьютера.")));
-            c.Report.Advice.Add(new Advice(ssd ? AdviceLevel.Recommended : AdviceLevel.Optional,
+            c.Report.Advice.Add(new Advice(windowsDisk ? AdviceLevel.Recommended : AdviceLevel.Optional,
                 L.T("Заменить жёсткий диск на SSD"),
                 L.T("жёсткий диск (HDD)"),
                 isDesktop ? L.T("SSD SATA 2,5″ того же или большего объёма; в отсек 3,5″ — через переходные салазки") : L.T("SSD SATA 2,5″ того же или большего объёма; толщина — как у старого"),
-                ssd ? L.T("Жёсткий диск — главная причина медленной работы старого компьютера.")
+                windowsDisk ? L.T("Жёсткий диск — главная причина медленной работы старого компьютера.")
                 : boot != null ? L.T("Windows стоит на другом диске, а этот жёсткий диск — для файлов: замена ускорит только работу с файлами на нём.")
                 : L.T("В компьютере есть и SSD. Если Windows стоит на нём, жёсткий диск — только для файлов, и замена ускорит лишь работу с ними."),
                 Confidence.Measured, L.T("подключение и тип — из сведений диска (измерено)"),
@@ -267,8 +266,7 @@ internal static class UpgradeSection
 
     private static void Cpu(Ctx c, Section sec)
     {
-        if (c.S.Cores is not { Count: > 0 } cpu2) return;
-        var cores = cpu2;
+        if (c.S.Cores is not { Count: > 0 } cores) return;
         // "Big" cores are those in the highest EfficiencyClass. If every core shares one class,
         // little is 0. Example: 6 cores in class 1 and 8 in class 0 give big 6, little 8.
         int maxClass = cores.Max(x => x.EfficiencyClass), big = cores.Count(x => x.EfficiencyClass == maxClass);
