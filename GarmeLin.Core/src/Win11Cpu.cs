@@ -27,7 +27,7 @@ public static partial class Win11Cpu
     private static partial Regex RyzenNumber();
 
     /// <summary>null — определить не удалось (нет списка, пустое имя или процессор не распознан).</summary>
-    public static (bool? Refused, string Hit) Check(string? cpuName)
+    public static (bool? Supported, string Hit) Check(string? cpuName)
     {
         // True means supported by the list and false means not supported. Null means unknown. Hit
         // is filled only for Core Ultra and Intel results.
@@ -48,8 +48,7 @@ public static partial class Win11Cpu
             // listed, the hit 7000X.
             if (m.Groups[2].Value.Equals("X", StringComparison.OrdinalIgnoreCase) && d.IntelXSeries.Contains(gen))
                 return (true, gen + "000X");
-            var (bad, why) = gen >= d.IntelMinCoreGen ? (true, L.F("{0}-е поколение Core", gen)) : (false, L.F("{0}-е поколение Core", gen));
-            return (bad, why);
+            return gen >= d.IntelMinCoreGen ? (true, L.F("{0}-е поколение Core", gen)) : (false, L.F("{0}-е поколение Core", gen));
         }
         if (name.Contains("AMD", StringComparison.OrdinalIgnoreCase))
         {
