@@ -113,9 +113,9 @@ internal static class ReportView
                     code, stages ? Photos(serial) : new List<string>(), PartChanges: moved,
                     VerifyUrl: proof ? ReportProof.Url(code) : null, Edition: edition));
                 // The upload runs only after a successful save. If Save throws, nothing is sent.
-                var payload = store.Save(snap, summary, _stage, html, d, code, parts);
+                var entry = store.Save(snap, summary, _stage, html, d, code, parts);
                 if (proof) send?.Invoke("proof", ReportProof.Payload(code, html, _stage, summary, s.WorkshopName));
-                Ui.Open(payload.HtmlPath);
+                Ui.Open(entry.HtmlPath);
                 refresh();
             }
             catch (Exception ex) { info.Text = L.T("Отчёт не сохранён: ") + Text.ErrorReason(ex); }
@@ -451,8 +451,8 @@ internal static class ReportView
                 return;
             }
             status.Text = "";
-            var boardSerial = analyze().Sections.FirstOrDefault(s => s.Id == "system")?.Summary;
-            var res = (StickerText.Analyze(r.Lines, ReportStore.Serial(snap), boardSerial), r.Lines);
+            var model = analyze().Sections.FirstOrDefault(s => s.Id == "system")?.Summary;
+            var res = (StickerText.Analyze(r.Lines, ReportStore.Serial(snap), model), r.Lines);
             _stickers[serial ?? ""] = res;
             Show(res);
         };
@@ -528,15 +528,15 @@ internal static class ReportView
     }
 
     /// <summary>
-    /// The html parameter is the path of a saved HTML file. Progress and errors are written to
+    /// The htmlPath parameter is the path of a saved HTML file. Progress and errors are written to
     /// status and are not rethrown.
     /// </summary>
-    public static async void SavePdf(string html, TextBlock status)
+    public static async void SavePdf(string htmlPath, TextBlock status)
     {
         try
         {
             status.Text = L.T("Сохраняю PDF…");
-            var pdf = await Pdf.Save(html);
+            var pdf = await Pdf.Save(htmlPath);
             status.Text = L.T("PDF сохранён: ") + pdf;
             Ui.Open(pdf);
         }
