@@ -244,7 +244,7 @@ internal static class OrdersView
             Background = _edit?.Number == o.Number && !_trash ? B("Hover") : Brushes.Transparent };
         if (_trash)
         {
-            // From the trash an order only goes back; it is opened there.
+            // From the trash an order only goes back; it is not opened there.
             var back = new Button { Content = L.T("Вернуть"), Style = (Style)Application.Current.FindResource("BtnGhost") };
             back.Click += (_, _) => { Try(() => store.Move(o, false), L.T("Заказ не возвращён: ")); refresh(); };
             Grid.SetColumn(back, 5);

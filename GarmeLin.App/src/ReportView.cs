@@ -245,7 +245,7 @@ internal static class ReportView
         };
         allRow.Children.Add(allBtn);
         allRow.Children.Add(Ui.Help(L.T("Все компьютеры, проверенные на этом рабочем месте, одной таблицей (файл CSV — открывается в Excel и LibreOffice): дата, время, модель, серийный номер и какие детали поменялись с прошлой проверки того же компьютера. Имён клиентов в ней нет.")));
-        // The export row is always built but only added to the page when the part trail feature is
+        // The export row is always built but only added to the page when the checks table feature is
         // allowed.
         if (Features.Allowed(Feature.ChecksTable, mode)) root.Children.Add(allRow);
 
