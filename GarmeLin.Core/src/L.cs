@@ -3,8 +3,8 @@ using System.Text.Json;
 namespace GarmeLin.Core;
 
 /// <summary>
-/// Traducerea textelor din interfață. Baza: RUSĂ (string-ul originar e cheia; fără
-/// traducere → tabelul în engleză, apoi rămâne rusa).
+/// Translation of the interface texts. Base: RUSSIAN (the original string is the key; with no
+/// translation → the English table, then the Russian stays).
 /// </summary>
 public static class L
 {
@@ -13,11 +13,11 @@ public static class L
     private static Dictionary<string, string> _table = new();
     private static Dictionary<string, string> _fallback = new();
 
-    /// <summary>Limbile disponibile. Rusă = baza.</summary>
+    /// <summary>The available languages. Russian = the base.</summary>
     public static readonly (string Code, string Name)[] Languages =
         { ("de", "Deutsch"), ("en", "English"), ("ff", "Pulaar"), ("ru", "Русский") };
 
-    /// <summary>Încarcă tabelul limbii din dataDir/lang; pentru alte limbi decât engleza, engleza e rezerva.</summary>
+    /// <summary>Loads the language table from dataDir/lang; for languages other than English, English is the fallback.</summary>
     public static void Use(string code, string? dataDir)
     {
         Lang = code;
@@ -41,7 +41,7 @@ public static class L
         return new();
     }
 
-    /// <summary>Limba sistemului, dacă e printre limbile suportate; altfel engleza.</summary>
+    /// <summary>The system language, if it is among the supported languages; otherwise English.</summary>
     public static string SystemDefault(System.Globalization.CultureInfo? ui = null)
     {
         var two = (ui ?? System.Globalization.CultureInfo.CurrentUICulture).TwoLetterISOLanguageName;

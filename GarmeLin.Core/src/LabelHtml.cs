@@ -4,7 +4,7 @@ using System.Text;
 namespace GarmeLin.Core;
 
 /// <summary>
-/// Etichetă imprimabilă — CPU/RAM/disc/GPU/ecran + QR cu aceleași date.
+/// Printable label — CPU/RAM/disk/GPU/screen + QR with the same data.
 /// </summary>
 public static class LabelHtml
 {
@@ -14,7 +14,7 @@ public static class LabelHtml
     /// </summary>
     private static string E(string? s) => WebUtility.HtmlEncode(s ?? "");
 
-    /// <summary>Liniile etichetei (cheie, valoare).</summary>
+    /// <summary>The label's lines (key, value).</summary>
     public static List<(string Key, string Val)> Lines(Report r, PurchaseResult? sale)
     {
         List<(string, string)> list = new();
@@ -41,7 +41,7 @@ public static class LabelHtml
                 select v));
         Add(L.T("Видеокарта"), Sec("gpu"));
         Add(L.T("Экран"),      Sec("display"));
-        // Bateria: cât din capacitatea nouă a rămas.
+        // Battery: how much of the new capacity is left.
         if (r.BatteryWear is { } w)
             Add(L.T("Батарея"), L.F("{0} ёмкости новой", Text.Num((1 - w) * 100, "0") + " %"));
         // The class line stays in the list, so the QR includes it. Build keeps it out of the table
