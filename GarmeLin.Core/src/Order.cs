@@ -18,7 +18,7 @@ public sealed class Order
     public string? Serial { get; set; }
     public string? Complaint { get; set; }
     public string? Accessories { get; set; }
-    /// <summary>Zustand bei Eingang: sichtbare Schäden/Probleme (frei).</summary>
+    /// <summary>Condition at intake: visible damage/problems (free text).</summary>
     public string? Condition { get; set; }
     public List<Defect> Defects { get; set; } = new();
     public BackupAnswer Backup { get; set; }
@@ -29,7 +29,7 @@ public sealed class Order
     public List<StatusChange> History { get; set; } = new();
     public DateTime? IssuedUtc { get; set; }
 
-    /// <summary>Letzter Statuswechsel; fehlt die Historie (Altdaten), der Eingang.</summary>
+    /// <summary>The last status change; if the history is missing (old data), the intake.</summary>
     [JsonIgnore]
     public DateTime LastChangeUtc => History.Count > 0 ? History.Max(h => h.TimeUtc) : CreatedUtc;
     [JsonIgnore]
@@ -46,7 +46,7 @@ public sealed class Order
     public string? ExtraServices { get; set; }
     public string? ExtraInfo { get; set; }
 
-    /// <summary>Leeres Blatt von der Eingangsmaske: weder Kundendaten noch Angaben zum Auftrag eingetragen.</summary>
+    /// <summary>A blank sheet from the intake form: neither client data nor order details entered.</summary>
     [JsonIgnore]
     public bool IsBlank => new[] { ClientName, ClientPhone, ClientEmail,
         Complaint, Accessories, Condition, Work, ProposedRepair, ExtraServices, ExtraInfo }.All(string.IsNullOrWhiteSpace)
@@ -65,7 +65,7 @@ public sealed class Order
         if (s is OrderStatus.Issued or OrderStatus.Refused) IssuedUtc ??= nowUtc;
     }
 
-    /// <summary>Online-Abfrage für den Kunden: ohne Kontaktdaten, die Serie nur als gesalzener Hash.</summary>
+    /// <summary>Online lookup for the client: without contact data, the serial only as a salted hash.</summary>
     public JsonObject ForUpload(string salt)
     {
         // Invariant culture always writes a dot, so 12.50m becomes "12.50".
@@ -98,7 +98,7 @@ public sealed class Order
         };
     }
 
-    /// <summary>Deep-Copy übers Serialisierungsformat.</summary>
+    /// <summary>Deep copy through the serialization format.</summary>
     public Order Clone()
         => JsonSerializer.Deserialize<Order>(JsonSerializer.Serialize(this, OrderStore.Json), OrderStore.Json)!;
 
@@ -109,8 +109,8 @@ public sealed class Order
     public bool SameAs(Order other)
         => JsonSerializer.Serialize(this, OrderStore.Json) == JsonSerializer.Serialize(other, OrderStore.Json);
 
-    /// <summary>Suche in der Auftragsliste: Einsendenr., Klient-Name/Mail, Gerät, Serie, Beschwerde ODER Telefonnummer –
-    /// bei der Telefonnummer entscheiden nur die Ziffern (ohne führende Nullen, mindestens drei).</summary>
+    /// <summary>Search in the order list: order number, client name/e-mail, device, serial, complaint OR phone number –
+    /// for the phone number only the digits decide (without leading zeros, at least three).</summary>
     public bool Matches(string query)
     {
         // An empty query matches every order.
@@ -120,12 +120,12 @@ public sealed class Order
             if (f?.Contains(q, StringComparison.OrdinalIgnoreCase) == true) return true;
         // Only digits count, without leading zeros, and at least three are needed. "0171 23"
         // becomes "17123" and matches a phone "+49 171 2345".
-        string ziffern = Digits(q).TrimStart('0');
-        return ziffern.Length >= 3 && Digits(ClientPhone).Contains(ziffern);
+        string digits = Digits(q).TrimStart('0');
+        return digits.Length >= 3 && Digits(ClientPhone).Contains(digits);
     }
     internal static string Digits(string? s) => new string((s ?? "").Where(char.IsDigit).ToArray());
 
-    /// <summary>Name, Mail und Telefon gelöscht; das Geschehene bleibt.</summary>
+    /// <summary>Name, e-mail and phone erased; what happened stays.</summary>
     public void Anonymize()
     {
         // Serial, device and complaint stay, so the public record still works.
