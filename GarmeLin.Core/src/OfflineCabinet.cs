@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 
 namespace GarmeLin.Core;
 
-/// Kabinet oflayn.
+/// Кабинет офлайн.
 public sealed class OfflineCabinet
 {
     /// <summary>
@@ -63,7 +63,7 @@ public sealed class OfflineCabinet
     public IReadOnlyList<CabinetEvent> Events => _d.Events;
     public CabinetState State => _d.State;
 
-    /// Nomer poslednej zapisi zhurnala.
+    /// Номер последней записи журнала.
     public long Seq => _d.Seq;
 
     void Save()
@@ -72,8 +72,8 @@ public sealed class OfflineCabinet
         SafeFile.WriteText(_path, JsonSerializer.Serialize(_d, Json));
     }
 
-    /// Zadat parol' i sozdat kluch kabineta. Publichnuju chast vozvraschaet -
-    /// ejo podpishet rutkluch.
+    /// Задать пароль и создать ключ кабинета. Публичную часть возвращает -
+    /// её подпишет рутключ.
     public string Create(string password)
     {
         if (HasKey) throw new InvalidOperationException("cabinet key exists");
@@ -114,7 +114,7 @@ public sealed class OfflineCabinet
 
     public void ClearDelegation() { _d.Delegation = null; Save(); }
 
-    /// Sekret kesha iz zakrytogo kljucha; null, poka kabinet zakryt.
+    /// Секрет кэша из закрытого ключа; null, пока кабинет закрыт.
     public byte[]? CacheSecret()
         => _priv != null
            ? SHA256.HashData(Encoding.UTF8.GetBytes("GarmeLin-kesh\n" + _priv))
@@ -180,7 +180,7 @@ public sealed class OfflineCabinet
     static string Day(DateTime t) => t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     static string Iso(DateTime t) => t.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
 
-    /// Berem poslednjuju otmetku kabineta: vremja tol'ko idet vpered.
+    /// Берём последнюю отметку кабинета: время только идёт вперёд.
     DateTime Clock(DateTime nowUtc)
         => _d.LastAt != null && DateTime.TryParse(_d.LastAt, CultureInfo.InvariantCulture,
                DateTimeStyles.AdjustToUniversal, out var last) && last > nowUtc
@@ -203,7 +203,7 @@ public sealed class OfflineCabinet
         return CabinetRefusal.None;
     }
 
-    /// Skol'ko podpisannyh kopij medium zhdet podtverzhdenija.
+    /// Сколько подписанных копий medium ждёт подтверждения.
     public int Unconfirmed(string medium)
     {
         var confirmed = _d.State.Confirmed.TryGetValue(medium, out var c)
@@ -216,7 +216,7 @@ public sealed class OfflineCabinet
                 DateTimeStyles.AdjustToUniversal) > confirmed));
     }
 
-    /// Chislo medij, na kotoryh est' nepodtverzhdennyj gruz.
+    /// Число медий, на которых есть неподтверждённый груз.
     public int UnconfirmedMedia() => _d.Events
         .Where(e => e.Type is "issue" or "renew")
         .Select(e => e.Medium).Distinct()
@@ -260,7 +260,7 @@ public sealed class OfflineCabinet
         return v;
     }
 
-    /// Neskol'ko svoih mashin - odin vyzov, obschij srok.
+    /// Несколько своих машин - один вызов, общий срок.
     public (CabinetRefusal, CabinetIssued?) Seats(LicenseInfo own,
         IReadOnlyList<string> media, MediumId here, DateTime nowUtc,
         string minVersion = "0.0.0", string? rootKey = null)
@@ -293,7 +293,7 @@ public sealed class OfflineCabinet
         return (CabinetRefusal.None, new CabinetIssued(lic, renew, own.Id, end));
     }
 
-    /// Novaja sub-licenzija vmeste s prodleniem.
+    /// Новая суб-лицензия вместе с продлением.
     public (CabinetRefusal, CabinetIssued?) Issue(string licensee, string country,
         string medium, string expires, MediumId here, DateTime nowUtc,
         string minVersion = "0.0.0", string? rootKey = null)
@@ -342,7 +342,7 @@ public sealed class OfflineCabinet
         return (CabinetRefusal.None, new CabinetIssued(li, rn, id, end));
     }
 
-    /// Prodlenie izvestnoj v etom kabinete licenzii.
+    /// Продление известной в этом кабинете лицензии.
     public (CabinetRefusal, CabinetIssued?) Renew(string licenseId, MediumId here,
         DateTime nowUtc, string minVersion = "0.0.0", string? rootKey = null)
     {
@@ -376,7 +376,7 @@ public sealed class OfflineCabinet
         return (CabinetRefusal.None, new CabinetIssued("", renew, licenseId, end));
     }
 
-    /// Zapis' zhurnala - oplata, primechanie, otzyv. Licenzii ne vystavljaet.
+    /// Запись журнала - оплата, примечание, отзыв. Лицензии не выставляет.
     public CabinetRefusal Record(string type, string licenseId,
         IDictionary<string, string> data, MediumId here, DateTime nowUtc,
         string? rootKey = null)
@@ -397,7 +397,7 @@ public sealed class OfflineCabinet
         return CabinetRefusal.None;
     }
 
-    /// Licenzija izvestna iz sostojanija kabineta ili po zapisi vypuska v zhurnale.
+    /// Лицензия известна из состояния кабинета или по записи выпуска в журнале.
     public CabinetLicense? Known(string licenseId)
     {
         // A licence listed in the synced state takes precedence over what the journal shows. A

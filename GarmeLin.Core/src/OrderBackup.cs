@@ -3,7 +3,7 @@ using System.IO.Compression;
 
 namespace GarmeLin.Core;
 
-/// Kopii zakazov i vosstanovlenie.
+/// Копии заказов и восстановление.
 public static class OrderBackup
 {
     public const string Folder = "kopii";
@@ -13,21 +13,21 @@ public static class OrderBackup
     {
         // A backup is made only when at least one .json order file sits in the root.
         if (!ActiveFiles(st).Any(f => f.EndsWith(".json", StringComparison.OrdinalIgnoreCase)))
-            return null;   // nechego dublirovat'
+            return null;   // нечего дублировать
         var dir = Path.Combine(st.Root, Folder);
         var file = Path.Combine(dir, "zakazy_" + todayLocal.ToString("yyyy-MM-dd",
                                                                      CultureInfo.InvariantCulture) + ".zip");
-        if (File.Exists(file)) return null;        // segodnja uzhe est'
+        if (File.Exists(file)) return null;        // сегодня уже есть
         Export(st, file);
         // Names carry the date, so ordinal order is chronological and the 3 newest are kept. Files
         // named pered_vosstanovleniem_ do not match this pattern and are never pruned.
         foreach (var old in Directory.GetFiles(dir, "zakazy_*.zip")
                      .OrderByDescending(Path.GetFileName, StringComparer.Ordinal).Skip(Keep))
-            try { File.Delete(old); } catch { /* zajmut */ }
+            try { File.Delete(old); } catch { /* займут */ }
         return file;
     }
 
-    /// Vozvraschaet chislo sohranennyh fajlov.
+    /// Возвращает число сохранённых файлов.
     public static int Export(OrderStore st, string zipPath)
     {
         var files = ActiveFiles(st).ToList();
@@ -42,7 +42,7 @@ public static class OrderBackup
         return files.Count;
     }
 
-    /// Vozvraschaet chislo vosstanovlennyh fajlov.
+    /// Возвращает число восстановленных файлов.
     public static int Restore(OrderStore st, string zipPath, DateTime todayLocal)
     {
         using var z = ZipFile.OpenRead(zipPath);
@@ -51,7 +51,7 @@ public static class OrderBackup
         var entries = z.Entries.Where(e => e.Name.Length > 0).ToList();
         if (entries.Count == 0) throw new InvalidDataException("empty");
         // Every entry must stay under the root and pass Allowed, or nothing at all is written.
-        foreach (var e in entries)               // proverki do ljuboj zapisi na disk
+        foreach (var e in entries)               // проверки до любой записи на диск
         {
             if (!Path.GetFullPath(Path.Combine(st.Root, e.FullName))
                      .StartsWith(root, StringComparison.OrdinalIgnoreCase)
@@ -76,7 +76,7 @@ public static class OrderBackup
         return entries.Count;
     }
 
-    /// Tol'ko fajly zakazov: *.json i zamok v korne, korzina i foto.
+    /// Только файлы заказов: *.json и замок в корне, корзина и фото.
     static bool Allowed(string rel)
     {
         var r = rel.Replace('\\', '/');
