@@ -20,7 +20,7 @@ public static class PartPrints
     /// A value counts as a serial only if Clean accepts it, it is not the "СКРЫТО" placeholder, and
     /// it is not just zeros and spaces.
     /// </summary>
-    private static bool mb(string? v) => v != null && Text.Clean(v) != null && v != "СКРЫТО" && v.Trim('0', ' ').Length > 0;
+    private static bool IsSerial(string? v) => v != null && Text.Clean(v) != null && v != "СКРЫТО" && v.Trim('0', ' ').Length > 0;
 
     /// <summary>Спечаток: первые 16 знаков SHA-256 от соли и значения.</summary>
     internal static string Hash(string salt, string v) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(salt + "|" + v.Trim()))).Substring(0, 16);
@@ -31,36 +31,36 @@ public static class PartPrints
         foreach (var d in s.Get(@"root\Microsoft\Windows\Storage", "MSFT_PhysicalDisk")?.Rows ?? new())
         {
             // BusType 7 — USB: внешние накопители не считаем.
-            if (Text.Get(d, "BusType") == "7" || !mb(Text.Get(d, "SerialNumber"))) continue;
+            if (Text.Get(d, "BusType") == "7" || !IsSerial(Text.Get(d, "SerialNumber"))) continue;
             m["disk:" + H(Text.Get(d, "SerialNumber"))] = new(L.T("диск ") + (Text.Clean(Text.Get(d, "FriendlyName")) ?? "?"), H(Text.Get(d, "SerialNumber")));
         }
         foreach (var d in s.Get(@"root\cimv2", "Win32_PhysicalMemory")?.Rows ?? new())
         {
             var slot = Text.Clean(Text.Get(d, "DeviceLocator")) ?? Text.Clean(Text.Get(d, "BankLabel"));
-            if (slot == null || !mb(Text.Get(d, "SerialNumber"))) continue;
+            if (slot == null || !IsSerial(Text.Get(d, "SerialNumber"))) continue;
             // RAM is keyed by slot, so a different module in the same slot reads as replaced. Rows
             // sharing a slot name overwrite each other.
             m["ram:" + slot] = new(L.T("планка памяти ") + slot + " (" + (Text.Clean(Text.Get(d, "PartNumber")) ?? "?") + ")", H(Text.Get(d, "SerialNumber")));
         }
         var b = s.Get(@"root\cimv2", "Win32_BaseBoard")?.Rows.FirstOrDefault();
         var product = Text.Clean(b != null ? Text.Get(b, "Product") : null) ?? "";
-        if (mb(b != null ? Text.Get(b, "SerialNumber") : null))
+        if (IsSerial(b != null ? Text.Get(b, "SerialNumber") : null))
             m["board"] = new(L.T("плата ") + product, H(Text.Get(b!, "SerialNumber")));
         // Плата — не только заводской номер (у многих десктопов он пустой), но и UUID.
         var bu = s.Get(@"root\cimv2", "Win32_ComputerSystemProduct")?.Rows.FirstOrDefault();
         var uuid = bu != null ? Text.Get(bu, "UUID") : null;
         // A UUID made only of F, dashes or spaces is skipped. Uppercasing keeps case differences
         // from changing the hash.
-        if (mb(uuid) && uuid!.Trim('F', 'f', '-', ' ').Length > 0) m["board-uuid"] = new(L.T("плата (код UUID) ") + product, H(uuid.ToUpperInvariant()));
+        if (IsSerial(uuid) && uuid!.Trim('F', 'f', '-', ' ').Length > 0) m["board-uuid"] = new(L.T("плата (код UUID) ") + product, H(uuid.ToUpperInvariant()));
         foreach (var d in s.Get(@"root\StandardCimv2", "MSFT_NetAdapter")?.Rows ?? new())
         {
             // Only PCI, non-virtual adapters count. A null Virtual flag counts as non-virtual.
             if (!(Text.Get(d, "PnPDeviceID") ?? "").StartsWith("PCI", StringComparison.OrdinalIgnoreCase) || Text.Bool(Text.Get(d, "Virtual")) == true) continue;
             var mac = Text.Get(d, "PermanentAddress");
-            if (mb(mac)) m["net:" + H(mac.ToUpperInvariant())] = new(L.T("сетевая карта ") + (Text.Clean(Text.Get(d, "InterfaceDescription")) ?? "?"), H(mac.ToUpperInvariant()));
+            if (IsSerial(mac)) m["net:" + H(mac.ToUpperInvariant())] = new(L.T("сетевая карта ") + (Text.Clean(Text.Get(d, "InterfaceDescription")) ?? "?"), H(mac.ToUpperInvariant()));
         }
         // Only the first SerialNumber element is used.
-        if (s.BatteryReportXml != null) { var mm = Regex.Match(s.BatteryReportXml, @"<SerialNumber>([^<]*)</SerialNumber>"); if (mm.Success && mb(mm.Groups[1].Value)) m["battery"] = new(L.T("батарея"), H(mm.Groups[1].Value)); }
+        if (s.BatteryReportXml != null) { var mm = Regex.Match(s.BatteryReportXml, @"<SerialNumber>([^<]*)</SerialNumber>"); if (mm.Success && IsSerial(mm.Groups[1].Value)) m["battery"] = new(L.T("батарея"), H(mm.Groups[1].Value)); }
         // Матрица: спечаток из числового серийного номера EDID (байты 12–15) и текстового серийного номера панели.
         foreach (var mon in s.Monitors ?? new())
         {
@@ -71,14 +71,14 @@ public static class PartPrints
             var r = Edid.Parse(e);
             var ser = PanelSerialText(e);
             // Bytes 12–15 read in the machine's byte order. A value of 0 means no numeric serial.
-            var han = BitConverter.ToUInt32(e, 12);
-            if (han != 0 || ser != null)
+            var numericSerial = BitConverter.ToUInt32(e, 12);
+            if (numericSerial != 0 || ser != null)
             {
                 // Считаем только встроенные панели.
                 var row = s.Get(@"root\wmi", "WmiMonitorConnectionParams")?.Rows.FirstOrDefault(x => Text.Get(x, "InstanceName") == mon.Instance);
                 var t = row != null ? Text.Get(row, "VideoOutputTechnology") : null;
                 if (DisplaySection.IsInternal(Text.Long(t)))
-                    m["panel:" + (r?.PanelCode ?? mon.Instance)] = new(L.T("матрица ") + r?.PanelCode, H(han + "|" + ser));
+                    m["panel:" + (r?.PanelCode ?? mon.Instance)] = new(L.T("матрица ") + r?.PanelCode, H(numericSerial + "|" + ser));
             }
         }
         return m;
