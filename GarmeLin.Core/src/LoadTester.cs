@@ -36,7 +36,7 @@ public static class LoadTester
             {
                 // The mark is rewritten at most once every 10 seconds. The timestamp is captured
                 // by the lambda, so it persists across samples.
-                if (markDir != null && (DateTime.UtcNow - touched).TotalSeconds >= 10)
+                if (markDir != null && (DateTime.UtcNow - touched).TotalSeconds >= LoadMark.TouchSec)
                 {
                     touched = DateTime.UtcNow;
                     LoadMark.Touch(markDir, started, touched);
