@@ -16,8 +16,8 @@ public sealed class ModelDatabase
     /// </summary>
     private ModelDatabase(List<ModelSpec> m) => Models = m;
 
-    /// <summary>True if the database file exists but could not be parsed.
-    /// Distinct from an absent file, where the embedded fallback catalogue is correct.</summary>
+    /// <summary>True if the database file could not be read or parsed (the caller takes Broken when Load throws).
+    /// Distinct from Empty, which holds no models either but is not damaged.</summary>
     public bool IsBroken { get; private init; }
 
     /// <summary>
@@ -37,7 +37,7 @@ public sealed class ModelDatabase
             x.Storage!.M2 = x.Storage.M2.Where(t => t != null).ToList();
         }
 
-        // Models database.json principle: every entry must carry a HTTPS source and a
+        // models.json principle: every entry must carry a HTTPS source and a
         // verification date. Anything else is an unverified internal note and must
         // never reach the build.
         return new ModelDatabase(m.Models
