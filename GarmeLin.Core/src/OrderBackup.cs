@@ -23,7 +23,7 @@ public static class OrderBackup
         // named pered_vosstanovleniem_ do not match this pattern and are never pruned.
         foreach (var old in Directory.GetFiles(dir, "zakazy_*.zip")
                      .OrderByDescending(Path.GetFileName, StringComparer.Ordinal).Skip(Keep))
-            try { File.Delete(old); } catch { /* займут */ }
+            try { File.Delete(old); } catch { /* файл занят */ }
         return file;
     }
 

@@ -7,12 +7,12 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
-/// <summary>Деталь: подпись и спечаток её заводского номера.</summary>
+/// <summary>Деталь: подпись и отпечаток её заводского номера.</summary>
 public sealed record PartPrint(string Label, string Hash);
 
 /// <summary>
 /// Оттиски важных частей компьютера (диски, гнёзда памяти, плата, батарея, матрицы, сетевые карты).
-/// Хранится только спечаток заводского номера с солью, а не сам номер.
+/// Хранится только отпечаток заводского номера с солью, а не сам номер.
 /// </summary>
 public static class PartPrints
 {
@@ -61,7 +61,7 @@ public static class PartPrints
         }
         // Only the first SerialNumber element is used.
         if (s.BatteryReportXml != null) { var mm = Regex.Match(s.BatteryReportXml, @"<SerialNumber>([^<]*)</SerialNumber>"); if (mm.Success && IsSerial(mm.Groups[1].Value)) m["battery"] = new(L.T("батарея"), H(mm.Groups[1].Value)); }
-        // Матрица: спечаток из числового серийного номера EDID (байты 12–15) и текстового серийного номера панели.
+        // Матрица: отпечаток из числового серийного номера EDID (байты 12–15) и текстового серийного номера панели.
         foreach (var mon in s.Monitors ?? new())
         {
             byte[] e;
@@ -190,7 +190,7 @@ public sealed class PartIndex
     /// </summary>
     private static string Kind(string key) => key.Split(':')[0]; // «ram:DIMM0» → «ram»
 
-    /// <summary>Детали, чей спечаток уже встречался у другого компьютера (берётся самый поздний такой замер).</summary>
+    /// <summary>Детали, чей отпечаток уже встречался у другого компьютера (берётся самый поздний такой замер).</summary>
     public static List<ForeignPart> Foreign(IEnumerable<Sighting> history, string serial, Dictionary<string, PartPrint> now)
     {
         var list = new List<ForeignPart>();
